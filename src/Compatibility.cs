@@ -78,7 +78,7 @@ public static class Compatibility
     internal static bool Model(string name, ModelPurpose purpose, out ModelRule rule)
     {
         if (models.TryGetValue(name + ":" + purpose, out rule)) return true;
-        rule = purpose == ModelPurpose.Mesh ? MobLooks.ModelRule(name) : null;
+        rule = purpose == ModelPurpose.Equipped ? MobLooks.ModelRule(name) : null;
         return rule != null;
     }
     internal static bool Storage(Type type) => storage.Contains(type);

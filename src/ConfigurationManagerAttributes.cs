@@ -29,7 +29,7 @@ internal sealed class ConfigMigration
                 if (split < 0) continue;
                 string rawKey = line.Substring(0, split).Trim();
                 result.stored.Add(Name(section, rawKey));
-                if (section == Section && rawKey == Key) Version.TryParse(line.Substring(split + 1).Trim(), out result.version);
+                if (section == Section && rawKey == Key) System.Version.TryParse(line.Substring(split + 1).Trim(), out result.version);
             }
         }
         catch (Exception error) { Plugin.WarnOnce("Read configuration version", error); result.unreadable = true; }
@@ -41,7 +41,7 @@ internal sealed class ConfigMigration
         var stamp = config.Bind(Section, Key, Recorded, new ConfigDescription("JallaFen version that last updated this file; do not edit. Older appearance features migrate to vanilla/off when absent. UI and fitting controls use their documented defaults.", null, new ConfigurationManagerAttributes { Browsable = false }));
         bool missingLockedWindow = !stored.Contains(Name("Illusion window", "Show locked"));
         bool hasLayoutChange = !stored.Contains(Name(Section, "Enabled")) || !stored.Contains(Name("Illusion window", "Vanilla trophy fitting")) || !stored.Contains(Name("Illusion window", "Modded trophy fitting")) || stored.Contains(Name("Illusion window", "Trophy fitting"));
-        if (unreadable || (version != null && (version > Version.Parse(Recorded) || version == Version.Parse(Recorded) && !missingLockedWindow && !hasLayoutChange))) return;
+        if (unreadable || (version != null && (version > System.Version.Parse(Recorded) || version == System.Version.Parse(Recorded) && !missingLockedWindow && !hasLayoutChange))) return;
         // Keep only choices that were deliberately stored.
         if (stored.Count != 0)
         {
@@ -83,12 +83,12 @@ internal sealed class ConfigMigration
     }
     private void Vanilla<T>(string added, ConfigEntry<T> entry, T value)
     {
-        if ((version == null || version < Version.Parse(added)) && !stored.Contains(Name(entry.Definition.Section, entry.Definition.Key))) entry.Value = value;
+        if ((version == null || version < System.Version.Parse(added)) && !stored.Contains(Name(entry.Definition.Section, entry.Definition.Key))) entry.Value = value;
     }
     private const string Section = "General";
     private const string Key = "Config version";
     private readonly System.Collections.Generic.HashSet<string> stored = new(StringComparer.Ordinal);
-    private Version version;
+    private System.Version version;
     private bool unreadable;
     private static string Name(string section, string key) => "[" + section + "]" + key;
 }

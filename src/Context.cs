@@ -77,7 +77,7 @@ internal static class LookGrants
         var shared = prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
         if (shared == null)
             return false;
-        return shared.m_maxStackSize == 1 && Classification.Of(prefab).Kind != ItemKind.Uncategorized
+        return shared.m_maxStackSize == 1 && Classification.Of(prefab).Kind != GearKind.Unsupported
             || ParticleSources.Plan(prefab) != null;
     }
 

@@ -42,7 +42,7 @@ namespace JallaFen
 
         internal static IconLayout Layout(MobLook look, GearKind kind)
         {
-            return look.Helmet || kind == GearKind.None || !look.Dresses(kind) ? Layout(look) : Layout(kind);
+            return look.Helmet || kind == GearKind.Unsupported || !look.Dresses(kind) ? Layout(look) : Layout(kind);
         }
 
         internal static float Angle(IconLayout layout)

@@ -463,11 +463,11 @@ namespace JallaFen
             if (hideLook) CollectionWindow.CloseParticles();
             if (original != null) LastTarget = original;
             originalCell.Bind(original, AppearanceCollection.Icon(nativeLook));
-            GearKind gear = original == null ? GearKind.None : Classification.Of(original).Kind;
+            GearKind gear = original == null ? GearKind.Unsupported : Classification.Of(original).Kind;
             string saved = null;
             string taken = "";
             bool dueReset = false;
-            NameChoice naming = original == null ? NameChoice.Original
+            NameChoice naming = original == null ? NameChoice.Own
                 : ItemNames.Choice(original, out saved, out dueReset);
             bool renameable = original != null && ItemNames.CanName(original, out taken);
             if (!nameField.isFocused)
@@ -475,7 +475,7 @@ namespace JallaFen
             nameField.placeholder.GetComponent<TMP_Text>().text =
                 original == null ? "" : ItemNames.Current(original);
             nameField.interactable = renameable;
-            resetName.interactable = renameable && (naming != NameChoice.Original || dueReset);
+            resetName.interactable = renameable && (naming != NameChoice.Own || dueReset);
             bool looksLabeled = original != null && (naming == NameChoice.Look
                 || ItemNames.LookName(original) != null);
             lookName.gameObject.SetActive(looksLabeled);
@@ -486,14 +486,14 @@ namespace JallaFen
             originalType.text = original == null ? ""
                 : ItemNames.RealName(original) + " · " + FamilyRules.Label(gear);
             appearanceCell.BindLook(appearance.SlotLook, dimmed: appearance.Dimmed || hideLook,
-                item: true, kind: gear);
+                render: true, kind: gear);
             appearanceName.text = hideLook ? "Model hidden"
                 : selectedAppearance == null ? "Choose an appearance"
                 : selectedAppearance.Equals(nativeLook) ? "Original look"
                 : AppearanceCollection.Name(selectedAppearance);
             var chosenParticles = SelectedParticles;
             var particlePreview = particles.SlotLook(nativeLook);
-            particleCell.BindLook(particlePreview, dimmed: particles.Dimmed(nativeLook), item: true, kind: gear);
+            particleCell.BindLook(particlePreview, dimmed: particles.Dimmed(nativeLook), render: true, kind: gear);
             if (ParticleEffects.Describe(Player.m_localPlayer, particlePreview, out var preview, out var defaultPreview)) particleCell.Describe(preview, defaultPreview);
             particleName.text = particles.Hidden ? "No particles"
                 : chosenParticles == null ? "Choose an effect"
@@ -535,7 +535,7 @@ namespace JallaFen
             bool padTyping = editing && ZInput.IsExclusiveGamepadActive();
             shownEditing = editing; shownPad = padTyping;
             bool upgradeReset = original != null && !Features.Has(Feature.UpgradeKeep)
-                && (naming != NameChoice.Original || dueReset || Illusions.Raw(original).Length > 0);
+                && (naming != NameChoice.Own || dueReset || Illusions.Raw(original).Length > 0);
             feedback.text = editing
                 ? (padTyping ? "Typing needs a keyboard, or Steam in Big Picture mode."
                     : "Enter saves, Escape cancels.")
@@ -849,7 +849,7 @@ namespace JallaFen
             if (settingChoices || !IsOpen) return;
             if (!UiSafety.Allowed()) { Close(); return; }
             Named(ItemNames.Set(original,
-                    on ? NameChoice.Look : NameChoice.Original, null, out string outcome, true),
+                    on ? NameChoice.Look : NameChoice.Own, null, out string outcome, true),
                  outcome);
         }
 

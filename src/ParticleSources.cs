@@ -26,7 +26,7 @@ internal static class ParticleSources {
 				c.Worn = true;
 				break;
 			}
-		GameObject model = VisualCapabilities.Registered(prefab, prefab, ModelPurpose.Equipped, out ModelRule rule);
+		GameObject model = VisualCapabilities.Registered(prefab, prefab, ModelPurpose.Equipped, out Compatibility.ModelRule rule);
 		if (!model) {
 			Transform attach = prefab.transform.Find("attach") ?? prefab.transform.Find("attach_skin");
 			if (attach) model = ItemStand.GetAttachGameObject(attach.gameObject);

@@ -37,8 +37,8 @@ internal static class ParticleVisuals {
 			// An unstandardized source keeps its own scale.
 			bool unfitted = ParticleSources.Unfitted(template)
 				|| ParticleSources.Unfitted(MobLookVisuals.Original(appearance.Original));
-			clone = VisualOverlay.CloneRenderers(plan.Source, target, variant,
-				equipEffects: equipEffects, uniformScale: !unfitted);
+			clone = VisualOverlay.CloneRenderers(plan.Source, target, variant, 0, ItemParticleMode.Original,
+				particlesOnly: true, equipEffects: equipEffects, uniformScale: !unfitted);
 			if (!clone) return null;
 			clone.name = name;
 			float fit = MobLookVisuals.Fit(template, MobLookVisuals.Original(appearance.Original), out float slide);

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace JallaFen
 {
     [BepInPlugin(Guid, "JallaFen", Version)]
-    [BepInDependency(EpicLootBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EpicLootBridge.EpicLootGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "lansaza.JallaFen";

@@ -27,7 +27,7 @@ namespace JallaFen
                 recolors.Add(look);
                 if(!sources.Contains(look.Source))sources.Add(look.Source);
             }
-            if(recolors.Count==1)Add(player,recolors[0].Prefab,"New look",AppearanceCollection.Name(new CollectedAppearance(recolors[0].Prefab,0,AppearanceKind.Recolored)));
+            if(recolors.Count==1)Add(player,recolors[0].Prefab,"New look",AppearanceCollection.Name(new CollectedAppearance(recolors[0].Prefab,0,1)));
             else if(recolors.Count>1)Add(player,recolors[0].Prefab,"New looks",string.Join(" and ",sources)+" gear");
         }
 
@@ -39,7 +39,7 @@ namespace JallaFen
             if(pending.Count==0)return;
             var notice=pending.Dequeue();
             if(!notice.Player||notice.Player!=Player.m_localPlayer||!MessageHud.instance)return;
-            var icon=AppearanceCollection.Icon(new CollectedAppearance(notice.Prefab,0,AppearanceKind.Recolored));
+            var icon=AppearanceCollection.Icon(new CollectedAppearance(notice.Prefab,0,1));
             MessageHud.instance.QueueUnlockMsg(icon,notice.Topic,notice.Text);
         }
     }

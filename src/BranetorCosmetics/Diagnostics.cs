@@ -349,12 +349,14 @@ namespace JallaFen
 
         private static readonly string[] WindowSettings =
         {
-            Plugin.OneCollectionKey,
-            Plugin.DonorParticlesKey,
+            OneCollectionSetting,
+            DonorParticlesSetting,
             DonorIconsSetting,
             ShowLockedSetting,
             ShowEnemyGearSetting
         };
+        private const string OneCollectionSetting = "onecollection";
+        private const string DonorParticlesSetting = "donorparticles";
         private const string DonorIconsSetting = "donoricons";
         private const string ShowLockedSetting = "showlocked";
         private const string ShowEnemyGearSetting = "showenemygear";
@@ -655,7 +657,7 @@ namespace JallaFen
             if (right || left) at = Word(args, at + 1);
             string option = at < args.Length ? args[at].ToLowerInvariant() : "";
             string text = null;
-            NameChoice mode = option == "look" ? NameChoice.Look : NameChoice.OwnName;
+            NameChoice mode = option == "look" ? NameChoice.Look : NameChoice.Own;
             if (option == "set")
             {
                 mode = NameChoice.Text;

@@ -69,7 +69,7 @@ namespace JallaFen
                             rendering += " Missing " + purpose +
                                          " path: " + model.Path + ";";
                         }
-                        if (purpose == ModelPurpose.Worn && !model.Skinned &&
+                        if (purpose == ModelPurpose.Equipped && !model.Skinned &&
                             (signature.Kind == GearKind.Cape ||
                              signature.Kind == GearKind.Chest ||
                              signature.Kind == GearKind.Legs)) {

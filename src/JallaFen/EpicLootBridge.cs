@@ -11,7 +11,7 @@ namespace JallaFen;
 /// </summary>
 internal static class EpicLootBridge
 {
-    private const string EpicLootGuid = "randyknapp.mods.epicloot";
+    internal const string EpicLootGuid = "randyknapp.mods.epicloot";
     internal static bool Present => kept ?? Chainloader.PluginInfos.ContainsKey(EpicLootGuid);
     private static bool? kept;
 

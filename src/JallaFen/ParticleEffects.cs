@@ -145,8 +145,8 @@ namespace JallaFen
             var kind = Classification.Of(original).Kind;
             var type = kind == GearKind.Sword2H ? GearKind.Sword1H
                 : kind == GearKind.Sword1H ? GearKind.Sword2H
-                : GearKind.None;
-            if (type == GearKind.None)
+                : GearKind.Unsupported;
+            if (type == GearKind.Unsupported)
                 return false;
             if (MobLooks.TryGet(donor.name, out var mob) && !mob.Recolor)
                 return mob.Dresses(type);

@@ -61,7 +61,7 @@ namespace JallaFen
                         "Inner hood behind this trophy. Toggle on the Trophy fit page, then Save fit. " +
                         "The hood stays at head size while the trophy uses your saved size, position and rotation.",
                         null, new ConfigurationManagerAttributes { Browsable = false }));
-                bool showsAHead = look.Wear != TrophyWear.None;
+                bool showsAHead = look.Wear != TrophyWear.Head;
                 var head = config.Bind("Trophy head", look.Prefab, showsAHead,
                     new ConfigDescription(
                         "Show the original player head under this trophy. Toggle on the Trophy fit page, then Save fit. " +
@@ -111,7 +111,7 @@ namespace JallaFen
         {
             MobLook look;
             if (!MobLooks.TryGet(prefab, out look) || !look.Trophy) return TrophyFit.Default;
-            bool showsAHead = look.Wear != TrophyWear.None;
+            bool showsAHead = look.Wear != TrophyWear.Head;
             TrophyFit tuned = look.Modded ? TrophyFit.Default : TrophyFitDefaults.For(prefab);
             return tuned.WithHood(look.Hood).WithHead(showsAHead).WithBeard(showsAHead);
         }

@@ -385,7 +385,8 @@ namespace JallaFen
         /// <summary>Clones source under a new holder, styled for the variant and quality, with its ambient
         /// effects following the particle mode.</summary>
         internal static GameObject CloneRenderers(GameObject source, Transform parent, int variant, int quality, ItemParticleMode mode,
-            bool particlesOnly = false, bool equipEffects = false, bool keepSound = false, bool activate = true)
+            bool particlesOnly = false, bool equipEffects = false, bool keepSound = false, bool activate = true,
+            bool uniformScale = false)
         {
             if (!source)
                 return null;
@@ -399,6 +400,8 @@ namespace JallaFen
                 GameObject model = UnityEngine.Object.Instantiate(source, holder.transform, false);
                 model.transform.localPosition = Vector3.zero;
                 model.transform.localRotation = Quaternion.identity;
+                if (uniformScale)
+                    model.transform.localScale = Vector3.one;
                 model.SetActive(true);
                 if (equipEffects)
                 {
@@ -551,10 +554,10 @@ namespace JallaFen
                     state.Overlay = new VisualOverlay();
                 state.Overlay.Root = parent;
                 plan.Place(parent, projectile.transform, 1f);
-                GameObject own = ParticleVisuals.AttachOwn(parent.transform, wanted, 0, ambientEffectsLive: true, flash: false);
+                GameObject own = ParticleVisuals.AttachOwn(parent.transform, wanted, 0, equipEffects: false);
                 state.Overlay.Hide(nativeVisual, own ? ItemParticleMode.None : wanted.ParticleMode, null, neverRestored: false,
                     shot: projectile);
-                ParticleVisuals.Attach(parent.transform, wanted, followInactive: true, flash: false);
+                ParticleVisuals.Attach(parent.transform, wanted, equipEffects: false);
                 if (DebugLog.On)
                     DebugLog.Write("spears", $"drew {illusionPrefab.name} on a thrown {wanted.Original} (particles {wanted.ParticleMode})");
             }
@@ -611,10 +614,10 @@ namespace JallaFen
                 float fit = MobLookVisuals.Fit(illusionPrefab, MobLookVisuals.Original(appearance.Original), out float slide);
                 plan.Place(appearanceClone, drop.transform, fit);
                 Transform hand = DropHand(appearanceClone.transform, illusionPrefab, plan, fit, slide);
-                GameObject own = ParticleVisuals.AttachOwn(appearanceClone.transform, appearance, drop.m_itemData.m_variant, ambientEffectsLive: true,
-                    flash: false, hand: hand);
+                GameObject own = ParticleVisuals.AttachOwn(appearanceClone.transform, appearance, drop.m_itemData.m_variant,
+                    equipEffects: false, hand: hand);
                 state.Overlay.Hide(drop.gameObject, own ? ItemParticleMode.None : appearance.ParticleMode, drop.m_itemData.m_dropPrefab);
-                ParticleVisuals.Attach(appearanceClone.transform, appearance, followInactive: true, flash: false, hand: hand);
+                ParticleVisuals.Attach(appearanceClone.transform, appearance, equipEffects: false, hand: hand);
                 KnownDrops.Add(drop);
             }
             finally

@@ -36,7 +36,7 @@ namespace JallaFen
         internal static float Fit(GameObject donor, GameObject original, out float slide)
         {
             slide = 0f;
-            GearKind kind = original ? Classification.Of(original).Kind : GearKind.Unknown;
+            GearKind kind = original ? Classification.Of(original).Kind : GearKind.Unsupported;
             MobLook look;
             if (!donor || !MobLooks.TryGet(donor.name, out look) ||
                 look.Helmet || !look.Dresses(kind)) return 1f;

@@ -18,6 +18,6 @@ internal static class NameIndicator
     {
         string plain = OwnMarker.Replace(text ?? "", "");
         if (mode != IllusionIndicator.Marker) plain = Color(plain, hex);
-        return mode != IllusionIndicator.None ? $"<color=#{hex}>◇</color> {plain}" : plain;
+        return mode != IllusionIndicator.NameColor ? $"<color=#{hex}>◇</color> {plain}" : plain;
     }
 }

@@ -85,10 +85,10 @@ internal sealed class WeaponNameClues
         {
             switch (family)
             {
-            case Family.Sword: return paired ? GearKind.Unsupported : twoHand ? GearKind.TwoHandedSword : GearKind.Sword;
-            case Family.Axe: return paired ? GearKind.PairedAxes : twoHand ? GearKind.TwoHandedAxe : GearKind.Axe;
-            case Family.Mace: return paired ? GearKind.Unsupported : twoHand ? GearKind.TwoHandedMace : GearKind.Mace;
-            case Family.Knife: return paired ? GearKind.PairedKnives : twoHand ? GearKind.Unsupported : GearKind.Knife;
+            case Family.Sword: return paired ? GearKind.Unsupported : twoHand ? GearKind.Sword2H : GearKind.Sword1H;
+            case Family.Axe: return paired ? GearKind.DualAxes : twoHand ? GearKind.Axe2H : GearKind.Axe1H;
+            case Family.Mace: return paired ? GearKind.Unsupported : twoHand ? GearKind.Sledge : GearKind.Mace1H;
+            case Family.Knife: return paired ? GearKind.DualKnives : twoHand ? GearKind.Unsupported : GearKind.Knife;
             case Family.Spear: return GearKind.Spear;
             case Family.Fists: return GearKind.Fists;
             case Family.Polearm: return GearKind.Atgeir;

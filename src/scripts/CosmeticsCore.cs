@@ -9,17 +9,6 @@ namespace JallaFen;
 /// <summary>The weapon/offhand family of a selected gear. It is intentionally more
 /// precise than ItemType alone: an axe and a sword are both one-handed edges,
 /// while staves fire particles from their haft model instead of swung edges.</summary>
-internal enum GearKind
-{
-    Unsupported,
-    Sword1H, Axe1H, Mace1H, Knife, Spear, Fists,
-    Sword2H, Axe2H, Sledge, Atgeir,
-    DualAxes, DualKnives, Bow, Crossbow, ElementalStaff, BloodStaff, Pickaxe,
-    Buckler, RoundShield, TowerShield,
-    Chest, Legs, Cape, Helmet,
-    UnknownWeapon
-}
-
 internal sealed class GearSignature
 {
     internal readonly GearKind Kind;

@@ -11,8 +11,8 @@ namespace JallaFen
 
         static readonly VisSlot[] Slots =
         {
-            VisSlot.Helmet, VisSlot.Chest, VisSlot.Legs, VisSlot.Shoulder,
-            VisSlot.Utility, VisSlot.Shield, VisSlot.RightHand, VisSlot.LeftHand
+            VisSlot.RightHand, VisSlot.LeftHand, VisSlot.Utility, VisSlot.Shield,
+            VisSlot.Chest, VisSlot.Legs, VisSlot.Helmet, VisSlot.Shoulder
         };
 
         // Reads the stand's stored items again only when its data revision changes.
