@@ -55,7 +55,7 @@ public static class World
         Host.Step();
     }
 
-    // An item prefab as the game's data holds it: its ItemDrop and an "attach" model.
+    // An item prefab as the game's data holds it: its ItemDrop and an "attach" model drawn with a material.
     public static GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, Skills.SkillType skill)
     {
         GameObject prefab = new GameObject(name);
@@ -71,7 +71,7 @@ public static class World
         GameObject model = new GameObject("attach");
         model.transform.SetParent(prefab.transform, false);
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh();
-        model.AddComponent<MeshRenderer>();
+        model.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader { name = "Custom/Creature" });
         return prefab;
     }
 

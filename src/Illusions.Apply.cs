@@ -88,7 +88,7 @@ namespace JallaFen
             if (!Owns(original) || !Classification.Eligible(original)) { reason = "Choose the item you want to change."; return false; }
             if (look == null) { reason = "Choose an appearance."; return false; }
             if (!look.Valid) { reason = "This appearance is unavailable."; return false; }
-            if (particles < ItemParticleMode.None || particles > ItemParticleMode.Selected) { reason = "Choose a particle option."; return false; }
+            if (particles < ItemParticleMode.Donor || particles > ItemParticleMode.Selected) { reason = "Choose a particle option."; return false; }
             CollectedAppearance original0 = AppearanceCollection.NativeLook(original);
             bool changed = TryResolve(Raw(original), original.m_dropPrefab.name.GetStableHashCode(), out Appearance resolved, out _)
                 && look.Equals(AppearanceCollection.Normalize(new CollectedAppearance(resolved.Donor, resolved.Variant, resolved.Quality)));
@@ -130,7 +130,7 @@ namespace JallaFen
             if (original == null || look == null) return false;
             bool plain = look.Equals(AppearanceCollection.NativeLook(original));
             string raw = Raw(original);
-            if (plain && (particles == ItemParticleMode.Original || particles == ItemParticleMode.None)) return raw.Length > 0;
+            if (plain && (particles == ItemParticleMode.Original || particles == ItemParticleMode.Donor)) return raw.Length > 0;
             if (!TryResolve(raw, original.m_dropPrefab.name.GetStableHashCode(), out Appearance current, out _)) return true;
             if (current.Hidden) return true;
             return !look.Equals(AppearanceCollection.Normalize(new CollectedAppearance(current.Donor, current.Variant, current.Quality)))
@@ -152,7 +152,7 @@ namespace JallaFen
         {
             raw = null;
             if (!CanApplyAppearance(original, look, particles, out message, particleLook)) return false;
-            if (look.Equals(AppearanceCollection.NativeLook(original)) && (particles == ItemParticleMode.Original || particles == ItemParticleMode.None)) return true;
+            if (look.Equals(AppearanceCollection.NativeLook(original)) && (particles == ItemParticleMode.Original || particles == ItemParticleMode.Donor)) return true;
             if (particles != ItemParticleMode.Selected) particleLook = null;
             var next = new Appearance(original.m_dropPrefab.name, look.Prefab, look.Variant, look.Quality,
                 particles == ItemParticleMode.Original, particles == ItemParticleMode.None,

@@ -37,7 +37,7 @@ internal static class ParticleVisuals {
 			// An unstandardized source keeps its own scale.
 			bool unfitted = ParticleSources.Unfitted(template)
 				|| ParticleSources.Unfitted(MobLookVisuals.Original(appearance.Original));
-			clone = VisualOverlay.CloneRenderers(plan.Source, target, variant, 0, ItemParticleMode.Original,
+			clone = VisualOverlay.CloneRenderers(plan.Source, target, variant, 0, ItemParticleMode.Donor,
 				particlesOnly: true, equipEffects: equipEffects, uniformScale: !unfitted);
 			if (!clone) return null;
 			clone.name = name;

@@ -238,7 +238,7 @@ namespace JallaFen
             if (DebugLog.On && BuildingParticles == 0) DebugLog.Write("equipment", (attaching.Visual && attaching.Visual.gameObject == (Player.m_localPlayer ? Player.m_localPlayer.gameObject : null) ? "you" : attaching.Visual ? attaching.Visual.name : "?") + ": " + Current.Appearance.Original + " shows " + Current.Appearance.Donor + (attaching.Back ? " on the back" : attaching.Joint ? " at " + attaching.Joint.name : "") + ", particles " + Current.Appearance.ParticleMode + (Current.Appearance.ParticleMode == ItemParticleMode.Selected ? " (" + ParticleEffects.Name(Current.Appearance.ParticleLook) + ", from " + Current.Appearance.ParticleDonor + ")" : ""));
             EquipmentModels.Place(result);
             if (BuildingParticles == 0) KeepOriginalSwingTrail(result, attaching);
-            if (BuildingParticles > 0 || Current.Appearance.ParticleMode == ItemParticleMode.Original) return result;
+            if (BuildingParticles > 0 || Current.Appearance.ParticleMode == ItemParticleMode.Donor) return result;
             AttachCall call = attaching;
             ParticleLayers.HideAmbientEffects(result);
             if (Current.Appearance.ParticleMode == ItemParticleMode.None) return result;
@@ -281,7 +281,7 @@ namespace JallaFen
         {
             if (result == null || Current == null || attaching == null || attaching.Hash != Current.OriginalHash) return result;
             foreach (GameObject model in result) EquipmentModels.Place(model);
-            if (BuildingParticles > 0 || Current.Appearance.ParticleMode == ItemParticleMode.Original) return result;
+            if (BuildingParticles > 0 || Current.Appearance.ParticleMode == ItemParticleMode.Donor) return result;
             AttachCall call = attaching;
             foreach (GameObject model in result) if (model) ParticleLayers.HideAmbientEffects(model);
             if (Current.Appearance.ParticleMode == ItemParticleMode.None) return result;

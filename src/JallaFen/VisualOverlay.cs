@@ -416,7 +416,7 @@ namespace JallaFen
                     scaler.CacheOriginalValues();
                     scaler.SetQuality(quality);
                 }
-                if (mode != ItemParticleMode.Original)
+                if (mode != ItemParticleMode.Donor)
                     ParticleLayers.HideAmbientEffects(model);
                 if (particlesOnly)
                     ParticleLayers.AmbientEffectsOnly(model);

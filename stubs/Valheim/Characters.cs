@@ -1,4 +1,4 @@
-// Stand-in for Valheim (assembly_valheim), written for JallaFen: Character, Humanoid (equipment, attacks, pickup and drop) and Player (known items, custom data, save and load). Not the game's code.
+// Stand-in for Valheim (assembly_valheim), written for JallaFen: Character, Humanoid (equipment, attacks, pickup and drop) and Player (known items, custom data, save and load, the hotbar). Not the game's code.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -405,6 +405,49 @@ public class Humanoid : Character
         return true;
     }
 
+    // Using an item (from the inventory or the hotbar): an equipable item is put on or taken off.
+    public virtual void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item != null && item.IsEquipable())
+        {
+            ToggleEquipped(item);
+        }
+    }
+
+    // At once when the item takes no time to equip, else through the player's equip queue.
+    public bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (!item.IsEquipable())
+        {
+            return false;
+        }
+        if (InAttack())
+        {
+            return true;
+        }
+        Player player = this as Player;
+        if (item.m_shared.m_equipDuration <= 0f || player == null)
+        {
+            if (IsItemEquiped(item))
+            {
+                UnequipItem(item);
+            }
+            else
+            {
+                EquipItem(item);
+            }
+        }
+        else if (IsItemEquiped(item))
+        {
+            player.QueueUnequipAction(item);
+        }
+        else
+        {
+            player.QueueEquipAction(item);
+        }
+        return true;
+    }
+
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null)
@@ -663,7 +706,27 @@ public class Player : Humanoid
     protected override void Update()
     {
         base.Update();
+        if (this == m_localPlayer)
+        {
+            // The hotbar keys 1-8 use the items in the inventory's first row.
+            for (int index = 1; index <= 8; index++)
+            {
+                if (ZInput.GetKeyDown(KeyCode.Alpha0 + index))
+                {
+                    UseHotbarItem(index);
+                }
+            }
+        }
         UpdateEquipQueue(Time.deltaTime);
+    }
+
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null)
+        {
+            UseItem(null, item, false);
+        }
     }
 
     public static List<Player> GetAllPlayers()

@@ -602,7 +602,7 @@ public class InventoryGui : MonoBehaviour
             bool haveRequirements = player.HaveRequirements(m_selectedRecipe.Recipe, false, quality) || player.NoCostCheat();
             bool haveRoom = itemData != null || player.GetInventory().HaveEmptySlot();
             m_craftButton.interactable = haveRequirements && haveRoom && !maxQuality;
-            m_craftButton.GetComponentInChildren<TMP_Text>().text = Localization.instance.Localize(
+            m_craftButton.GetComponentInChildren<TMP_Text>(true).text = Localization.instance.Localize(
                 maxQuality ? "$inventory_maxquality" : itemData != null ? "$inventory_upgradebutton" : "$inventory_craftbutton");
         }
         else

@@ -128,6 +128,14 @@ public class ZInput
     private void InternalUpdate(float dt)
     {
         Refresh();
+        // A pad button pressed makes the pad the input in use.
+        foreach (ButtonDef button in m_buttons.Values)
+        {
+            if (button.m_down && button.m_name.StartsWith("Joy", StringComparison.Ordinal))
+            {
+                Gamepad = true;
+            }
+        }
     }
 
     // Takes this frame's button states once per frame, whoever asks first; a press made since is added at once.

@@ -17,6 +17,11 @@ public class Game : MonoBehaviour
     {
         m_instance = this;
         ZInput.Initialize();
+        // The scene's UI event system, which keeps the selected object.
+        if (!UnityEngine.EventSystems.EventSystem.current)
+        {
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
+        }
     }
 
     private void OnDestroy()

@@ -105,6 +105,11 @@ public class Container : MonoBehaviour
     }
 }
 
+// A smelter (or kiln): it processes ore put into it; nothing of that is kept here.
+public class Smelter : MonoBehaviour
+{
+}
+
 // An armor stand: each slot's item is kept in the stand's ZDO ("<slot>_item" and the item's data under
 // "<slot>_..."), and the stand's VisEquipment shows it.
 public class ArmorStand : MonoBehaviour

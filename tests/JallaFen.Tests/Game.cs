@@ -6,7 +6,7 @@ using UnityEngine;
 namespace JallaFen.Tests
 {
     // Starts the example's world afresh for a test: every object of the last one destroyed (the plug-in's
-    // OnDestroy takes its patches away), BepInEx's folders new and empty, an optional .cfg file written first.
+    // OnDestroy takes its patches away), the gamepad off, BepInEx's folders new and empty, an optional .cfg file written first.
     internal static class Game
     {
         internal static string Root;
@@ -14,6 +14,7 @@ namespace JallaFen.Tests
         internal static Player Start(string config = null)
         {
             Host.Reset();
+            ZInput.Gamepad = false;
             Root = Path.Combine(Path.GetTempPath(), "jallafen-tests", Guid.NewGuid().ToString("N"));
             Paths.SetRoot(Root);
             if (config != null) File.WriteAllText(ConfigFile, config);
