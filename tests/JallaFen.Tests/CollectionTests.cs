@@ -11,17 +11,12 @@ namespace JallaFen.Tests
     // The appearance collection: obtaining looks, saving them with the player, browsing them.
     public class CollectionTests
     {
-        // The example's world, its models given a surface (the example's have no material, which JallaFen
-        // reads as "no real model"), and more item prefabs registered as another mod would.
+        // The example's world and more item prefabs registered as another mod would.
         internal static Player Start(params (string Name, ItemDrop.ItemData.ItemType Type, Skills.SkillType Skill)[] extra)
         {
             Player player = Game.Start();
-            ZInput.Gamepad = false;
             foreach ((string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill) in extra)
                 ObjectDB.instance.m_items.Add(World.Item(name, "$item_" + name.ToLowerInvariant(), type, skill));
-            foreach (GameObject item in ObjectDB.instance.m_items)
-                foreach (MeshRenderer renderer in item.GetComponentsInChildren<MeshRenderer>(true))
-                    renderer.sharedMaterial = new Material(new Shader { name = "Custom/Creature" });
             ObjectDB.instance.UpdateRegisters();
             return player;
         }

@@ -189,15 +189,7 @@ namespace JallaFen.Tests
             Paths.SetRoot(Path.Combine(Path.GetTempPath(), "jallafen-tests", Guid.NewGuid().ToString("N")));
             Chainloader.Load(mods);
             World.Build();
-            foreach (string sword in new[] { "SwordIron", "SwordBronze" }) Dress(ObjectDB.instance.GetItemPrefab(sword));
             return World.Player;
-        }
-
-        // A model the game draws: the item's "attach" mesh with a material.
-        private static void Dress(GameObject prefab)
-        {
-            prefab.transform.Find("attach").GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader { name = "Custom/Creature" });
-            Plugin.InvalidateDefinitions();
         }
 
         // A one-handed weapon with a sword's swing but no skill the game knows, in the player's inventory.
@@ -205,7 +197,6 @@ namespace JallaFen.Tests
         {
             GameObject prefab = World.Item(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.None);
             prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation = "swing_longsword";
-            Dress(prefab);
             ObjectDB.instance.m_items.Add(prefab);
             ObjectDB.instance.UpdateRegisters();
             return player.GetInventory().AddItem(name, 1, 1, 0, 1, "Viking", new Vector2i(x, 0));

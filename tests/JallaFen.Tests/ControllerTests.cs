@@ -12,7 +12,6 @@ namespace JallaFen.Tests
         // The example's world with the pad asleep, and the given keys bound to `typed`.
         private static Player Start(string config = null, params string[] bound)
         {
-            ZInput.Gamepad = false;
             Game.Start(config);
             if (!Terminal.commands.ContainsKey("typed")) new Terminal.ConsoleCommand("typed", "", args => typedRuns++);
             typedRuns = 0;
@@ -21,10 +20,9 @@ namespace JallaFen.Tests
             return World.Player;
         }
 
-        // The pad and the binds outlive a test.
+        // The binds outlive a test.
         public void Dispose()
         {
-            ZInput.Gamepad = false;
             foreach (string key in new[] { "T", "Minus", "Tab", "E" }) Console.instance?.TryRunCommand("unbind " + key);
         }
 

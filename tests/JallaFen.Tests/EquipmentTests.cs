@@ -13,7 +13,6 @@ namespace JallaFen.Tests
         internal static Player Start(string config = null)
         {
             Player player = Game.Start(config);
-            ZInput.Gamepad = false;
             ObjectDB db = ObjectDB.instance;
             db.m_items.Add(World.Item("HelmetLeather", "$item_helmet_leather", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None));
             ItemDrop.ItemData.SharedData helmet = db.GetItemPrefab("HelmetBronze").GetComponent<ItemDrop>().m_itemData.m_shared;

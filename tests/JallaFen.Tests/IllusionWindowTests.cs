@@ -12,12 +12,7 @@ namespace JallaFen.Tests
     internal static class Window
     {
         // The example's world, the mouse and keyboard in use.
-        internal static Player Start()
-        {
-            Player player = Game.Start();
-            ZInput.Gamepad = false;
-            return player;
-        }
+        internal static Player Start() => Game.Start();
 
         internal static string Feedback => IllusionWindow.Root.GetComponentsInChildren<TMP_Text>().First(t => t.name == "Feedback").text;
 
@@ -92,7 +87,6 @@ namespace JallaFen.Tests
             InventoryGui.instance.Hide();
             Host.Step();
             Assert.False(IllusionWindow.IsOpen);
-            ZInput.Gamepad = false;
         }
 
         [Theory]
