@@ -45,11 +45,6 @@ namespace UnityEngine
             return m_GameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return m_GameObject.GetComponent(type);
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             return m_GameObject.TryGetComponent(out component);
@@ -58,16 +53,6 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             return m_GameObject.GetComponents<T>();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            return m_GameObject.GetComponents(type);
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            m_GameObject.GetComponents(results);
         }
 
         public T GetComponentInChildren<T>()
@@ -80,16 +65,6 @@ namespace UnityEngine
             return m_GameObject.GetComponentInChildren<T>(includeInactive);
         }
 
-        public Component GetComponentInChildren(Type t)
-        {
-            return m_GameObject.GetComponentInChildren(t, false);
-        }
-
-        public Component GetComponentInChildren(Type t, bool includeInactive)
-        {
-            return m_GameObject.GetComponentInChildren(t, includeInactive);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return m_GameObject.GetComponentsInChildren<T>(false);
@@ -100,26 +75,6 @@ namespace UnityEngine
             return m_GameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            m_GameObject.GetComponentsInChildren(false, results);
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            m_GameObject.GetComponentsInChildren(includeInactive, result);
-        }
-
-        public Component[] GetComponentsInChildren(Type t)
-        {
-            return m_GameObject.GetComponentsInChildren(t, false);
-        }
-
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive)
-        {
-            return m_GameObject.GetComponentsInChildren(t, includeInactive);
-        }
-
         public T GetComponentInParent<T>()
         {
             return m_GameObject.GetComponentInParent<T>(false);
@@ -128,16 +83,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive)
         {
             return m_GameObject.GetComponentInParent<T>(includeInactive);
-        }
-
-        public Component GetComponentInParent(Type t)
-        {
-            return m_GameObject.GetComponentInParent(t, false);
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return m_GameObject.GetComponentsInParent<T>(false);
         }
 
         public T[] GetComponentsInParent<T>(bool includeInactive)

@@ -17,16 +17,6 @@ namespace UnityEngine.Events
         {
             if (call != null) m_Calls.Add(call);
         }
-
-        internal void Remove(Delegate call)
-        {
-            m_Calls.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls.Clear();
-        }
     }
 
     [Serializable]
@@ -35,11 +25,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call)
         {
             Add(call);
-        }
-
-        public void RemoveListener(UnityAction call)
-        {
-            Remove(call);
         }
 
         public void Invoke()
@@ -54,11 +39,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call)
         {
             Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            Remove(call);
         }
 
         public void Invoke(T0 arg0)

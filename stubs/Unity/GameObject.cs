@@ -42,11 +42,6 @@ namespace UnityEngine
             get { return m_Transform; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public int layer
         {
             get { return m_Layer; }
@@ -160,16 +155,6 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> result = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) result.Add(c);
-            }
-            return result.ToArray();
-        }
-
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
@@ -187,11 +172,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        }
-
-        public Component GetComponentInChildren(Type type)
-        {
-            return GetComponentInChildren(type, false);
         }
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
@@ -219,29 +199,12 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            GetComponentsInChildren(false, results);
-        }
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
             List<Component> found = new List<Component>();
             CollectInChildren(typeof(T), includeInactive, found);
             foreach (Component c in found) results.Add((T)(object)c);
-        }
-
-        public Component[] GetComponentsInChildren(Type type)
-        {
-            return GetComponentsInChildren(type, false);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            List<Component> found = new List<Component>();
-            CollectInChildren(type, includeInactive, found);
-            return found.ToArray();
         }
 
         private void CollectInChildren(Type type, bool includeInactive, List<Component> found)
@@ -267,11 +230,6 @@ namespace UnityEngine
             return (T)(object)GetComponentInParent(typeof(T), includeInactive);
         }
 
-        public Component GetComponentInParent(Type type)
-        {
-            return GetComponentInParent(type, false);
-        }
-
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             Transform t = m_Transform;
@@ -285,11 +243,6 @@ namespace UnityEngine
                 t = t.parentInternal;
             }
             return null;
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
         }
 
         public T[] GetComponentsInParent<T>(bool includeInactive)

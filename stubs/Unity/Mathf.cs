@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public static float Tan(float f) { return (float)Math.Tan(f); }
         public static float Abs(float f) { return Math.Abs(f); }
-        public static int Abs(int value) { return Math.Abs(value); }
         public static float Min(float a, float b) { return a < b ? a : b; }
         public static int Min(int a, int b) { return a < b ? a : b; }
         public static float Max(float a, float b) { return a > b ? a : b; }
@@ -89,20 +88,7 @@ namespace UnityEngine
         public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
         public static Color grey { get { return new Color(0.5f, 0.5f, 0.5f, 1f); } }
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
-
-        public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
         public static Color operator *(Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-        public static Color operator *(float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-
-        public static bool operator ==(Color lhs, Color rhs)
-        {
-            return (Vector4)lhs == (Vector4)rhs;
-        }
-
-        public static bool operator !=(Color lhs, Color rhs)
-        {
-            return !(lhs == rhs);
-        }
 
         public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
         public static implicit operator Color(Vector4 v) { return new Color(v.x, v.y, v.z, v.w); }
@@ -227,86 +213,59 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size)
-        {
-            m_XMin = position.x;
-            m_YMin = position.y;
-            m_Width = size.x;
-            m_Height = size.y;
-        }
-
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
         {
             return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
         }
 
-        public float x { get { return m_XMin; } set { m_XMin = value; } }
-        public float y { get { return m_YMin; } set { m_YMin = value; } }
+        public float x { get { return m_XMin; } }
+        public float y { get { return m_YMin; } }
         public float width { get { return m_Width; } set { m_Width = value; } }
-        public float height { get { return m_Height; } set { m_Height = value; } }
+        public float height { get { return m_Height; } }
 
         public Vector2 position
         {
             get { return new Vector2(m_XMin, m_YMin); }
-            set { m_XMin = value.x; m_YMin = value.y; }
         }
 
         public Vector2 size
         {
             get { return new Vector2(m_Width, m_Height); }
-            set { m_Width = value.x; m_Height = value.y; }
         }
 
         public Vector2 center
         {
             get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
-            set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
         }
 
         public Vector2 min
         {
             get { return new Vector2(xMin, yMin); }
-            set { xMin = value.x; yMin = value.y; }
         }
 
         public Vector2 max
         {
             get { return new Vector2(xMax, yMax); }
-            set { xMax = value.x; yMax = value.y; }
         }
 
         public float xMin
         {
             get { return Math.Min(m_XMin, m_XMin + m_Width); }
-            set
-            {
-                float oldXMax = xMax;
-                m_XMin = value;
-                m_Width = oldXMax - m_XMin;
-            }
         }
 
         public float yMin
         {
             get { return Math.Min(m_YMin, m_YMin + m_Height); }
-            set
-            {
-                float oldYMax = yMax;
-                m_YMin = value;
-                m_Height = oldYMax - m_YMin;
-            }
         }
 
         public float xMax
         {
             get { return Math.Max(m_XMin, m_XMin + m_Width); }
-            set { m_Width = value - m_XMin; }
         }
 
         public float yMax
         {
             get { return Math.Max(m_YMin, m_YMin + m_Height); }
-            set { m_Height = value - m_YMin; }
         }
 
         public bool Contains(Vector2 point)
@@ -351,11 +310,10 @@ namespace UnityEngine
             m_Extents = size * 0.5f;
         }
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-        public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-        public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
-        public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-        public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+        public Vector3 center { get { return m_Center; } }
+        public Vector3 extents { get { return m_Extents; } }
+        public Vector3 min { get { return m_Center - m_Extents; } }
+        public Vector3 max { get { return m_Center + m_Extents; } }
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -366,22 +324,6 @@ namespace UnityEngine
         public void Encapsulate(Vector3 point)
         {
             SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
-        }
-
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.center - bounds.extents);
-            Encapsulate(bounds.center + bounds.extents);
-        }
-
-        public static bool operator ==(Bounds lhs, Bounds rhs)
-        {
-            return lhs.center == rhs.center && lhs.extents == rhs.extents;
-        }
-
-        public static bool operator !=(Bounds lhs, Bounds rhs)
-        {
-            return !(lhs == rhs);
         }
 
         public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }

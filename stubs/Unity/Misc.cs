@@ -57,16 +57,12 @@ namespace UnityEngine
 
     public enum ColorSpace
     {
-        Uninitialized = -1,
-        Gamma = 0,
         Linear = 1
     }
 
     public enum AnisotropicFiltering
     {
-        Disable = 0,
-        Enable = 1,
-        ForceEnable = 2
+        Enable = 1
     }
 
     public sealed class RenderSettings : Object

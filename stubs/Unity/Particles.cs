@@ -7,31 +7,23 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode
     {
         Constant = 0,
-        Curve = 1,
-        TwoCurves = 2,
         TwoConstants = 3
     }
 
     public enum ParticleSystemSimulationSpace
     {
-        Local = 0,
-        World = 1,
-        Custom = 2
+        Local = 0
     }
 
     public enum ParticleSystemScalingMode
     {
         Hierarchy = 0,
-        Local = 1,
-        Shape = 2
+        Local = 1
     }
 
     public enum ParticleSystemStopAction
     {
-        None = 0,
-        Disable = 1,
-        Destroy = 2,
-        Callback = 3
+        None = 0
     }
 
     public enum ParticleSystemStopBehavior
@@ -42,24 +34,18 @@ namespace UnityEngine
 
     public enum ParticleSystemInheritVelocityMode
     {
-        Initial = 0,
-        Current = 1
+        Initial = 0
     }
 
     public enum ParticleSystemShapeType
     {
         Sphere = 0,
-        SphereShell = 1,
         Hemisphere = 2,
-        HemisphereShell = 3,
         Cone = 4,
         Box = 5,
         Mesh = 6,
-        ConeShell = 7,
         ConeVolume = 8,
-        ConeVolumeShell = 9,
         Circle = 10,
-        CircleEdge = 11,
         SingleSidedEdge = 12,
         MeshRenderer = 13,
         SkinnedMeshRenderer = 14,
@@ -67,14 +53,12 @@ namespace UnityEngine
         BoxEdge = 16,
         Donut = 17,
         Rectangle = 18,
-        Sprite = 19,
         SpriteRenderer = 20
     }
 
     public enum ParticleSystemMeshShapeType
     {
         Vertex = 0,
-        Edge = 1,
         Triangle = 2
     }
 
@@ -104,31 +88,26 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode
             {
                 get { return m_Mode; }
-                set { m_Mode = value; }
             }
 
             public float curveMultiplier
             {
                 get { return m_CurveMultiplier; }
-                set { m_CurveMultiplier = value; }
             }
 
             public float constantMax
             {
                 get { return m_ConstantMax; }
-                set { m_ConstantMax = value; }
             }
 
             public float constantMin
             {
                 get { return m_ConstantMin; }
-                set { m_ConstantMin = value; }
             }
 
             public float constant
             {
                 get { return m_ConstantMax; }
-                set { m_ConstantMax = value; }
             }
 
             // What a module's "...Multiplier" property reads and writes: the constant, or the curves' scale.
@@ -258,15 +237,9 @@ namespace UnityEngine
             get { return m_Playing; }
         }
 
-        public bool isEmitting
-        {
-            get { return m_Emitting; }
-        }
-
         public float time
         {
             get { return m_Time; }
-            set { m_Time = value; }
         }
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren)
@@ -297,11 +270,6 @@ namespace UnityEngine
                     ps.m_Time = 0f;
                 }
             }
-        }
-
-        // No particles are simulated, so there are none to clear.
-        public void Clear(bool withChildren = true)
-        {
         }
 
         // Unity leaves a simulated system paused at the time reached.
@@ -359,24 +327,24 @@ namespace UnityEngine
 
             private MainData D { get { return m_ParticleSystem.m_Main; } }
 
-            public float duration { get { return D.duration; } set { D.duration = value; } }
-            public bool loop { get { return D.loop; } set { D.loop = value; } }
+            public float duration { get { return D.duration; } }
+            public bool loop { get { return D.loop; } }
             public bool playOnAwake { get { return D.playOnAwake; } set { D.playOnAwake = value; } }
-            public ParticleSystemSimulationSpace simulationSpace { get { return D.simulationSpace; } set { D.simulationSpace = value; } }
-            public float simulationSpeed { get { return D.simulationSpeed; } set { D.simulationSpeed = value; } }
-            public MinMaxCurve startDelay { get { return D.startDelay; } set { D.startDelay = value; } }
-            public MinMaxCurve startLifetime { get { return D.startLifetime; } set { D.startLifetime = value; } }
+            public ParticleSystemSimulationSpace simulationSpace { get { return D.simulationSpace; } }
+            public float simulationSpeed { get { return D.simulationSpeed; } }
+            public MinMaxCurve startDelay { get { return D.startDelay; } }
+            public MinMaxCurve startLifetime { get { return D.startLifetime; } }
             public float startLifetimeMultiplier { get { return D.startLifetime.Scalar; } set { D.startLifetime.Scalar = value; } }
             public float startSpeedMultiplier { get { return D.startSpeed.Scalar; } set { D.startSpeed.Scalar = value; } }
-            public bool startSize3D { get { return D.startSize3D; } set { D.startSize3D = value; } }
+            public bool startSize3D { get { return D.startSize3D; } }
             public float startSizeMultiplier { get { return D.startSize.Scalar; } set { D.startSize.Scalar = value; } }
             public float startSizeXMultiplier { get { return D.startSize.Scalar; } set { D.startSize.Scalar = value; } }
             public float startSizeYMultiplier { get { return D.startSizeY.Scalar; } set { D.startSizeY.Scalar = value; } }
             public float startSizeZMultiplier { get { return D.startSizeZ.Scalar; } set { D.startSizeZ.Scalar = value; } }
-            public ParticleSystemStopAction stopAction { get { return D.stopAction; } set { D.stopAction = value; } }
-            public bool useUnscaledTime { get { return D.useUnscaledTime; } set { D.useUnscaledTime = value; } }
-            public ParticleSystemScalingMode scalingMode { get { return D.scalingMode; } set { D.scalingMode = value; } }
-            public int maxParticles { get { return D.maxParticles; } set { D.maxParticles = value; } }
+            public ParticleSystemStopAction stopAction { get { return D.stopAction; } }
+            public bool useUnscaledTime { get { return D.useUnscaledTime; } }
+            public ParticleSystemScalingMode scalingMode { get { return D.scalingMode; } }
+            public int maxParticles { get { return D.maxParticles; } }
         }
 
         public struct EmissionModule
@@ -392,9 +360,9 @@ namespace UnityEngine
 
             public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
             public float rateOverTimeMultiplier { get { return D.rateOverTime.Scalar; } set { D.rateOverTime.Scalar = value; } }
-            public MinMaxCurve rateOverDistance { get { return D.rateOverDistance; } set { D.rateOverDistance = value; } }
-            public float rateOverDistanceMultiplier { get { return D.rateOverDistance.Scalar; } set { D.rateOverDistance.Scalar = value; } }
-            public int burstCount { get { return D.burstCount; } set { D.burstCount = Math.Max(0, value); } }
+            public MinMaxCurve rateOverDistance { get { return D.rateOverDistance; } }
+            public float rateOverDistanceMultiplier { get { return D.rateOverDistance.Scalar; } }
+            public int burstCount { get { return D.burstCount; } }
         }
 
         public struct ShapeModule
@@ -410,12 +378,12 @@ namespace UnityEngine
 
             public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
             public ParticleSystemShapeType shapeType { get { return D.shapeType; } set { D.shapeType = value; } }
-            public float angle { get { return D.angle; } set { D.angle = value; } }
-            public float radius { get { return D.radius; } set { D.radius = value; } }
+            public float angle { get { return D.angle; } }
+            public float radius { get { return D.radius; } }
             public float donutRadius { get { return D.donutRadius; } set { D.donutRadius = value; } }
-            public float length { get { return D.length; } set { D.length = value; } }
+            public float length { get { return D.length; } }
             public Mesh mesh { get { return D.mesh; } set { D.mesh = value; } }
-            public MeshRenderer meshRenderer { get { return D.meshRenderer; } set { D.meshRenderer = value; } }
+            public MeshRenderer meshRenderer { get { return D.meshRenderer; } }
             public SkinnedMeshRenderer skinnedMeshRenderer { get { return D.skinnedMeshRenderer; } set { D.skinnedMeshRenderer = value; } }
             public ParticleSystemMeshShapeType meshShapeType { get { return D.meshShapeType; } set { D.meshShapeType = value; } }
             public Vector3 position { get { return D.position; } set { D.position = value; } }
@@ -434,7 +402,7 @@ namespace UnityEngine
 
             private AxesData D { get { return m_ParticleSystem.m_Velocity; } }
 
-            public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
+            public bool enabled { get { return D.enabled; } }
             public float xMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float yMultiplier { get { return D.y.Scalar; } set { D.y.Scalar = value; } }
             public float zMultiplier { get { return D.z.Scalar; } set { D.z.Scalar = value; } }
@@ -452,7 +420,7 @@ namespace UnityEngine
 
             private AxesData D { get { return m_ParticleSystem.m_Force; } }
 
-            public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
+            public bool enabled { get { return D.enabled; } }
             public float xMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float yMultiplier { get { return D.y.Scalar; } set { D.y.Scalar = value; } }
             public float zMultiplier { get { return D.z.Scalar; } set { D.z.Scalar = value; } }
@@ -469,8 +437,8 @@ namespace UnityEngine
 
             private AxesData D { get { return m_ParticleSystem.m_Limit; } }
 
-            public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
-            public bool separateAxes { get { return D.separateAxes; } set { D.separateAxes = value; } }
+            public bool enabled { get { return D.enabled; } }
+            public bool separateAxes { get { return D.separateAxes; } }
             public float limitMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float limitXMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float limitYMultiplier { get { return D.y.Scalar; } set { D.y.Scalar = value; } }
@@ -488,8 +456,8 @@ namespace UnityEngine
 
             private AxesData D { get { return m_ParticleSystem.m_Noise; } }
 
-            public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
-            public bool separateAxes { get { return D.separateAxes; } set { D.separateAxes = value; } }
+            public bool enabled { get { return D.enabled; } }
+            public bool separateAxes { get { return D.separateAxes; } }
             public float strengthMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float strengthXMultiplier { get { return D.x.Scalar; } set { D.x.Scalar = value; } }
             public float strengthYMultiplier { get { return D.y.Scalar; } set { D.y.Scalar = value; } }
@@ -572,7 +540,7 @@ namespace UnityEngine
 
             private SubEmitterData D { get { return m_ParticleSystem.m_SubEmitters; } }
 
-            public bool enabled { get { return D.enabled; } set { D.enabled = value; } }
+            public bool enabled { get { return D.enabled; } }
 
             public int subEmittersCount
             {

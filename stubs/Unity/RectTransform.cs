@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public enum Axis
         {
-            Horizontal = 0,
             Vertical = 1
         }
 
@@ -63,28 +62,6 @@ namespace UnityEngine
         {
             get { return m_Pivot; }
             set { m_Pivot = value; }
-        }
-
-        public Vector2 offsetMin
-        {
-            get { return m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot); }
-            set
-            {
-                Vector2 offset = value - offsetMin;
-                m_SizeDelta -= offset;
-                m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
-            }
-        }
-
-        public Vector2 offsetMax
-        {
-            get { return m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot); }
-            set
-            {
-                Vector2 offset = value - offsetMax;
-                m_SizeDelta += offset;
-                m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
-            }
         }
 
         // The parent's rect in the parent's local space (nothing when the parent is not a RectTransform).

@@ -192,19 +192,6 @@ namespace UnityEngine
         public int subMeshCount
         {
             get { return m_SubMeshes.Count; }
-            set
-            {
-                while (m_SubMeshes.Count < value)
-                {
-                    m_SubMeshes.Add(new int[0]);
-                    m_Topologies.Add(MeshTopology.Triangles);
-                }
-                while (m_SubMeshes.Count > value && m_SubMeshes.Count > 0)
-                {
-                    m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
-                    m_Topologies.RemoveAt(m_Topologies.Count - 1);
-                }
-            }
         }
 
         public int[] triangles
@@ -241,7 +228,6 @@ namespace UnityEngine
         public Bounds bounds
         {
             get { return m_Bounds; }
-            set { m_Bounds = value; }
         }
 
         public void RecalculateBounds()
@@ -264,11 +250,7 @@ namespace UnityEngine
 
     public enum MeshTopology
     {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
+        Triangles = 0
     }
 
     [Serializable]
@@ -284,13 +266,13 @@ namespace UnityEngine
         private int m_BoneIndex3;
 
         public float weight0 { get { return m_Weight0; } set { m_Weight0 = value; } }
-        public float weight1 { get { return m_Weight1; } set { m_Weight1 = value; } }
-        public float weight2 { get { return m_Weight2; } set { m_Weight2 = value; } }
-        public float weight3 { get { return m_Weight3; } set { m_Weight3 = value; } }
+        public float weight1 { get { return m_Weight1; } }
+        public float weight2 { get { return m_Weight2; } }
+        public float weight3 { get { return m_Weight3; } }
         public int boneIndex0 { get { return m_BoneIndex0; } set { m_BoneIndex0 = value; } }
-        public int boneIndex1 { get { return m_BoneIndex1; } set { m_BoneIndex1 = value; } }
-        public int boneIndex2 { get { return m_BoneIndex2; } set { m_BoneIndex2 = value; } }
-        public int boneIndex3 { get { return m_BoneIndex3; } set { m_BoneIndex3 = value; } }
+        public int boneIndex1 { get { return m_BoneIndex1; } }
+        public int boneIndex2 { get { return m_BoneIndex2; } }
+        public int boneIndex3 { get { return m_BoneIndex3; } }
 
         public bool Equals(BoneWeight other)
         {
@@ -320,18 +302,11 @@ namespace UnityEngine
             }
             return id;
         }
-
-        public static void SetGlobalFloat(string name, float value) { globals[PropertyToID(name)] = value; }
         public static void SetGlobalFloat(int nameID, float value) { globals[nameID] = value; }
-        public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
         public static float GetGlobalFloat(int nameID) { return globals.TryGetValue(nameID, out object v) && v is float f ? f : 0f; }
-        public static void SetGlobalColor(string name, Color value) { globals[PropertyToID(name)] = (Vector4)value; }
         public static void SetGlobalColor(int nameID, Color value) { globals[nameID] = (Vector4)value; }
-        public static Color GetGlobalColor(string name) { return GetGlobalColor(PropertyToID(name)); }
         public static Color GetGlobalColor(int nameID) { return globals.TryGetValue(nameID, out object v) && v is Vector4 c ? (Color)c : Color.clear; }
-        public static void SetGlobalVector(string name, Vector4 value) { globals[PropertyToID(name)] = value; }
         public static void SetGlobalVector(int nameID, Vector4 value) { globals[nameID] = value; }
-        public static Vector4 GetGlobalVector(string name) { return GetGlobalVector(PropertyToID(name)); }
         public static Vector4 GetGlobalVector(int nameID) { return globals.TryGetValue(nameID, out object v) && v is Vector4 c ? c : new Vector4(0f, 0f, 0f, 0f); }
 
         // Nothing here enables a global shader keyword.
@@ -362,7 +337,6 @@ namespace UnityEngine
         public Shader shader
         {
             get { return m_Shader; }
-            set { m_Shader = value; }
         }
 
         public int renderQueue
@@ -375,19 +349,12 @@ namespace UnityEngine
         {
             get { return new List<string>(m_Keywords).ToArray(); }
         }
-
-        // A property exists once it has been set (the shader's own defaults are not known here).
-        public bool HasProperty(string name) { return m_Properties.ContainsKey(Shader.PropertyToID(name)); }
         public bool HasProperty(int nameID) { return m_Properties.ContainsKey(nameID); }
 
         public void SetFloat(string name, float value) { m_Properties[Shader.PropertyToID(name)] = value; }
-        public void SetFloat(int nameID, float value) { m_Properties[nameID] = value; }
         public void SetColor(string name, Color value) { m_Properties[Shader.PropertyToID(name)] = (Vector4)value; }
-        public void SetColor(int nameID, Color value) { m_Properties[nameID] = (Vector4)value; }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public Color GetColor(int nameID) { return m_Properties.TryGetValue(nameID, out object v) && v is Vector4 c ? (Color)c : Color.clear; }
         public void SetTexture(string name, Texture value) { m_Properties[Shader.PropertyToID(name)] = value; }
-        public void SetTexture(int nameID, Texture value) { m_Properties[nameID] = value; }
         public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
         public Texture GetTexture(int nameID) { return m_Properties.TryGetValue(nameID, out object v) ? v as Texture : null; }
         public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
@@ -395,12 +362,8 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
         Directional = 1,
-        Point = 2,
-        Area = 3,
-        Rectangle = 3,
-        Disc = 4
+        Point = 2
     }
 
     public sealed class Light : Behaviour
@@ -449,14 +412,7 @@ namespace UnityEngine
     [Serializable]
     public struct LOD
     {
-        public float screenRelativeTransitionHeight;
         public Renderer[] renderers;
-
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     public class LODGroup : Component
@@ -478,25 +434,19 @@ namespace UnityEngine
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public enum LightRenderMode
     {
         Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
+        ForcePixel = 1
     }
 
     public enum CameraClearFlags
     {
         Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     // Render() draws nothing; the camera keeps its settings and the target texture stays blank.
@@ -558,16 +508,12 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum AmbientMode
     {
         Skybox = 0,
-        Trilight = 1,
-        Flat = 3,
-        Custom = 4
+        Flat = 3
     }
 }

@@ -10,68 +10,28 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        TopJustified = 264,
-        TopFlush = 272,
-        TopGeoAligned = 288,
         Left = 513,
         Center = 514,
-        Right = 516,
-        Justified = 520,
-        Flush = 528,
-        CenterGeoAligned = 544,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
-        BottomJustified = 1032,
-        BottomFlush = 1040,
-        BottomGeoAligned = 1056,
-        BaselineLeft = 2049,
-        Baseline = 2050,
-        BaselineRight = 2052,
-        MidlineLeft = 4097,
-        Midline = 4098,
-        MidlineRight = 4100,
-        CaplineLeft = 8193,
-        Capline = 8194,
-        CaplineRight = 8196,
-        Converted = 65535
+        Right = 516
     }
 
     public enum TextOverflowModes
     {
         Overflow = 0,
         Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
+        Page = 5
     }
 
     public enum TextWrappingModes
     {
         NoWrap = 0,
-        Normal = 1,
-        PreserveWhitespace = 2,
-        PreserveWhitespaceNoWrap = 3
+        Normal = 1
     }
 
     [Flags]
     public enum FontStyles
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-        Superscript = 128,
-        Subscript = 256,
-        Highlight = 512
+        Normal = 0
     }
 
     public class TMP_Asset : ScriptableObject
@@ -208,9 +168,7 @@ namespace TMPro
     {
         public enum LineType
         {
-            SingleLine = 0,
-            MultiLineSubmit = 1,
-            MultiLineNewline = 2
+            SingleLine = 0
         }
 
         [Serializable]
@@ -261,8 +219,8 @@ namespace TMPro
         public LineType lineType { get { return m_LineType; } set { m_LineType = value; } }
         public bool richText { get { return m_RichText; } set { m_RichText = value; } }
         public bool restoreOriginalTextOnEscape { get { return m_RestoreOriginalTextOnEscape; } set { m_RestoreOriginalTextOnEscape = value; } }
-        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
-        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
+        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } }
+        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } }
 
         public int characterLimit
         {

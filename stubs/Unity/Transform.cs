@@ -20,7 +20,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return parentInternal; }
-            set { SetParent(value, true); }
         }
 
         public Transform root
@@ -277,10 +276,6 @@ namespace UnityEngine
 
     public class UnityException : SystemException
     {
-        public UnityException()
-        {
-        }
-
         public UnityException(string message) : base(message)
         {
         }

@@ -45,9 +45,7 @@ namespace UnityEngine.UI
         public enum Type
         {
             Simple = 0,
-            Sliced = 1,
-            Tiled = 2,
-            Filled = 3
+            Sliced = 1
         }
 
         [SerializeField] private Sprite m_Sprite;
@@ -94,10 +92,7 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
+            Automatic = 3
         }
 
         [SerializeField] private Mode m_Mode;
@@ -148,10 +143,6 @@ namespace UnityEngine.UI
     [Serializable]
     public struct SpriteState
     {
-        [SerializeField] private Sprite m_HighlightedSprite;
-        [SerializeField] private Sprite m_PressedSprite;
-        [SerializeField] private Sprite m_SelectedSprite;
-        [SerializeField] private Sprite m_DisabledSprite;
     }
 
     public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
@@ -160,7 +151,6 @@ namespace UnityEngine.UI
         {
             None = 0,
             ColorTint = 1,
-            SpriteSwap = 2,
             Animation = 3
         }
 
@@ -219,7 +209,6 @@ namespace UnityEngine.UI
         public Image image
         {
             get { return m_TargetGraphic as Image; }
-            set { m_TargetGraphic = value; }
         }
 
         // Interactable unless this or a parent CanvasGroup says otherwise.
@@ -337,10 +326,7 @@ namespace UnityEngine.UI
     {
         public enum Direction
         {
-            LeftToRight = 0,
-            RightToLeft = 1,
-            BottomToTop = 2,
-            TopToBottom = 3
+            LeftToRight = 0
         }
 
         [Serializable]
@@ -371,7 +357,6 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged
         {
             get { return m_OnValueChanged; }
-            set { m_OnValueChanged = value; }
         }
 
         // Changing the range or whole-number mode clamps the value again, with the event if it changes.

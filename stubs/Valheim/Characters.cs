@@ -8,10 +8,7 @@ using UnityEngine;
 public class Character : MonoBehaviour
 {
     public string m_name = "";
-    public float m_walkSpeed = 1.6f;
-    public float m_speed = 4f;
     public float m_runSpeed = 7f;
-    public float m_health = 25f;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -85,7 +82,6 @@ public class Humanoid : Character
     public class RandomItem
     {
         public GameObject m_prefab;
-        public float m_chance = 0.5f;
     }
 
     public GameObject[] m_defaultItems = new GameObject[0];
@@ -109,8 +105,6 @@ public class Humanoid : Character
     protected string m_beardItem = "";
     protected string m_hairItem = "";
     protected Attack m_currentAttack;
-    protected bool m_currentAttackIsSecondary;
-    protected Attack m_previousAttack;
     protected float m_attackDrawTime;
     protected VisEquipment m_visEquipment;
 
@@ -471,7 +465,6 @@ public class Humanoid : Character
         if (m_currentAttack != null && m_currentAttack.GetWeapon() == item)
         {
             m_currentAttack.Stop();
-            m_previousAttack = m_currentAttack;
             m_currentAttack = null;
         }
         if (m_rightItem == item)
@@ -536,26 +529,6 @@ public class Humanoid : Character
         m_hiddenLeftItem = left;
         m_hiddenRightItem = right;
         SetupEquipment();
-    }
-
-    public void ShowHandItems()
-    {
-        ItemDrop.ItemData left = m_hiddenLeftItem;
-        ItemDrop.ItemData right = m_hiddenRightItem;
-        if (left == null && right == null)
-        {
-            return;
-        }
-        m_hiddenLeftItem = null;
-        m_hiddenRightItem = null;
-        if (left != null)
-        {
-            EquipItem(left, false);
-        }
-        if (right != null)
-        {
-            EquipItem(right, false);
-        }
     }
 
     protected void SetupEquipment()
@@ -627,7 +600,6 @@ public class Humanoid : Character
             return false;
         }
         m_currentAttack = attack;
-        m_currentAttackIsSecondary = secondaryAttack;
         return true;
     }
 
@@ -640,7 +612,6 @@ public class Humanoid : Character
         m_currentAttack.Update(dt);
         if (m_currentAttack != null && m_currentAttack.IsDone())
         {
-            m_previousAttack = m_currentAttack;
             m_currentAttack = null;
         }
     }

@@ -162,11 +162,6 @@ public class InventoryGrid : MonoBehaviour
         return m_inventory;
     }
 
-    public void SetSelection(Vector2i pos)
-    {
-        m_selected = pos;
-    }
-
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory;

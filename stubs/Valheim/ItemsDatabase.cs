@@ -62,7 +62,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 
@@ -80,7 +79,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         public int GetAmount(int qualityLevel)
         {
@@ -93,13 +91,11 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public Sprite m_icon;
     public bool m_upgrader;
 
     // Station extensions (workbench add-ons) raise the level; none exist in this stand-in.
@@ -113,7 +109,6 @@ public class CraftingStation : MonoBehaviour
 
 public class SeasonalItemGroup : ScriptableObject
 {
-    public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
 
     public List<Recipe> Recipes
@@ -132,34 +127,18 @@ public class Skills : MonoBehaviour
         Clubs = 3,
         Polearms = 4,
         Spears = 5,
-        Blocking = 6,
         Axes = 7,
         Bows = 8,
         ElementalMagic = 9,
         BloodMagic = 10,
         Unarmed = 11,
         Pickaxes = 12,
-        WoodCutting = 13,
-        Crossbows = 14,
-        Jump = 100,
-        Sneak = 101,
-        Run = 102,
-        Swim = 103,
-        Fishing = 104,
-        Cooking = 105,
-        Farming = 106,
-        Crafting = 107,
-        Dodge = 108,
-        Ride = 110,
-        All = 999
+        Crossbows = 14
     }
 }
 
 public class HitData
 {
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
     public Skills.SkillType m_skill;
 }
 

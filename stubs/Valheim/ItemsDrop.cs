@@ -14,14 +14,12 @@ public class ItemDrop : MonoBehaviour
         {
             None = 0,
             Material = 1,
-            Consumable = 2,
             OneHandedWeapon = 3,
             Bow = 4,
             Shield = 5,
             Helmet = 6,
             Chest = 7,
             Ammo = 9,
-            Customization = 10,
             Legs = 11,
             Hands = 12,
             Trophy = 13,
@@ -32,9 +30,7 @@ public class ItemDrop : MonoBehaviour
             Utility = 18,
             Tool = 19,
             Attach_Atgeir = 20,
-            Fish = 21,
             TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23,
             Trinket = 24
         }
 
@@ -74,11 +70,9 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
             public float m_scaleByQuality;
             public float m_weight = 1f;
-            public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
             public float m_equipDuration = 1f;
@@ -241,9 +235,6 @@ public class ItemDrop : MonoBehaviour
             return text.ToString();
         }
     }
-
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();

@@ -11,7 +11,6 @@ public class Inventory
     public Action m_onChanged;
 
     private string m_name = "";
-    private Sprite m_bkg;
     private List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private int m_width = 4;
     private int m_height = 4;
@@ -19,7 +18,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_bkg = bkg;
         m_name = name;
         m_width = w;
         m_height = h;
@@ -38,11 +36,6 @@ public class Inventory
     public int GetHeight()
     {
         return m_height;
-    }
-
-    public float GetTotalWeight()
-    {
-        return m_totalWeight;
     }
 
     public List<ItemDrop.ItemData> GetAllItems()
@@ -112,12 +105,6 @@ public class Inventory
     public bool HaveEmptySlot()
     {
         return m_inventory.Count < m_width * m_height;
-    }
-
-    public bool CanAddItem(GameObject prefab, int stack = -1)
-    {
-        ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)

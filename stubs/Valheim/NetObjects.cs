@@ -57,22 +57,6 @@ public class ZPackage
         return Convert.ToBase64String(GetArray());
     }
 
-    public void Write(ZPackage pkg)
-    {
-        Write(pkg.GetArray());
-    }
-
-    public void Write(byte[] array)
-    {
-        m_writer.Write(array.Length);
-        m_writer.Write(array);
-    }
-
-    public void Write(byte data)
-    {
-        m_writer.Write(data);
-    }
-
     public void Write(bool data)
     {
         m_writer.Write(data);
@@ -83,17 +67,7 @@ public class ZPackage
         m_writer.Write(data);
     }
 
-    public void Write(uint data)
-    {
-        m_writer.Write(data);
-    }
-
     public void Write(long data)
-    {
-        m_writer.Write(data);
-    }
-
-    public void Write(ulong data)
     {
         m_writer.Write(data);
     }
@@ -103,56 +77,15 @@ public class ZPackage
         m_writer.Write(data);
     }
 
-    public void Write(double data)
-    {
-        m_writer.Write(data);
-    }
-
     public void Write(string data)
     {
         m_writer.Write(data ?? "");
-    }
-
-    public void Write(Vector3 v3)
-    {
-        m_writer.Write(v3.x);
-        m_writer.Write(v3.y);
-        m_writer.Write(v3.z);
     }
 
     public void Write(Vector2i v2)
     {
         m_writer.Write(v2.x);
         m_writer.Write(v2.y);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-
-    public ZPackage ReadPackage()
-    {
-        return new ZPackage(ReadByteArray());
-    }
-
-    public byte[] ReadByteArray()
-    {
-        int count = m_reader.ReadInt32();
-        byte[] bytes = m_reader.ReadBytes(count);
-        if (bytes.Length != count)
-        {
-            throw new EndOfStreamException();
-        }
-        return bytes;
-    }
-
-    public byte ReadByte()
-    {
-        return m_reader.ReadByte();
     }
 
     public bool ReadBool()
@@ -165,19 +98,9 @@ public class ZPackage
         return m_reader.ReadInt32();
     }
 
-    public uint ReadUInt()
-    {
-        return m_reader.ReadUInt32();
-    }
-
     public long ReadLong()
     {
         return m_reader.ReadInt64();
-    }
-
-    public ulong ReadULong()
-    {
-        return m_reader.ReadUInt64();
     }
 
     public float ReadSingle()
@@ -185,22 +108,9 @@ public class ZPackage
         return m_reader.ReadSingle();
     }
 
-    public double ReadDouble()
-    {
-        return m_reader.ReadDouble();
-    }
-
     public string ReadString()
     {
         return m_reader.ReadString();
-    }
-
-    public Vector3 ReadVector3()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        return new Vector3(x, y, z);
     }
 
     public Vector2i ReadVector2i()
@@ -208,15 +118,6 @@ public class ZPackage
         int x = m_reader.ReadInt32();
         int y = m_reader.ReadInt32();
         return new Vector2i(x, y);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        float w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
     }
 }
 
@@ -227,12 +128,9 @@ public class ZDO
     internal static readonly long LocalSession = 1L + (DateTime.UtcNow.Ticks & 0x7FFFFFFFL);
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
-    private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
     private int m_prefab;
     private long m_owner;
     private Vector3 m_position;
@@ -268,11 +166,6 @@ public class ZDO
         }
     }
 
-    public long GetOwner()
-    {
-        return m_owner;
-    }
-
     public void SetOwner(long uid)
     {
         if (m_owner != uid)
@@ -290,11 +183,6 @@ public class ZDO
     public Vector3 GetPosition()
     {
         return m_position;
-    }
-
-    public void SetPosition(Vector3 pos)
-    {
-        m_position = pos;
     }
 
     public Quaternion GetRotation()
@@ -330,26 +218,6 @@ public class ZDO
     public void Set(int hash, float value)
     {
         Store(m_floats, hash, value);
-    }
-
-    public void Set(string name, Vector3 value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(int hash, Vector3 value)
-    {
-        Store(m_vec3, hash, value);
-    }
-
-    public void Set(string name, Quaternion value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(int hash, Quaternion value)
-    {
-        Store(m_quats, hash, value);
     }
 
     public void Set(string name, int value)
@@ -392,17 +260,6 @@ public class ZDO
         Store(m_strings, hash, value ?? "");
     }
 
-    public void Set(string name, byte[] bytes)
-    {
-        Set(name.GetStableHashCode(), bytes);
-    }
-
-    public void Set(int hash, byte[] bytes)
-    {
-        m_byteArrays[hash] = bytes;
-        IncreaseDataRevision();
-    }
-
     public float GetFloat(string name, float defaultValue = 0f)
     {
         return GetFloat(name.GetStableHashCode(), defaultValue);
@@ -411,26 +268,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f)
     {
         return Read(m_floats, hash, defaultValue);
-    }
-
-    public Vector3 GetVec3(string name, Vector3 defaultValue)
-    {
-        return GetVec3(name.GetStableHashCode(), defaultValue);
-    }
-
-    public Vector3 GetVec3(int hash, Vector3 defaultValue)
-    {
-        return Read(m_vec3, hash, defaultValue);
-    }
-
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return GetQuaternion(name.GetStableHashCode(), defaultValue);
-    }
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        return Read(m_quats, hash, defaultValue);
     }
 
     public int GetInt(string name, int defaultValue = 0)
@@ -472,16 +309,6 @@ public class ZDO
     {
         return Read(m_strings, hash, defaultValue);
     }
-
-    public byte[] GetByteArray(string name, byte[] defaultValue = null)
-    {
-        return GetByteArray(name.GetStableHashCode(), defaultValue);
-    }
-
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null)
-    {
-        return Read(m_byteArrays, hash, defaultValue);
-    }
 }
 
 public class ZNetView : MonoBehaviour
@@ -491,10 +318,6 @@ public class ZNetView : MonoBehaviour
 
     // Set by ZNetScene.CreateObject so the object it spawns takes that ZDO instead of a new one.
     internal static ZDO m_initZDO;
-
-    public bool m_persistent;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
 
@@ -621,11 +444,6 @@ public class ZNetScene : MonoBehaviour
         {
             m_instances.Remove(zdo);
         }
-    }
-
-    public ZNetView FindInstance(ZDO zdo)
-    {
-        return m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
     }
 
     // Spawns the object of a ZDO: its prefab at the ZDO's place, its ZNetView taking that ZDO. Spawned objects are

@@ -8,7 +8,6 @@ public class Localization
     private static Localization m_instance;
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>(StringComparer.Ordinal);
-    private string m_language = "English";
 
     public static event Action OnLanguageChange;
 
@@ -84,13 +83,7 @@ public class Localization
 
     public void SetLanguage(string language)
     {
-        m_language = language;
         OnLanguageChange?.Invoke();
-    }
-
-    public void AddWord(string key, string value)
-    {
-        m_translations[key] = value;
     }
 
     // Each $word becomes its translation; a word with none shows as [word], as in the game.

@@ -11,16 +11,9 @@ public class DropTable
     public struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
-    public int m_dropMax = 1;
-    public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 }
 
 // A storage container: its inventory is kept in its ZDO (as a saved package) and read back when the ZDO changes.
@@ -251,9 +244,7 @@ public class ItemStand : MonoBehaviour
     public ZNetView m_netViewOverride;
     public string m_name = "";
     public Transform m_attachOther;
-    public Transform m_dropSpawnPoint;
     public bool m_canBeRemoved = true;
-    public bool m_autoAttach;
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
     public List<ItemDrop> m_unsupportedItems = new List<ItemDrop>();
     public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
@@ -354,29 +345,6 @@ public class ItemStand : MonoBehaviour
         return true;
     }
 
-    // Takes the item off the stand: it drops into the world.
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || !HaveAttachment() || !m_canBeRemoved)
-        {
-            return false;
-        }
-        ZDO zdo = m_nview.GetZDO();
-        GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(zdo.GetString("item", "")) : null;
-        ItemDrop source = prefab ? prefab.GetComponent<ItemDrop>() : null;
-        if (source)
-        {
-            ItemDrop.ItemData item = source.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            ItemDrop.LoadFromZDO(item, zdo, -1);
-            Transform spawn = m_dropSpawnPoint ? m_dropSpawnPoint : transform;
-            ItemDrop.DropItem(item, 0, spawn.position, spawn.rotation);
-        }
-        zdo.Set("item", "");
-        UpdateVisual();
-        return true;
-    }
-
     private void UpdateVisual()
     {
         if (!m_nview || !m_nview.IsValid())
@@ -452,9 +420,6 @@ public class Trader : MonoBehaviour
     public class TradeItem
     {
         public ItemDrop m_prefab;
-        public int m_stack = 1;
-        public int m_price = 100;
-        public string m_requiredGlobalKey = "";
     }
 
     public string m_name = "Haldor";
@@ -467,9 +432,6 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
     }
 
     public List<Drop> m_drops = new List<Drop>();
@@ -478,7 +440,6 @@ public class CharacterDrop : MonoBehaviour
 public class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public DropTable m_extraDrops = new DropTable();
 }
 

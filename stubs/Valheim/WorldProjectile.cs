@@ -74,7 +74,6 @@ public class EffectList
 public class Projectile : MonoBehaviour
 {
     public float m_ttl = 4f;
-    public float m_hitNoise = 50f;
     public bool m_stayAfterHitStatic;
     public bool m_stayAfterHitDynamic;
     public bool m_attachToClosestBone;
@@ -91,11 +90,7 @@ public class Projectile : MonoBehaviour
     public ItemDrop.ItemData m_spawnItem;
 
     private ZNetView m_nview;
-    private Character m_owner;
     private Vector3 m_vel;
-    private Skills.SkillType m_skill;
-    private ItemDrop.ItemData m_weapon;
-    private ItemDrop.ItemData m_ammo;
     private string m_visualName = "";
     private bool m_didHit;
 
@@ -107,18 +102,7 @@ public class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_owner = owner;
         m_vel = velocity;
-        m_weapon = item;
-        m_ammo = ammo;
-        if (hitNoise >= 0f)
-        {
-            m_hitNoise = hitNoise;
-        }
-        if (hitData != null)
-        {
-            m_skill = hitData.m_skill;
-        }
         if (m_respawnItemOnHit)
         {
             m_spawnItem = item;

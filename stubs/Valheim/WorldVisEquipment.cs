@@ -163,16 +163,6 @@ public class VisEquipment : MonoBehaviour
         return string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
     }
 
-    public void SetModel(int index)
-    {
-        m_modelIndex = index;
-        ZDO zdo = OwnedZDO();
-        if (zdo != null)
-        {
-            zdo.Set("ModelIndex", index);
-        }
-    }
-
     public void SetItem(VisSlot slot, string name, int variant = 0, int quality = 1)
     {
         switch (slot)

@@ -1,6 +1,5 @@
 // Stand-in for BepInEx (assembly BepInEx), written for JallaFen: the acceptable-value rules of a setting. Not BepInEx's code.
 using System;
-using System.Linq;
 
 namespace BepInEx.Configuration
 {
@@ -65,39 +64,6 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + MinValue + " to " + MaxValue;
-        }
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null)
-            {
-                throw new ArgumentNullException(nameof(acceptableValues));
-            }
-            if (acceptableValues.Length == 0)
-            {
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            }
-            AcceptableValues = acceptableValues;
-        }
-
-        public virtual T[] AcceptableValues { get; }
-
-        public override object Clamp(object value)
-        {
-            return IsValid(value) ? value : AcceptableValues[0];
-        }
-
-        public override bool IsValid(object value)
-        {
-            return value is T typed && AcceptableValues.Any(x => x.Equals(typed));
-        }
-
-        public override string ToDescriptionString()
-        {
-            return "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()));
         }
     }
 }

@@ -14,10 +14,6 @@ namespace BepInEx.Configuration
         private readonly object ioLock = new object();
         private readonly BepInPlugin ownerMetadata;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null)

@@ -80,11 +80,6 @@ namespace BepInEx.Configuration
             return converter.ToValue(value, valueType);
         }
 
-        public static T ConvertToValue<T>(string value)
-        {
-            return (T)ConvertToValue(value, typeof(T));
-        }
-
         public static bool CanConvert(Type type)
         {
             return GetConverter(type) != null;

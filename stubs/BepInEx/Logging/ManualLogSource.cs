@@ -8,13 +8,10 @@ namespace BepInEx.Logging
     public enum LogLevel
     {
         None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Info = 16
     }
 
     public class ManualLogSource
@@ -69,11 +66,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }
