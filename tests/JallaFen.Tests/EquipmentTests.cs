@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -131,18 +132,29 @@ namespace JallaFen.Tests
         public void AnArmorStandShowsEachHeldItemsLookInItsOwnSlot()
         {
             Player player = Start();
+            ObjectDB db = ObjectDB.instance;
+            foreach (string name in new[] { "ShieldWood", "ShieldBanded" })
+                db.m_items.Add(World.Item(name, "$item_" + name.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.None));
+            db.m_items.Add(World.Item("CapeTrollHide", "$item_cape_trollhide", ItemDrop.ItemData.ItemType.Shoulder, Skills.SkillType.None));
+            db.UpdateRegisters();
+            foreach (string cape in new[] { "CapeDeerHide", "CapeTrollHide" })
+                db.GetItemPrefab(cape).transform.GetChild(0).name = "attach_skin";
+            foreach (string name in new[] { "ShieldWood", "CapeDeerHide" })
+                player.GetInventory().AddItem(name, 1, 1, 0, 1, "Viking", new Vector2i(-1, -1));
             GameObject standObject = new GameObject("ArmorStand", typeof(ZNetView));
             ArmorStand stand = standObject.AddComponent<ArmorStand>();
-            foreach (VisSlot slot in new[] { VisSlot.Helmet, VisSlot.Chest, VisSlot.Legs, VisSlot.Shoulder, VisSlot.Utility, VisSlot.RightHand, VisSlot.LeftHand })
+            foreach (VisSlot slot in new[] { VisSlot.Helmet, VisSlot.Chest, VisSlot.Legs, VisSlot.Shoulder, VisSlot.Utility, VisSlot.RightHand, VisSlot.Shield })
                 stand.m_slots.Add(new ArmorStand.ArmorStandSlot { m_slot = slot });
             Assert.True(stand.UseItem(player, Wear(Item(player, "HelmetBronze"), "TrophyDeer")));
             Assert.True(stand.UseItem(player, Wear(Item(player, "SwordIron"), "SwordBronze")));
-            Assert.True(stand.UseItem(player, Item(player, "Bow")));
+            Assert.True(stand.UseItem(player, Wear(Item(player, "ShieldWood"), "ShieldBanded")));
+            Assert.True(stand.UseItem(player, Wear(Item(player, "CapeDeerHide"), "CapeTrollHide")));
             Game.Enter("");
             VisEquipment visual = standObject.GetComponent<VisEquipment>();
             Assert.Equal("SwordBronze", Worn(visual.m_rightHand));
             Assert.Equal("TrophyDeer", Worn(visual.m_helmet));
-            Assert.Equal("Bow", Worn(visual.m_leftHand));
+            Assert.Equal("ShieldBanded", Worn(visual.m_leftHand));
+            Assert.Equal("CapeTrollHide", Worn(((List<GameObject>)AccessTools.Field(typeof(VisEquipment), "m_shoulderItemInstances").GetValue(visual))[0].transform));
         }
     }
 }

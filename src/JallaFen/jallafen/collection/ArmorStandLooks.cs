@@ -46,7 +46,9 @@ namespace JallaFen
 
             for (int index = 0; index < slots.Count; index++)
             {
-                var slot = slots[index] == null ? -1 : Array.IndexOf(Slots, slots[index].m_slot);
+                // The stand draws its Shield slot in the left hand, which reads LeftHand's index.
+                var slot = slots[index] == null ? -1 : Array.IndexOf(Slots,
+                    slots[index].m_slot == VisSlot.Shield ? VisSlot.LeftHand : slots[index].m_slot);
                 if (slot < 0 || state.Raw[slot].Length > 0) continue;
                 try
                 {
