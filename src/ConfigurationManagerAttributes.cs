@@ -73,7 +73,7 @@ internal sealed class ConfigMigration
     {
         string raw = Retire(config, section, oldKey);
         if (raw == null || stored.Contains(Name(entry.Definition.Section, entry.Definition.Key))) return;
-        if (int.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value != oldDefault) entry.Value = value < 0 ? 0 : value > 100 ? 100 : value;
+        if (int.TryParse(raw.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value != oldDefault) { entry.Value = value < 0 ? 0 : value > 100 ? 100 : value; stored.Add(Name(entry.Definition.Section, entry.Definition.Key)); }
     }
     internal void CarryOver(ConfigFile config, string section, string oldKey, ConfigEntry<bool> entry)
     {

@@ -67,10 +67,13 @@ namespace JallaFen.Tests
         [Fact]
         public void AFileFromBeforeTheVersionStampTakesValheimsOwnForLaterFeatures()
         {
-            Game.Start("[Appearance]\nBetter particles = true\nBetter particles speed = 3\nIllusion name color = Gold\n\n"
-                + "[Illusion window]\nTrophy fitting = true\n");
+            Game.Start("[Appearance]\nBetter particles = true\nBetter particles speed = 3\nIllusion name color = Gold\n"
+                + "Particle fade with speed = 30\nParticle inertia = 70\n\n[Illusion window]\nTrophy fitting = true\n");
             string file = File.ReadAllText(Game.ConfigFile);
             Assert.DoesNotContain("Better particles", file);
+            Assert.DoesNotContain("Particle fade with speed", file);
+            Assert.Contains("Particle fade outside attacks = 30\n", file);
+            Assert.Contains("Particle inertia outside attacks = 70\n", file);
             Assert.DoesNotContain("\nTrophy fitting = ", file);
             Assert.Contains("Config version = 1.0.1\n", file);
             Assert.Contains("Illusion name color = Gold\n", file);
