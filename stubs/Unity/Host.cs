@@ -69,6 +69,7 @@ namespace UnityEngine
             pressedNext.Clear();
             Input.down.Clear();
             PointerPosition = Vector2.zero;
+            PlayerPrefs.values = null;
             EventSystems.EventSystem.ResetAll();
             Time.frameCount = 0;
             Time.time = 0f;
@@ -141,17 +142,13 @@ namespace UnityEngine
 
     public class Application
     {
-        private static string persistent;
-
+        // Where a Linux player keeps its data: unity3d/<company>/<product> under $XDG_CONFIG_HOME, else ~/.config.
         public static string persistentDataPath
         {
             get
             {
-                if (persistent == null)
-                {
-                    persistent = Path.Combine(Path.GetTempPath(), "UnityStandIn", "IronGate", "Valheim");
-                    Directory.CreateDirectory(persistent);
-                }
+                string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "IronGate", "Valheim");
+                Directory.CreateDirectory(persistent);
                 return persistent;
             }
         }

@@ -122,7 +122,7 @@ namespace UnityEngine
     // read back the first time a value is asked for, so a restart keeps them.
     public class PlayerPrefs
     {
-        private static Dictionary<string, int> values;
+        internal static Dictionary<string, int> values;
 
         private static string FilePath
         {

@@ -183,14 +183,7 @@ namespace JallaFen.Tests
         }
 
         // The example's world with these mods loaded before JallaFen.
-        private static Player Start(params Type[] mods)
-        {
-            Host.Reset();
-            Paths.SetRoot(Path.Combine(Path.GetTempPath(), "jallafen-tests", Guid.NewGuid().ToString("N")));
-            Chainloader.Load(mods);
-            World.Build();
-            return World.Player;
-        }
+        private static Player Start(params Type[] mods) => Game.Start(null, mods);
 
         // A one-handed weapon with a sword's swing but no skill the game knows, in the player's inventory.
         private static ItemDrop.ItemData AddModWeapon(Player player, string name, int x)

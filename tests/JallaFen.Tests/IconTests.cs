@@ -26,7 +26,6 @@ namespace JallaFen.Tests
             ExecuteEvents.Execute(CollectionTests.Cell("$item_sword_bronze").m_button.gameObject, new PointerEventData(EventSystem.current)
                 { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
             Game.Enter("click Apply");
-            if (DonorIcons().isOn) Game.Enter("click Use donor icons");
             Image slot = InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>()
                 .Single(e => e.m_pos.x == 0 && e.m_pos.y == 0).m_icon;
             Image hotkey = bar.GetComponentsInChildren<Image>().First(i => i.name == "icon");
@@ -37,10 +36,9 @@ namespace JallaFen.Tests
             Assert.Same(Icon("SwordBronze"), slot.sprite);
             Assert.Same(Icon("SwordBronze"), hotkey.sprite);
 
-            Game.Start();
+            Game.Restart();
             Game.Enter("hover 0 0", "press T");
             Assert.True(DonorIcons().isOn);
-            Game.Enter("click Use donor icons");
         }
 
         [Fact]
@@ -144,14 +142,12 @@ namespace JallaFen.Tests
         [Fact]
         public void OldDonorIconsSettingIsMigratedOnce()
         {
-            PlayerPrefs.DeleteKey("lansaza.JallaFen.UseDonorIcons");
             Game.Start("[Appearance]\nUse donor icons = true\n");
             Assert.True(UiPreferences.UseDonorIcons);
             Assert.DoesNotContain("Use donor icons", File.ReadAllText(Game.ConfigFile));
 
-            Game.Start("[Appearance]\nUse donor icons = false\n");
+            Game.Restart("[Appearance]\nUse donor icons = false\n");
             Assert.True(UiPreferences.UseDonorIcons);
-            PlayerPrefs.DeleteKey("lansaza.JallaFen.UseDonorIcons");
         }
     }
 }
