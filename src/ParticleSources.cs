@@ -141,7 +141,7 @@ internal static class ParticleSources {
 			if (appearance.ParticleMode == ItemParticleMode.None) return null;
 			if (appearance.ParticleMode == ItemParticleMode.Selected)
 				return SelectedPlan(appearance) == null ? null : AppearanceCollection.Normalize(appearance.ParticleLook);
-			if (appearance.ParticleMode == ItemParticleMode.Original)
+			if (appearance.ParticleMode == ItemParticleMode.Donor)
 				return AppearanceCollection.Normalize(new CollectedAppearance(appearance.Donor, appearance.Variant, appearance.Quality));
 		}
 		return AppearanceCollection.NativeLook(item);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace JallaFen.Tests
@@ -90,6 +91,24 @@ namespace JallaFen.Tests
             Player player = Game.Start();
             Assert.True(Wear(Wield(player), (ItemParticleMode)mode));
             Assert.Equal(shown == null ? new string[0] : new[] { shown }, Shown(player));
+        }
+
+        // The Bronze sword wearing the Flames look, dropped on the Iron sword's Particles cell, offers the effect it shows.
+        [Theory]
+        [InlineData((int)ItemParticleMode.Donor, "flames")]
+        [InlineData((int)ItemParticleMode.Original, "bronze sparks")]
+        public void AnIllusionedItemDroppedOnTheParticlesCellOffersTheEffectItShows(int mode, string shown)
+        {
+            Player player = Game.Start();
+            Wield(player);
+            Assert.True(Illusions.ApplyAppearance(player.GetInventory().GetItemAt(1, 0), ParticleEffects.Plain("SwordIronFire"), (ItemParticleMode)mode, out _));
+            Game.Enter("hover 0 0", "press T");
+            foreach (InventoryElement element in InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>())
+                if (element.m_pos.x == 1 && element.m_pos.y == 0) element.m_button.onClick.Invoke();
+            AppearanceCellInput particles = IllusionWindow.Root.GetComponentsInChildren<AppearanceCellInput>()[2];
+            ExecuteEvents.Execute(particles.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.dropHandler);
+            Game.Enter("click Apply");
+            Assert.Equal(new[] { shown }, Shown(player));
         }
 
         // An effect must be chosen, held, and fit the weapon.
