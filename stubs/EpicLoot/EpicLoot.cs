@@ -1,6 +1,8 @@
-// Stand-in for Epic Loot (assembly EpicLoot), written for JallaFen: the plug-in and its magic items' names (ItemDataExtensions). Not Epic Loot's code.
+// Stand-in for Epic Loot (assembly EpicLoot), written for JallaFen: the plug-in (which patches the game as it loads) and its magic items' names (ItemDataExtensions). Not Epic Loot's code.
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 
 namespace EpicLoot
 {
@@ -8,6 +10,19 @@ namespace EpicLoot
     public class EpicLoot : BaseUnityPlugin
     {
         public const string PluginId = "randyknapp.mods.epicloot";
+        private Harmony _harmony;
+
+        // Epic Loot's patches of the game go in as it loads and come out when it is destroyed.
+        private void Awake()
+        {
+            _harmony = new Harmony(PluginId);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
+        }
+
+        private void OnDestroy()
+        {
+            _harmony?.UnpatchSelf();
+        }
     }
 
     public class MagicItem

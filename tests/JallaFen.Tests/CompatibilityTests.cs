@@ -65,6 +65,32 @@ namespace JallaFen.Tests
             Assert.Equal("Iron sword", NamePlaceholder());
         }
 
+        // Epic Loot's texture and effect go on a magic sword's own model; a look's model takes neither, unless
+        // its particles are the item's own (Original) or none (the effect then hidden).
+        [Fact]
+        public void WithEpicLootAMagicItemsTextureAndEffectFollowItsLook()
+        {
+            Player player = Start(typeof(EpicLoot.EpicLoot));
+            ItemDrop.ItemData sword = player.GetInventory().GetItemAt(0, 0);
+            sword.SaveMagicItem(new MagicItem { DisplayName = "Dragonfang" });
+            player.EquipItem(sword);
+            Game.Enter("");
+            Assert.Equal((true, true), Shown(ItemParticleMode.Original, false));
+            Assert.Equal((false, false), Shown(ItemParticleMode.Donor, true));
+            Assert.Equal((false, true), Shown(ItemParticleMode.Original, true));
+            Assert.Equal((false, false), Shown(ItemParticleMode.None, true));
+
+            // The held model's Epic Loot texture, and its Epic Loot effect playing.
+            (bool, bool) Shown(ItemParticleMode mode, bool look)
+            {
+                if (look) Illusions.ApplyAppearance(sword, ParticleEffects.Plain("SwordBronze"), mode, out _, null);
+                Game.Enter("");
+                GameObject model = ParticleMotion.RightInstance(player.GetComponent<VisEquipment>());
+                return (model.GetComponentInChildren<MeshRenderer>().sharedMaterial.GetTexture("_MainTex") != null,
+                    Array.Exists(model.GetComponentsInChildren<ParticleSystem>(true), fx => fx.name == "EpicLootFx" && fx.isPlaying));
+            }
+        }
+
         // Another mod's window keeps the illusion window shut while it shows.
         [Theory]
         [InlineData("registered window")]
