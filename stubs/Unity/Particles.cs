@@ -12,7 +12,8 @@ namespace UnityEngine
 
     public enum ParticleSystemSimulationSpace
     {
-        Local = 0
+        Local = 0,
+        World = 1
     }
 
     public enum ParticleSystemScalingMode
@@ -216,6 +217,7 @@ namespace UnityEngine
         internal SubEmitterData m_SubEmitters = new SubEmitterData();
         [NonSerialized] private bool m_Playing;
         [NonSerialized] private bool m_Emitting;
+        [NonSerialized] private bool m_Paused;
         [NonSerialized] private float m_Time;
 
         public MainModule main { get { return new MainModule(this); } }
@@ -252,7 +254,9 @@ namespace UnityEngine
         {
             foreach (ParticleSystem ps in Systems(withChildren))
             {
-                if (!ps.m_Playing) ps.m_Time = 0f;
+                // A paused system (Simulate leaves one so) resumes where it is; a stopped one starts afresh.
+                if (!ps.m_Playing && !ps.m_Paused) ps.m_Time = 0f;
+                ps.m_Paused = false;
                 ps.m_Playing = true;
                 ps.m_Emitting = true;
             }
@@ -264,6 +268,7 @@ namespace UnityEngine
             foreach (ParticleSystem ps in Systems(withChildren))
             {
                 ps.m_Emitting = false;
+                ps.m_Paused = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
                 {
                     ps.m_Playing = false;
@@ -283,6 +288,7 @@ namespace UnityEngine
                 ps.m_Time = ps.m_Main.loop && duration > 0f ? total % duration : Math.Min(total, duration);
                 ps.m_Playing = false;
                 ps.m_Emitting = false;
+                ps.m_Paused = true;
             }
         }
 
@@ -313,6 +319,7 @@ namespace UnityEngine
         {
             m_Playing = false;
             m_Emitting = false;
+            m_Paused = false;
             m_Time = 0f;
         }
 
@@ -328,9 +335,9 @@ namespace UnityEngine
             private MainData D { get { return m_ParticleSystem.m_Main; } }
 
             public float duration { get { return D.duration; } }
-            public bool loop { get { return D.loop; } }
+            public bool loop { get { return D.loop; } set { D.loop = value; } }
             public bool playOnAwake { get { return D.playOnAwake; } set { D.playOnAwake = value; } }
-            public ParticleSystemSimulationSpace simulationSpace { get { return D.simulationSpace; } }
+            public ParticleSystemSimulationSpace simulationSpace { get { return D.simulationSpace; } set { D.simulationSpace = value; } }
             public float simulationSpeed { get { return D.simulationSpeed; } }
             public MinMaxCurve startDelay { get { return D.startDelay; } }
             public MinMaxCurve startLifetime { get { return D.startLifetime; } }

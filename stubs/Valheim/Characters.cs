@@ -298,6 +298,11 @@ public class Humanoid : Character
         return null;
     }
 
+    public ItemDrop.ItemData GetAmmoItem()
+    {
+        return m_ammoItem;
+    }
+
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
         return item != null && (m_rightItem == item || m_leftItem == item || m_chestItem == item || m_legItem == item ||

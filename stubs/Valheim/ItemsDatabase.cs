@@ -175,6 +175,8 @@ public class Attack
     [NonSerialized]
     private ItemDrop.ItemData m_weapon;
     [NonSerialized]
+    private ItemDrop.ItemData m_ammoItem;
+    [NonSerialized]
     private float m_time;
     [NonSerialized]
     private bool m_triggered;
@@ -195,6 +197,23 @@ public class Attack
         m_weapon = weapon;
         m_time = 0f;
         m_triggered = false;
+        return UseAmmo();
+    }
+
+    // A weapon with an ammo type shoots the holder's equipped ammo of that type, and cannot attack without it.
+    private bool UseAmmo()
+    {
+        m_ammoItem = null;
+        if (string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType))
+        {
+            return true;
+        }
+        ItemDrop.ItemData ammo = m_character.GetAmmoItem();
+        if (ammo == null || ammo.m_shared.m_ammoType != m_weapon.m_shared.m_ammoType)
+        {
+            return false;
+        }
+        m_ammoItem = ammo;
         return true;
     }
 
@@ -220,19 +239,20 @@ public class Attack
 
     private void OnAttackTrigger()
     {
-        if ((m_attackType != AttackType.Projectile && m_attackType != AttackType.TriggerProjectile) || !m_attackProjectile || !m_character)
+        GameObject prefab = m_ammoItem != null ? m_ammoItem.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if ((m_attackType != AttackType.Projectile && m_attackType != AttackType.TriggerProjectile) || !prefab || !m_character)
         {
             return;
         }
         Transform origin = m_character.transform;
         Vector3 position = origin.position + origin.forward + Vector3.up;
-        GameObject shot = UnityEngine.Object.Instantiate(m_attackProjectile, position, origin.rotation);
+        GameObject shot = UnityEngine.Object.Instantiate(prefab, position, origin.rotation);
         shot.SetActive(true);
         Projectile projectile = shot.GetComponent<Projectile>();
         if (projectile)
         {
             HitData hitData = new HitData { m_skill = m_weapon != null ? m_weapon.m_shared.m_skillType : Skills.SkillType.None };
-            projectile.Setup(m_character, origin.forward * m_projectileVel, m_attackHitNoise, hitData, m_weapon, null);
+            projectile.Setup(m_character, origin.forward * m_projectileVel, m_attackHitNoise, hitData, m_weapon, m_ammoItem);
         }
     }
 }

@@ -87,6 +87,7 @@ public class ItemDrop : MonoBehaviour
             public float m_durabilityPerLevel = 50f;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public AnimationState m_animationState = AnimationState.OneHanded;
+            public string m_ammoType = "";
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
         }

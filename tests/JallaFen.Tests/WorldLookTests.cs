@@ -53,9 +53,9 @@ namespace JallaFen.Tests
             return prefab;
         }
 
-        // The example's world with what the job needs: the swords' models, two spears, the bow shooting fire arrows
-        // and the Charred bow, the Staff of Embers and the Fuling shaman staff with their fireballs and explosions;
-        // the player holds the Bronze sword, a Flint spear, and (by dev command) the monster looks.
+        // The example's world with what the job needs: the swords' models, two spears, the bow, its fire arrows and
+        // the Charred bow, the Staff of Embers and the Fuling shaman staff with their fireballs and explosions; the
+        // player holds the Bronze sword, a Flint spear, the fire arrows in the quiver and (by dev command) the monster looks.
         static Player Start()
         {
             Player player = Game.Start();
@@ -75,15 +75,19 @@ namespace JallaFen.Tests
             GameObject flint = Shot("spear_flint_projectile", "spear");
             ParticleEffectTests.Part(flint.transform.Find("spear"), "flint head", false);
             Shooter("SpearFlint", oneHanded, spears, flint, thrown: true);
-            Shooter("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Shot("bow_projectile_fire", "arrow", "fire"));
+            // The bow has no shot of its own: it shoots the fire arrows from the quiver.
+            foreach (GameObject archery in new[] { Shooter("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, null),
+                Shooter("ArrowFire", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.Bows, Shot("bow_projectile_fire", "arrow", "fire")) })
+                archery.GetComponent<ItemDrop>().m_itemData.m_shared.m_ammoType = "$ammo_arrows";
             Shooter("charred_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Shot("charred_bow_projectile", "charred arrow"));
             var twoHanded = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             var magic = Skills.SkillType.ElementalMagic;
             Shooter("StaffFireball", twoHanded, magic, Shot("staff_fireball_projectile", "fireball", "flames", embers));
             Shooter("GoblinShaman_Staff_Bones", twoHanded, magic, Shot("GoblinShaman_projectile_fireball", "green ball", "green flames", green))
                 .transform.Find("attach").name = "attach_L_Hand";
-            foreach (string item in new[] { "SpearBronze", "SpearFlint", "StaffFireball" })
+            foreach (string item in new[] { "SpearBronze", "SpearFlint", "StaffFireball", "ArrowFire" })
                 player.GetInventory().AddItem(item, 1, 1, 0, 1, "Viking", new Vector2i(-1, -1));
+            player.EquipItem(Item(player, "ArrowFire"));
             if (!Console.instance.IsCheatsEnabled()) Game.Enter("devcommands");
             Game.Enter("jallafen unlock charred_bow", "jallafen unlock GoblinShaman_Staff_Bones");
             return player;
@@ -149,6 +153,57 @@ namespace JallaFen.Tests
             Assert.Equal(new[] { "fireball", "flames" }, Shown(fireball));
             fireball.GetComponent<Projectile>().OnHit(null, Vector3.zero, false, Vector3.up);
             Assert.Equal(new[] { "embers burst" }, Shown(Made.All.Last(made => made && made.name.StartsWith("fx_fireball_staff_explosion"))));
+        }
+
+        static ParticleSystem Effect(GameObject root, string path) => root.transform.Find(path).GetComponent<ParticleSystem>();
+
+        // The world rules, each case a fault a drop or a shot would show. An effect hidden under a look stops (else it
+        // runs on unseen) where it can be played again as it would be, and comes back in step when the look goes.
+        [Fact]
+        public void HiddenEffectsStopAndComeBackByTheWorldRules()
+        {
+            Player player = Start();
+            Game.Enter("jallafen appearance seeothers off");
+            GameObject arrows = Item(player, "ArrowFire").m_shared.m_attack.m_attackProjectile;
+            ParticleEffectTests.Part(arrows.transform.Find("arrow"), "trail", true);
+            foreach (GameObject part in new[] { ParticleEffectTests.Part(arrows.transform.Find("fire"), "trail", true),
+                ParticleEffectTests.Part(ObjectDB.instance.GetItemPrefab("SwordIron").transform.Find("attach"), "sparks", true) })
+            {
+                ParticleSystem.MainModule space = part.GetComponent<ParticleSystem>().main;
+                space.simulationSpace = ParticleSystemSimulationSpace.World;
+            }
+            ParticleSystem.MainModule burst = Effect(ZNetScene.instance.GetPrefab("fx_fireball_staff_explosion"), "embers burst").main;
+            burst.loop = false;
+
+            // A drop lies still, so even its world-space sparks can stop.
+            player.DropItem(player.GetInventory(), Wear(player, "SwordIron", "SwordBronze"), 1);
+            Game.Enter("");
+            Assert.False(Effect(HarmonyLib.AccessTools.StaticFieldRefAccess<List<ItemDrop>>(typeof(ItemDrop), "s_instances").Single().gameObject, "attach/sparks").isPlaying);
+
+            // A spear that became another player's is read again when its data moves: theirs hidden, it shows its own look.
+            GameObject spear = Fire(player, Wear(player, "SpearBronze", "SpearFlint"), secondary: true);
+            Assert.Contains("flint head", Shown(spear));
+            ZDO zdo = spear.GetComponent<ZNetView>().GetZDO();
+            zdo.SetOwner(42L);
+            zdo.Set("gnls.JallaFen.thrower".GetStableHashCode(), 2L);
+            Game.Enter("");
+            Assert.Equal(new[] { "spear" }, Shown(spear));
+
+            // An explosion's look stays for good, so even its one-shot burst stops.
+            GameObject fireball = Fire(player, Wear(player, "StaffFireball", "GoblinShaman_Staff_Bones"));
+            fireball.GetComponent<Projectile>().OnHit(null, Vector3.zero, false, Vector3.up);
+            Assert.False(Effect(Made.All.Single(made => made && made.name.StartsWith("fx_fireball_staff_explosion")), "embers burst").isPlaying);
+
+            // A flying shot's trail stops in local space, not in world space, nor on a shot whose hit switches its effects
+            // off; with the look gone it plays on in step with the fire.
+            GameObject shot = Fire(player, Wear(player, "Bow", "charred_bow"));
+            Assert.False(Effect(shot, "arrow/trail").isPlaying);
+            Assert.True(Effect(shot, "fire/trail").isPlaying);
+            arrows.GetComponent<Projectile>().m_stayAfterHitStatic = true;
+            Assert.True(Effect(Fire(player, Item(player, "Bow")), "arrow/trail").isPlaying);
+            Game.Enter("jallafen appearance projectiles off");
+            Assert.True(Effect(shot, "arrow/trail").isPlaying);
+            Assert.Equal(Effect(shot, "fire").time, Effect(shot, "arrow/trail").time, 3);
         }
 
         // The shaman's look changes only the Staff of Embers' shot; another player's shot (its ZDO theirs, re-read
