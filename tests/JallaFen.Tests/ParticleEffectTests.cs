@@ -103,8 +103,7 @@ namespace JallaFen.Tests
             Wield(player);
             Assert.True(Illusions.ApplyAppearance(player.GetInventory().GetItemAt(1, 0), ParticleEffects.Plain("SwordIronFire"), (ItemParticleMode)mode, out _));
             Game.Enter("hover 0 0", "press T");
-            foreach (InventoryElement element in InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>())
-                if (element.m_pos.x == 1 && element.m_pos.y == 0) element.m_button.onClick.Invoke();
+            Window.Slot(1, 0);
             AppearanceCellInput particles = IllusionWindow.Root.GetComponentsInChildren<AppearanceCellInput>()[2];
             ExecuteEvents.Execute(particles.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.dropHandler);
             Game.Enter("click Apply");
