@@ -162,11 +162,11 @@ namespace JallaFen
                 VanillaTrophyFitting.SettingChanged += IconSettingsChanged;
                 ModdedTrophyFitting.SettingChanged += IconSettingsChanged;
                 MonsterProjectiles.SettingChanged += SettingsChanged;
-                ParticleAdjustments.SettingChanged += (sender, args) => particleMotionChanged = true;
-                ParticleFade.SettingChanged += (sender, args) => particleMotionChanged = true;
-                ParticleInertia.SettingChanged += (sender, args) => particleMotionChanged = true;
-                AttackFade.SettingChanged += (sender, args) => particleMotionChanged = true;
-                AttackInertia.SettingChanged += (sender, args) => particleMotionChanged = true;
+                ParticleAdjustments.SettingChanged += ParticleMotionSettingChanged;
+                ParticleFade.SettingChanged += ParticleMotionSettingChanged;
+                ParticleInertia.SettingChanged += ParticleMotionSettingChanged;
+                AttackFade.SettingChanged += ParticleMotionSettingChanged;
+                AttackInertia.SettingChanged += ParticleMotionSettingChanged;
                 Config.SettingChanged += DebugSettingChanged;
                 Localization.OnLanguageChange += InvalidateDefinitions;
                 stage = "native contracts";
@@ -296,6 +296,11 @@ namespace JallaFen
             refreshWindow = true;
         }
 
+        void ParticleMotionSettingChanged(object sender, EventArgs args)
+        {
+            particleMotionChanged = true;
+        }
+
         internal static void InvalidateDefinitions()
         {
             VisualRevision++;
@@ -395,6 +400,13 @@ namespace JallaFen
             if (ShowLocked != null) ShowLocked.SettingChanged -= IconSettingsChanged;
             if (VanillaTrophyFitting != null) VanillaTrophyFitting.SettingChanged -= IconSettingsChanged;
             if (ModdedTrophyFitting != null) ModdedTrophyFitting.SettingChanged -= IconSettingsChanged;
+            if (MonsterProjectiles != null) MonsterProjectiles.SettingChanged -= SettingsChanged;
+            if (ParticleAdjustments != null) ParticleAdjustments.SettingChanged -= ParticleMotionSettingChanged;
+            if (ParticleFade != null) ParticleFade.SettingChanged -= ParticleMotionSettingChanged;
+            if (ParticleInertia != null) ParticleInertia.SettingChanged -= ParticleMotionSettingChanged;
+            if (AttackFade != null) AttackFade.SettingChanged -= ParticleMotionSettingChanged;
+            if (AttackInertia != null) AttackInertia.SettingChanged -= ParticleMotionSettingChanged;
+            Config.SettingChanged -= DebugSettingChanged;
             Localization.OnLanguageChange -= InvalidateDefinitions;
             try { Diagnostics.Unregister(); } catch (Exception e) { WarnOnce("Diagnostic command cleanup", e); }
             TrophyHeads.Stop();

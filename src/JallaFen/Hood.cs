@@ -62,7 +62,7 @@ namespace JallaFen
                 foreach (var renderer in iconAttachment.GetComponentsInChildren<MeshRenderer>(true))
                 foreach (var candidate in renderer.sharedMaterials)
                 {
-                    if (candidate && candidate.shader && candidate.shader.name == "Custom/Creature")
+                    if (!source && candidate && candidate.shader && candidate.shader.name == "Custom/Creature")
                     {
                         source = candidate;
                         break;
