@@ -1,215 +1,285 @@
-using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using TMPro;
+using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace JallaFen
 {
-    internal sealed class TrophyFit
+    internal static class TrophyFits
     {
-        internal const int Count = 7;
-        private readonly float[] values;
-        internal readonly bool Hood;
-        internal readonly bool ShowHead;
-        internal readonly bool ShowBeard;
-        internal static TrophyFit Default { get { return new TrophyFit(new[] { 100f, 0f, 0f, 0f, 0f, 0f, 0f }); } }
+        private static readonly Dictionary<string, ConfigEntry<string>> entries =
+            new Dictionary<string, ConfigEntry<string>>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, ConfigEntry<bool>> hoods =
+            new Dictionary<string, ConfigEntry<bool>>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, ConfigEntry<bool>> heads =
+            new Dictionary<string, ConfigEntry<bool>>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, ConfigEntry<bool>> beards =
+            new Dictionary<string, ConfigEntry<bool>>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> observed = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, bool> observedHoods = new Dictionary<string, bool>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, bool> observedHeads = new Dictionary<string, bool>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, bool> observedBeards = new Dictionary<string, bool>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, int> revisions = new Dictionary<string, int>(StringComparer.Ordinal);
+        private static readonly HashSet<string> pending = new HashSet<string>(StringComparer.Ordinal);
+        private static ConfigFile config;
+        private static string previewPrefab;
+        private static TrophyFit preview;
+        private static volatile bool settingsChanged;
+        private static float nextRefresh;
+        internal static readonly Vector3 Anchor = new Vector3(0f, -0.055f, -0.038f);
 
-        private TrophyFit(float[] values, bool hood = false, bool showHead = false, bool showBeard = false)
+        internal static void Bind(ConfigFile file)
         {
-            this.values = values;
-            this.Hood = hood;
-            this.ShowHead = showHead;
-            this.ShowBeard = showBeard;
+            Stop();
+            config = file;
+            foreach (MobLook look in MobLooks.Catalog) BindLook(look);
         }
-        internal float this[int index] { get { return this.values[index]; } }
-        internal static float Min(int index) { return index == 0 ? 25f : index < 4 ? -30f : -180f; }
-        internal static float Max(int index) { return index == 0 ? 250f : index < 4 ? 30f : 180f; }
-        internal static float Step(int index) { return index > 0 && index < 4 ? .5f : 1f; }
 
-        internal TrophyFit With(int index, float value)
+        internal static void BindLook(MobLook look)
         {
-            if (index < 0 || index >= Count) { throw new ArgumentOutOfRangeException("index"); }
-            if (float.IsNaN(value) || float.IsInfinity(value)) { return this; }
-            float[] next = (float[])values.Clone();
-            next[index] = Math.Max(Min(index), Math.Min(Max(index), (float)Math.Round(value / Step(index), MidpointRounding.AwayFromZero) * Step(index)));
-            return new TrophyFit(next, Hood, ShowHead, ShowBeard);
-        }
-        internal TrophyFit WithHood(bool hood) { return new TrophyFit((float[])values.Clone(), hood, ShowHead, ShowBeard); }
-        internal TrophyFit WithHead(bool show) { return new TrophyFit((float[])values.Clone(), Hood, show, ShowBeard); }
-        internal TrophyFit WithBeard(bool show) { return new TrophyFit((float[])values.Clone(), Hood, ShowHead, show); }
-
-        internal bool Same(TrophyFit other)
-        {
-            if (other == null || Hood != other.Hood || ShowHead != other.ShowHead || ShowBeard != other.ShowBeard) { return false; }
-            for (int index = 0; index < Count; index++) { if (values[index] != other.values[index]) { return false; } }
-            return true;
-        }
-        internal string Encode()
-        {
-            string[] text = new string[Count];
-            for (int index = 0; index < Count; index++) { text[index] = values[index].ToString("R", CultureInfo.InvariantCulture); }
-            return string.Join(", ", text);
-        }
-        internal static bool TryParse(string text, out TrophyFit fit)
-        {
-            fit = Default;
-            if (text == null) { return false; }
-            string[] parts = text.Split(',');
-            if (parts.Length != Count) { return false; }
-            float[] values = new float[Count];
-            for (int index = 0; index < Count; index++)
+            if (config == null || look == null || !look.Trophy || entries.ContainsKey(look.Prefab)) return;
+            string baseline = string.Format(CultureInfo.InvariantCulture,
+                "Base {0}: scale {1:R}; position {2:R}, {3:R}, {4:R}; " +
+                "quaternion {5:R}, {6:R}, {7:R}, {8:R}.",
+                "release", look.HelmetScale,
+                look.HelmetPosition.x, look.HelmetPosition.y, look.HelmetPosition.z,
+                look.HelmetRotation[0], look.HelmetRotation[1],
+                look.HelmetRotation[2], look.HelmetRotation[3]);
+            bool previousSave = config.SaveOnConfigSet;
+            config.SaveOnConfigSet = false;
+            try
             {
-                if (!float.TryParse(parts[index], NumberStyles.Float, CultureInfo.InvariantCulture, out values[index]) || float.IsNaN(values[index]) || float.IsInfinity(values[index]) || values[index] < Min(index) || values[index] > Max(index)) { return false; }
+                var entry = config.Bind("Trophy fitting", look.Prefab, DefaultFor(look.Prefab).Encode(),
+                    new ConfigDescription("Use the Trophy fit page in Apply Illusion. Local to this profile, " +
+                        "shared by characters wearing this trophy. Values: size percent (25 to 250), right cm, " +
+                        "up cm, forward cm (-30 to 30 each), pitch, yaw, roll degrees (-180 to 180 each). " +
+                        baseline, null,
+                        new ConfigurationManagerAttributes { Browsable = false }));
+                var hood = config.Bind("Trophy hood", look.Prefab, look.Hood,
+                    new ConfigDescription(
+                        "Inner hood behind this trophy. Toggle on the Trophy fit page, then Save fit. " +
+                        "The hood stays at head size while the trophy uses your saved size, position and rotation.",
+                        null, new ConfigurationManagerAttributes { Browsable = false }));
+                bool showsAHead = look.Wear != TrophyWear.Head;
+                var head = config.Bind("Trophy head", look.Prefab, showsAHead,
+                    new ConfigDescription(
+                        "Show the original player head under this trophy. Toggle on the Trophy fit page, then Save fit. " +
+                        "Hats and helmets start with the head visible.",
+                        null, new ConfigurationManagerAttributes { Browsable = false }));
+                var beard = config.Bind("Trophy beard", look.Prefab, showsAHead,
+                    new ConfigDescription(
+                        "Show the player's beard with this trophy. Independent of Show head and Inner hood. " +
+                        "Toggle on the Trophy fit page, then Save fit.",
+                        null, new ConfigurationManagerAttributes { Browsable = false }));
+                entries.Add(look.Prefab, entry);
+                observed.Add(look.Prefab, entry.Value);
+                hoods.Add(look.Prefab, hood);
+                observedHoods.Add(look.Prefab, hood.Value);
+                heads.Add(look.Prefab, head);
+                observedHeads.Add(look.Prefab, head.Value);
+                beards.Add(look.Prefab, beard);
+                observedBeards.Add(look.Prefab, beard.Value);
+                entry.SettingChanged += Changed;
+                hood.SettingChanged += Changed;
+                head.SettingChanged += Changed;
+                beard.SettingChanged += Changed;
             }
-            fit = new TrophyFit(values);
-            return true;
+            finally
+            {
+                config.SaveOnConfigSet = previousSave;
+            }
         }
-    }
 
-    internal static class TrophyFitBounds
-    {
-        internal const float InitialSize = .32f;
-        internal static bool Normalize(Vector3 min, Vector3 max, out Vector3 position, out float scale)
+        internal static bool EditorEnabled(string prefab)
         {
-            position = Vector3.zero;
-            scale = 1f;
-            Vector3 size = max - min;
-            float largest = Math.Max(size.x, Math.Max(size.y, size.z));
-            if (!Finite(min.x) || !Finite(min.y) || !Finite(min.z) || !Finite(max.x) || !Finite(max.y) || !Finite(max.z) || size.x < 0f || size.y < 0f || size.z < 0f || !Finite(largest) || largest < .0001f) { return false; }
-            scale = InitialSize / largest;
-            Vector3 center = min + size * .5f;
-            position = TrophyFits.Anchor + new Vector3(-center.x, -min.y, -center.z) * scale;
-            return Finite(position.x) && Finite(position.y) && Finite(position.z);
+            MobLook look;
+            if (!MobLooks.TryGet(prefab, out look) || !look.Trophy) return false;
+            ConfigEntry<bool> gate = look.Modded ? Plugin.ModdedTrophyFitting : Plugin.VanillaTrophyFitting;
+            return gate != null && gate.Value;
         }
-        private static bool Finite(float value) { return !float.IsNaN(value) && !float.IsInfinity(value); }
-    }
 
-    internal static class TrophyFitDefaults
-    {
-        private static readonly Dictionary<string, TrophyFit> fits = new Dictionary<string, TrophyFit>(StringComparer.Ordinal) {
-            { "TrophyNeck", Parse("85, 0, -15, 0, -60, 0, 0") }, { "TrophyEikthyr", Parse("108, 0, 0, 0, 0, 0, 0") },
-            { "TrophyGreydwarf", Parse("110, 0, 0, 0, 0, 0, 0") }, { "TrophyGreydwarfBrute", Parse("110, 0, 0, 0, 0, 0, 0") },
-            { "TrophyBjorn", Parse("70, 0, -15, 0, 0, 0, 0") }, { "TrophyFrostTroll", Parse("125, 0, -3, 0, 0, 0, 0") },
-            { "TrophyDraugr", Parse("115, 0, -3, 0, 0, 0, 0") }, { "TrophyLeech", Parse("100, 0, 0, 0, -67, 0, 0") },
-            { "TrophySerpent", Parse("67, 0, 0, 0, 0, 0, 0") }, { "TrophyHatchling", Parse("75, 0, 0, 0, 0, 0, 0") },
-            { "TrophySGolem", Parse("157, 0, 13, 0, -94, 0, 0") }, { "TrophyCultist", Parse("120, 0, -1.5, 0, 0, 0, 0") },
-            { "TrophyCultist_Hildir", Parse("120, 0, -1, 0, 0, 0, 0") }, { "TrophyDragonQueen", Parse("75, 0, 0, 0, 0, 0, 0") },
-            { "TrophyGoblinBrute", Parse("110, 0, -12, 0, 0, 0, 0") }, { "TrophyLox", Parse("67, 0, -6, 0, -5, 0, 0") },
-            { "TrophyBjornUndead", Parse("80, 0, 0, 0, 0, 0, 0") }, { "TrophyGoblinBruteBrosBrute", Parse("110, 0, -12.5, 0, 0, 0, 0") },
-            { "TrophyGoblinBruteBrosShaman", Parse("120, 0, -6, 0, 0, 0, 0") }, { "TrophyGoblinKing", Parse("100, 0, -2, 0, 0, 0, 0") },
-            { "TrophyGjall", Parse("50, 0, -5, 10, 0, 0, 0") }, { "TrophySeekerBrute", Parse("70, 0, -5, 4, -15, 0, 0") },
-            { "TrophySeekerQueen", Parse("90, 0, -10, 0, -13, 0, 0") }, { "TrophyAsksvin", Parse("75, 0, -6.5, 0, -30, 0, 0") },
-            { "TrophyCharredMelee", Parse("103, 0, -1, 0, 0, 0, 0") }, { "TrophyFallenValkyrie", Parse("125, 0, -1.5, 0, 0, 0, 0") },
-            { "TrophyFader", Parse("70, 0, -5, 0, -15, 0, 0") }, { "TrophySeal", Parse("88, 0, -5.5, 0, -15, 0, 0") },
-            { "TrophyMoose", Parse("100, 0, -5, 0, -10, 0, 0") }, { "TrophyElaking", Parse("135, 0, -10, 0, 0, 0, 0") },
-            { "TrophyJotunWitch", Parse("130, 0, -5, 0, 0, 0, 0") }, { "TrophyJotunWarrior", Parse("120, 0, -10, 0, 0, 0, 0") },
-            { "TrophyBarka", Parse("70, 0, -1, 0, -5, 0, 0") }, { "TrophyGreydwarfShaman", Parse("200, 0, 0, 0, 0, 0, 0") },
-            { "TrophyBonemass", Parse("120, 0, -5, 15, 0, 0, 0") }, { "TrophyGoblinShaman", Parse("95, 0, -6, 22, -56, 0, 0") },
-            { "TrophyBonemawSerpent", Parse("125, 0, 0, 0, -45, 0, 0") }
-        };
-        internal static IEnumerable<string> AdjustedPrefabs { get { return fits.Keys; } }
-        internal static TrophyFit For(string prefab) { return prefab != null && fits.TryGetValue(prefab, out TrophyFit value) ? value : TrophyFit.Default; }
-        private static TrophyFit Parse(string value)
-        {
-            TrophyFit fit;
-            if (!TrophyFit.TryParse(value, out fit)) { throw new InvalidOperationException("Invalid shipped trophy fitting preset: " + value); }
-            return fit;
-        }
-    }
+        private static void Changed(object sender, EventArgs args) { settingsChanged = true; }
 
-    internal sealed class TrophyFitPage
-    {
-        internal const float Height = 642f;
-        private readonly GameObject root;
-        private readonly string prefab;
-        private readonly TMP_Text status;
-        private readonly Button save;
-        private readonly Button revert;
-        private readonly Button apply;
-        private readonly Toggle hood;
-        private readonly Toggle head;
-        private readonly Toggle beard;
-        internal readonly FocusLayer Layer;
-        private TrophyFit fit;
-        private readonly Slider[] sliders = new Slider[TrophyFit.Count];
-        private readonly TMP_Text[] values = new TMP_Text[TrophyFit.Count];
-        private readonly Button[] minus = new Button[TrophyFit.Count];
-        private readonly Button[] plus = new Button[TrophyFit.Count];
-        private bool syncing;
-        private bool readable;
-        private string message = "";
-        private static readonly string[] Titles = { "Size", "Left / right", "Down / up", "Back / forward", "Pitch", "Yaw", "Roll" };
+        internal static int Revision(string prefab)
+        {
+            int value;
+            return prefab != null && revisions.TryGetValue(prefab, out value) ? value : 0;
+        }
 
-        internal TrophyFitPage(RectTransform parent, string prefab, Action back, Action applyTrophy)
+        internal static TrophyFit DefaultFor(string prefab)
         {
-            this.prefab = prefab;
-            fit = TrophyFits.Saved(prefab, out readable);
-            root = new GameObject("Trophy fitting page", typeof(RectTransform));
-            RectTransform page = (RectTransform)root.transform;
-            page.SetParent(parent, false);
-            page.anchorMin = Vector2.zero; page.anchorMax = Vector2.one; page.sizeDelta = Vector2.zero;
-            IllusionWindow.Label("Trophy", page, AppearanceCollection.Name(new CollectedAppearance(prefab, 0, 1)), 0, -76, 426, 30, 19, true, TextAlignmentOptions.Center);
-            IllusionWindow.Label("Fit hint", page, "Equip this trophy to preview. Save keeps its fit across characters.\nPosition follows your head: +right, +up, +forward.", 0, -116, 426, 42, 13, false, TextAlignmentOptions.Center);
-            Layer = new FocusLayer(page, "{A} Adjust / select   {LB}{RB} Page   {B} Back");
-            hood = IllusionWindow.Choice(page, "Inner hood", -143, -154, on => { if (!syncing) { Set(fit.WithHood(on)); } }, 13, 132); head = IllusionWindow.Choice(page, "Show head", 0, -154, on => { if (!syncing) { Set(fit.WithHead(on)); } }, 13, 132); beard = IllusionWindow.Choice(page, "Show beard", 143, -154, on => { if (!syncing) { Set(fit.WithBeard(on)); } }, 13, 132);
-            Layer.Add(hood); Layer.Add(head); Layer.Add(beard);
-            for (int index = 0; index < TrophyFit.Count; index++) { Row(page, index, -193 - 39 * index); }
-            status = IllusionWindow.Label("Fit status", page, "", 0, -474, 426, 46, 13, false, TextAlignmentOptions.Center);
-            save = IllusionWindow.ButtonAt("Save trophy fit", page, "Save fit", -143, -522, 132, 34, Save, 16); revert = IllusionWindow.ButtonAt("Revert trophy fit", page, "Revert", 0, -522, 132, 34, Revert, 16); Button reset = IllusionWindow.ButtonAt("Reset trophy fit", page, "Reset to default", 143, -522, 132, 34, () => Set(TrophyFits.DefaultFor(prefab)), 14);
-            Button fitBack = IllusionWindow.ButtonAt("Back to illusion", page, "< Apply Illusion", -108, -572, 210, 36, back, 16); apply = IllusionWindow.ButtonAt("Apply fitted trophy", page, "Apply trophy to item", 108, -572, 210, 36, applyTrophy, 14);
-            IllusionWindow.Label("Fit page number", page, "2 / 2  ·  Unsaved changes revert when you leave this page.", 0, -612, 426, 24, 12, false, TextAlignmentOptions.Center);
-            foreach (Selectable item in new Selectable[] { save, revert, reset, fitBack, apply }) { Layer.Add(item); }
-            Layer.PreviousPage = back; Layer.NextPage = back; Layer.StartAt(plus[0]); Refresh();
+            MobLook look;
+            if (!MobLooks.TryGet(prefab, out look) || !look.Trophy) return TrophyFit.Default;
+            bool showsAHead = look.Wear != TrophyWear.Head;
+            TrophyFit tuned = look.Modded ? TrophyFit.Default : TrophyFitDefaults.For(prefab);
+            return tuned.WithHood(look.Hood).WithHead(showsAHead).WithBeard(showsAHead);
         }
-        private void Row(RectTransform parent, int index, float y)
+
+        internal static TrophyFit Saved(string prefab, out bool readable)
         {
-            IllusionWindow.Label(Titles[index], parent, Titles[index], -163, y, 100, 28, 14, false, TextAlignmentOptions.Left);
-            values[index] = IllusionWindow.Label("Value", parent, "", 174, y, 78, 30, 14, false, TextAlignmentOptions.Right);
-            minus[index] = IllusionWindow.ButtonAt("Decrease " + Titles[index], parent, "−", -92, y, 30, 30, () => Change(index, fit[index] - TrophyFit.Step(index)), 18);
-            plus[index] = IllusionWindow.ButtonAt("Increase " + Titles[index], parent, "+", 116, y, 30, 30, () => Change(index, fit[index] + TrophyFit.Step(index)), 18);
-            GameObject sliderObject = new GameObject(Titles[index] + " slider", typeof(RectTransform), typeof(Image), typeof(Slider));
-            sliderObject.GetComponent<Image>().color = Color.clear;
-            RectTransform sliderRect = (RectTransform)sliderObject.transform;
-            IllusionWindow.Place(sliderRect, parent, 12, y, 164, 30);
-            GameObject trackObject = new GameObject("Track", typeof(RectTransform), typeof(Image));
-            IllusionWindow.Place((RectTransform)trackObject.transform, sliderRect, 0, -15, 150, 6);
-            trackObject.GetComponent<Image>().color = new Color(.35f, .30f, .22f, 1);
-            GameObject areaObject = new GameObject("Handle area", typeof(RectTransform));
-            IllusionWindow.Place((RectTransform)areaObject.transform, sliderRect, 0, -15, 150, 30);
-            GameObject handleObject = new GameObject("Handle", typeof(RectTransform), typeof(Image));
-            RectTransform handleRect = (RectTransform)handleObject.transform;
-            IllusionWindow.Place(handleRect, (RectTransform)areaObject.transform, 0, -15, 12, 24);
-            Slider slider = sliderObject.GetComponent<Slider>();
-            slider.handleRect = handleRect; slider.targetGraphic = handleObject.GetComponent<Image>(); handleObject.GetComponent<Image>().color = FocusLayer.Gold;
-            slider.direction = Slider.Direction.LeftToRight;
-            slider.minValue = TrophyFit.Min(index) / TrophyFit.Step(index); slider.maxValue = TrophyFit.Max(index) / TrophyFit.Step(index); slider.wholeNumbers = true;
-            slider.navigation = new Navigation { mode = Navigation.Mode.None };
-            slider.onValueChanged.AddListener(value => { if (!syncing) { Change(index, value * TrophyFit.Step(index)); } });
-            sliders[index] = slider; Layer.Add(minus[index]); Layer.Add(plus[index]);
+            readable = true;
+            ConfigEntry<string> entry;
+            if (prefab == null || !entries.TryGetValue(prefab, out entry)) return DefaultFor(prefab);
+            TrophyFit value;
+            readable = TrophyFit.TryParse(entry.Value, out value);
+            if (!readable)
+            {
+                value = DefaultFor(prefab);
+                Plugin.WarnOnce("Trophy fit " + prefab, new FormatException(
+                    "Invalid saved fit; the shipped pose is used. The saved text is preserved until Save fit."));
+            }
+            return value.WithHood(hoods[prefab].Value).WithHead(heads[prefab].Value).WithBeard(beards[prefab].Value);
         }
-        private void Change(int index, float value) { Set(fit.With(index, value)); }
-        private void Set(TrophyFit value) { fit = value; message = ""; TrophyFits.Preview(prefab, fit); Refresh(); }
-        private void Save()
+
+        internal static TrophyFit Current(string prefab)
         {
-            if (TrophyFits.Save(prefab, fit, out message)) { readable = true; }
-            Refresh();
+            if (prefab == previewPrefab && preview != null) return preview;
+            bool readable;
+            return Saved(prefab, out readable);
         }
-        private void Revert()
+
+        internal static bool ReplacesHead(string prefab) { return MobLooks.IsTrophy(prefab) && !Current(prefab).ShowHead; }
+
+        internal static void Preview(string prefab, TrophyFit fit)
         {
-            fit = TrophyFits.Saved(prefab, out readable); message = "Saved fit restored."; TrophyFits.Preview(prefab, fit); Refresh();
+            if (!MobLooks.IsTrophy(prefab) || fit == null) return;
+            if (previewPrefab != prefab) CancelPreview();
+            if (Current(prefab).Same(fit)) { previewPrefab = prefab; preview = fit; return; }
+            previewPrefab = prefab;
+            preview = fit;
+            pending.Add(prefab);
         }
-        internal void Report(string text) { message = text ?? ""; Refresh(); }
-        internal void Refresh()
+
+        internal static void CancelPreview()
         {
-            TrophyFit saved = TrophyFits.Saved(prefab, out bool saveReadable); bool dirty = !fit.Same(saved) || !readable || !saveReadable; syncing = true;
-            hood.SetIsOnWithoutNotify(fit.Hood); head.SetIsOnWithoutNotify(fit.ShowHead); beard.SetIsOnWithoutNotify(fit.ShowBeard);
-            for (int index = 0; index < TrophyFit.Count; index++) { sliders[index].SetValueWithoutNotify(fit[index] / TrophyFit.Step(index)); values[index].text = fit[index].ToString(index > 0 && index < 4 ? "0.0" : "0", CultureInfo.InvariantCulture) + (index == 0 ? "%" : index < 4 ? " cm" : "°"); minus[index].interactable = fit[index] > TrophyFit.Min(index); plus[index].interactable = fit[index] < TrophyFit.Max(index); } syncing = false;
-            save.interactable = dirty; revert.interactable = dirty; apply.interactable = IllusionWindow.CanApplySelected && !Applied(); status.text = message.Length > 0 ? message : !readable || !saveReadable ? "The saved fit could not be read. Save fit will replace it." : !Applied() ? "Apply this trophy to your item, then equip it to see the fit." : dirty ? "Previewing changes. Save fit to keep them." : "Saved fit. Changes preview on worn copies of this trophy.";
+            bool readable;
+            if (previewPrefab != null && preview != null && !preview.Same(Saved(previewPrefab, out readable)))
+                pending.Add(previewPrefab);
+            previewPrefab = null;
+            preview = null;
         }
-        private bool Applied() { return Appearance.TryParse(Illusions.Raw(IllusionWindow.Target), out Appearance applied) && applied.Donor == prefab; }
-        internal void Close() { TrophyFits.CancelPreview(); if (root) { root.SetActive(false); UnityEngine.Object.Destroy(root); } }
+
+        internal static bool Save(string prefab, TrophyFit fit, out string reason)
+        {
+            reason = "";
+            ConfigEntry<string> entry;
+            if (config == null || prefab == null || fit == null || !entries.TryGetValue(prefab, out entry))
+            { reason = "This trophy has no fitting settings."; return false; }
+            string previous = entry.Value;
+            ConfigEntry<bool> previousHood = hoods[prefab];
+            ConfigEntry<bool> previousHead = heads[prefab];
+            ConfigEntry<bool> previousBeard = beards[prefab];
+            bool previousHoodValue = previousHood.Value;
+            bool previousHeadValue = previousHead.Value;
+            bool previousBeardValue = previousBeard.Value;
+            bool previousSave = config.SaveOnConfigSet;
+            config.SaveOnConfigSet = false;
+            try
+            {
+                entry.Value = fit.Encode();
+                previousHood.Value = fit.Hood;
+                previousHead.Value = fit.ShowHead;
+                previousBeard.Value = fit.ShowBeard;
+                config.Save();
+                observed[prefab] = entry.Value;
+                observedHoods[prefab] = previousHood.Value;
+                observedHeads[prefab] = previousHead.Value;
+                observedBeards[prefab] = previousBeard.Value;
+                pending.Add(prefab);
+                MobLook saved;
+                reason = "Fit saved for " + (MobLooks.TryGet(prefab, out saved) ? saved.Source : prefab) + ".";
+                return true;
+            }
+            catch (Exception error)
+            {
+                entry.Value = previous;
+                previousHood.Value = previousHoodValue;
+                previousHead.Value = previousHeadValue;
+                previousBeard.Value = previousBeardValue;
+                reason = "Could not save the fit. Your preview is still open; try Save fit again.";
+                Plugin.WarnOnce("Save trophy fit " + prefab, error);
+                return false;
+            }
+            finally
+            {
+                config.SaveOnConfigSet = previousSave;
+            }
+        }
+
+        internal static void Tick()
+        {
+            if (settingsChanged)
+            {
+                settingsChanged = false;
+                foreach (var pair in entries)
+                {
+                    if (observed[pair.Key] == pair.Value.Value) continue;
+                    observed[pair.Key] = pair.Value.Value;
+                    pending.Add(pair.Key);
+                }
+                foreach (var pair in hoods)
+                {
+                    if (observedHoods[pair.Key] == pair.Value.Value) continue;
+                    observedHoods[pair.Key] = pair.Value.Value;
+                    pending.Add(pair.Key);
+                }
+                foreach (var pair in heads)
+                {
+                    if (observedHeads[pair.Key] == pair.Value.Value) continue;
+                    observedHeads[pair.Key] = pair.Value.Value;
+                    pending.Add(pair.Key);
+                }
+                foreach (var pair in beards)
+                {
+                    if (observedBeards[pair.Key] == pair.Value.Value) continue;
+                    observedBeards[pair.Key] = pair.Value.Value;
+                    pending.Add(pair.Key);
+                }
+            }
+            if (pending.Count == 0 || Time.unscaledTime < nextRefresh) return;
+            nextRefresh = Time.unscaledTime + 0.1f;
+            foreach (string prefab in pending)
+            {
+                MonsterHelmets.InvalidateTrophy(prefab);
+                revisions[prefab] = Revision(prefab) + 1;
+            }
+            pending.Clear();
+        }
+
+        internal static void Pose(MobLook look, out Vector3 position, out Quaternion rotation, out float scale)
+        {
+            TrophyFit fit = Current(look.Prefab);
+            float multiplier = fit[0] / 100f;
+            var correction = Quaternion.Euler(fit[4], fit[5], fit[6]);
+            position = Anchor + correction * ((look.HelmetPosition - Anchor) * multiplier) +
+                new Vector3(fit[1], fit[2], fit[3]) * 0.01f;
+            rotation = correction * new Quaternion(look.HelmetRotation[0], look.HelmetRotation[1],
+                look.HelmetRotation[2], look.HelmetRotation[3]);
+            scale = look.HelmetScale * multiplier;
+        }
+
+        internal static void Stop()
+        {
+            foreach (var entry in entries.Values) entry.SettingChanged -= Changed;
+            foreach (var hood in hoods.Values) hood.SettingChanged -= Changed;
+            foreach (var head in heads.Values) head.SettingChanged -= Changed;
+            foreach (var beard in beards.Values) beard.SettingChanged -= Changed;
+            entries.Clear();
+            hoods.Clear();
+            heads.Clear();
+            beards.Clear();
+            observed.Clear();
+            observedHoods.Clear();
+            observedHeads.Clear();
+            observedBeards.Clear();
+            revisions.Clear();
+            pending.Clear();
+            previewPrefab = null;
+            preview = null;
+            config = null;
+            settingsChanged = false;
+            nextRefresh = 0;
+        }
     }
 }

@@ -1,53 +1,5 @@
-using System;
-
 namespace JallaFen
 {
-    /// <summary>Keeps a thrown spear's look in step with its projectile visual.</summary>
-    [HarmonyLib.HarmonyPatch(typeof(Projectile), "UpdateVisual")]
-    internal static class SpearVisualPatch
-    {
-        [HarmonyLib.HarmonyPostfix]
-        static void Postfix(Projectile __instance)
-        {
-            long work = DebugLog.Begin();
-            try { WorldVisuals.RefreshProjectile(__instance); }
-            catch (Exception exception) { Plugin.WarnOnce("Spear appearance", exception); }
-            finally { DebugLog.End(DebugLog.Hook.Spears, work); }
-        }
-    }
-
-    /// <summary>Refreshes a drop's appearance after it loads its item.</summary>
-    [HarmonyLib.HarmonyPatch(typeof(ItemDrop), "Load", new Type[0])]
-    internal static class DropLoadPatch
-    {
-        [HarmonyLib.HarmonyPostfix]
-        static void Postfix(ItemDrop __instance)
-        {
-            try { WorldVisuals.RefreshDrop(__instance); }
-            catch (Exception exception) { Plugin.WarnOnce("Dropped appearance", exception); }
-        }
-    }
-
-    /// <summary>Refreshes a drop's appearance when it starts.</summary>
-    [HarmonyLib.HarmonyPatch(typeof(ItemDrop), "Start")]
-    internal static class DropStartPatch
-    {
-        [HarmonyLib.HarmonyPostfix]
-        static void Postfix(ItemDrop __instance)
-        {
-            try { WorldVisuals.RefreshDrop(__instance); }
-            catch (Exception exception) { Plugin.WarnOnce("Dropped appearance", exception); }
-        }
-    }
-
-    /// <summary>Forgets a drop when it is destroyed.</summary>
-    [HarmonyLib.HarmonyPatch(typeof(ItemDrop), "OnDestroy")]
-    internal static class DropDestroyPatch
-    {
-        [HarmonyLib.HarmonyPrefix]
-        static void Prefix(ItemDrop __instance) { WorldVisuals.Forget(__instance); }
-    }
-
     internal enum Feature
     {
         Core,
