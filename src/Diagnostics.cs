@@ -707,7 +707,7 @@ namespace JallaFen
         // The item in your right or left hand, or null when there is none.
         private static ItemDrop.ItemData HandItem(Player player, bool right)
         {
-            return right ? ((Humanoid)player).RightItem : ((Humanoid)player).LeftItem;
+            return right ? player.RightItem : player.LeftItem;
         }
 
         // How an item's name currently reads.

@@ -65,14 +65,14 @@ namespace JallaFen
         private static int wokeFrame = -1;
         private static string boxText = "";
 
-        internal static bool IsOpen => (bool)root;
+        internal static bool IsOpen => root;
         internal static ItemDrop.ItemData Target => original;
         internal static ItemDrop.ItemData LastTarget { get; private set; }
         internal static CollectedAppearance Selected => appearance.Current;
-        internal static bool CanApplySelected => (bool)apply && apply.interactable;
+        internal static bool CanApplySelected => apply && apply.interactable;
         internal static CollectedAppearance SelectedParticles => particles.Look(original, appearance.Current);
         internal static VanillaUiSkin Skin => skin;
-        internal static bool CoversPointer(Vector2 position) => (bool)windowDrag && windowDrag.Contains(position) || CollectionWindow.CoversPointer(position);
+        internal static bool CoversPointer(Vector2 position) => windowDrag && windowDrag.Contains(position) || CollectionWindow.CoversPointer(position);
 
         internal static void Tick()
         {
@@ -185,7 +185,7 @@ namespace JallaFen
             focus?.Claim();
         }
 
-        private static bool Dragging() => (bool)InventoryGui.instance
+        private static bool Dragging() => InventoryGui.instance
             && Native.DragItem.Invoke(InventoryGui.instance) != null;
 
         // The newest page owns input.
