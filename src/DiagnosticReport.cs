@@ -17,7 +17,7 @@ namespace JallaFen
                                      string filter = "")
         {
             StringBuilder report = new StringBuilder();
-            report.AppendLine("JallaFen 1.0.1 [release]");
+            report.AppendLine("JallaFen " + Plugin.Version + " [" + Plugin.BuildTag + "]");
             report.AppendLine("Definition inspection only; rendering, " +
                               "gameplay and multiplayer checks require a live " +
                               "test.");

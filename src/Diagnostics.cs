@@ -209,7 +209,7 @@ namespace JallaFen
         internal static List<string> Dump()
         {
             List<string> lines = new List<string>();
-            lines.Add("JallaFen 1.0.1 [release]");
+            lines.Add("JallaFen " + Plugin.Version + " [" + Plugin.BuildTag + "]");
             lines.Add(FeatureSummary());
             if (Plugin.Instance != null)
             {
@@ -341,8 +341,8 @@ namespace JallaFen
 
         private static ConfigEntry<bool> WindowSetting(string name)
         {
-            if (string.Equals(name, WindowSettings[0], StringComparison.OrdinalIgnoreCase)) return Plugin.OneCollection;
-            if (string.Equals(name, WindowSettings[1], StringComparison.OrdinalIgnoreCase)) return Plugin.DonorParticles;
+            if (string.Equals(name, OneCollectionSetting, StringComparison.OrdinalIgnoreCase)) return Plugin.OneCollection;
+            if (string.Equals(name, DonorParticlesSetting, StringComparison.OrdinalIgnoreCase)) return Plugin.DonorParticles;
             if (string.Equals(name, ShowLockedSetting, StringComparison.OrdinalIgnoreCase)) return Plugin.ShowLocked;
             return null;
         }
@@ -842,7 +842,7 @@ namespace JallaFen
             if (dropped > 0)
             {
                 args.Context.AddString(dropped + " looks did not fit: the unlock list is full ("
-                    + 8192 + " looks). jallafen lock cheated clears it.");
+                    + AppearanceJournal.MaxEntries + " looks). jallafen lock cheated clears it.");
             }
         }
 
@@ -884,7 +884,7 @@ namespace JallaFen
             if (remembered > 0)
             {
                 args.Context.AddString(remembered + " of them could not be remembered (the list is full at "
-                    + 8192 + " looks): gear wearing those can add them back to your collection.");
+                    + AppearanceJournal.MaxEntries + " looks): gear wearing those can add them back to your collection.");
             }
         }
 
