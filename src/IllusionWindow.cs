@@ -582,7 +582,7 @@ namespace JallaFen
             Place((RectTransform)iconScope.transform, body, 111, -bottom - 18, 204, 26);
             Place((RectTransform)undo.transform, body, 0, -bottom - 58, 208, 32);
             Place((RectTransform)feedback.transform, body, 0, -bottom - 100, 426, 36);
-            Place((RectTransform)apply.transform, body, 0, -bottom - 144, 426, NoLookRow);
+            Place((RectTransform)apply.transform, body, 0, -bottom - 144, 426, 40);
             Place((RectTransform)remove.transform, body, 0, -bottom - 186, 200, 28);
             if (fittingPage == null)
                 windowDrag.Resize(new Vector2(480, WindowHeight(showParticles, showRemove, showNoLook)));
