@@ -374,9 +374,9 @@ namespace JallaFen
                 foreach (string name in WindowSettings) Show(args, name);
                 return;
             }
-            string name2 = args[2].ToLowerInvariant();
-            bool preferenceSetting = name2 == DonorIconsSetting || name2 == ShowLockedSetting || name2 == ShowEnemyGearSetting;
-            bool known = preferenceSetting || WindowSetting(name2) != null;
+            string settingName = args[2].ToLowerInvariant();
+            bool preferenceSetting = settingName == DonorIconsSetting || settingName == ShowLockedSetting || settingName == ShowEnemyGearSetting;
+            bool known = preferenceSetting || WindowSetting(settingName) != null;
             bool on = args.Length == 4 && string.Equals(args[3], "on", StringComparison.OrdinalIgnoreCase);
             if (!known || args.Length > 4 || (args.Length == 4 && !on
                 && !string.Equals(args[3], "off", StringComparison.OrdinalIgnoreCase)))
@@ -386,15 +386,15 @@ namespace JallaFen
             }
             if (args.Length == 4)
             {
-                if (WindowSetting(name2) != null) WindowSetting(name2).Value = on;
-                else if (!(name2 == DonorIconsSetting ? UiPreferences.SetDonorIcons(on) : UiPreferences.SetShowEnemyGear(on)))
+                if (WindowSetting(settingName) != null) WindowSetting(settingName).Value = on;
+                else if (!(settingName == DonorIconsSetting ? UiPreferences.SetDonorIcons(on) : UiPreferences.SetShowEnemyGear(on)))
                 {
-                    args.Context.AddString("Could not save the " + (name2 == DonorIconsSetting ? "Use donor icons" : name2 == ShowLockedSetting ? "Show locked" : "Show Enemy Gear") + " preference. See BepInEx/LogOutput.log.");
+                    args.Context.AddString("Could not save the " + (settingName == DonorIconsSetting ? "Use donor icons" : settingName == ShowLockedSetting ? "Show locked" : "Show Enemy Gear") + " preference. See BepInEx/LogOutput.log.");
                 }
-                else if (name2 == DonorIconsSetting) IllusionWindow.Refresh();
+                else if (settingName == DonorIconsSetting) IllusionWindow.Refresh();
                 else CollectionWindow.Refresh();
             }
-            Show(args, name2);
+            Show(args, settingName);
         }
 
         private static void Show(Terminal.ConsoleEventArgs args, string name)
@@ -458,8 +458,8 @@ namespace JallaFen
                 }
                 return;
             }
-            string name2 = args[2].ToLowerInvariant();
-            ConfigEntryBase setting = AppearanceSetting(name2);
+            string settingName = args[2].ToLowerInvariant();
+            ConfigEntryBase setting = AppearanceSetting(settingName);
             if (setting == null || args.Length > 4)
             {
                 args.Context.AddString("Usage: jallafen appearance "
@@ -471,12 +471,12 @@ namespace JallaFen
                 object value = ParseChoice(setting, args[3]);
                 if (value == null)
                 {
-                    args.Context.AddString("Usage: jallafen appearance " + name2 + " [" + Choices(setting) + "]");
+                    args.Context.AddString("Usage: jallafen appearance " + settingName + " [" + Choices(setting) + "]");
                     return;
                 }
                 setting.BoxedValue = value;
             }
-            ShowAppearance(args, name2);
+            ShowAppearance(args, settingName);
         }
 
         private static readonly string[] AppearanceNames =
@@ -865,8 +865,8 @@ namespace JallaFen
                 prefab = prefab ?? args[2];
             }
             int forgotten;
-            int remembered;
-            if (!AppearanceCollection.Revoke(player, prefab, out forgotten, out remembered))
+            int unremembered;
+            if (!AppearanceCollection.Revoke(player, prefab, out forgotten, out unremembered))
             {
                 args.Context.AddString("The looks added or taken away by jallafen unlock and lock could not be read, so nothing was changed. See BepInEx/LogOutput.log.");
                 return;
@@ -881,9 +881,9 @@ namespace JallaFen
             args.Context.AddString("Locked " + forgotten + (forgotten == 1 ? " look" : " looks")
                 + " added by jallafen unlock" + (everything ? "" : " for " + Label(prefab))
                 + ". Looks you collected yourself stay. Gear wearing one of these looks keeps it, but it won't be added to your collection.");
-            if (remembered > 0)
+            if (unremembered > 0)
             {
-                args.Context.AddString(remembered + " of them could not be remembered (the list is full at "
+                args.Context.AddString(unremembered + " of them could not be remembered (the list is full at "
                     + AppearanceJournal.MaxEntries + " looks): gear wearing those can add them back to your collection.");
             }
         }
