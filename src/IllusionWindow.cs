@@ -89,12 +89,12 @@ namespace JallaFen
             bool intendsRemove = remove && !intendsOpen;
             bool padOpen = !typing && (ControllerPressed(Plugin.OpenButton.Value) || openOnWake && wokeFrame == Time.frameCount);
             openOnWake = false;
-            bool padRemoveSpent = !typing && !padOpen && ZInput.IsExclusiveGamepadActive() && wokeFrame != Time.frameCount && ControllerPressed(Plugin.RemoveButton.Value);
+            bool padRemove = !typing && !padOpen && ZInput.IsExclusiveGamepadActive() && wokeFrame != Time.frameCount && ControllerPressed(Plugin.RemoveButton.Value);
             bool intendsOpenPad = intendsOpen || padOpen;
-            bool intendsRemovePad = intendsRemove || padRemoveSpent;
+            bool intendsRemovePad = intendsRemove || padRemove;
             if (!IsOpen && !intendsOpenPad && !intendsRemovePad) return;
             if (padOpen) ControllerInput.Consume(Plugin.OpenButton.Value);
-            if (padRemoveSpent) ControllerInput.Consume(Plugin.RemoveButton.Value);
+            if (padRemove) ControllerInput.Consume(Plugin.RemoveButton.Value);
             bool allowed;
             string denied;
             try { allowed = UiSafety.Allowed(out denied); }
@@ -299,8 +299,8 @@ namespace JallaFen
             nameField = NameField(body, 7, -110, 244);
             resetName = ButtonAt("Reset name", body, "Reset", 171, -110, 76, 32, ResetName, 15);
             originalType = Label("Target type", body, "", 47, -141, 324, 24, 13);
-            if (ColorUtility.TryParseHtmlString("#A6A6A6", out Color subtitle))
-                originalType.color = subtitle;
+            if (ColorUtility.TryParseHtmlString("#A6A6A6", out Color subtitleColor))
+                originalType.color = subtitleColor;
             lookName = Choice(body, "Look’s name", 149, -141, SetLookName, fontSize: 13, width: 120);
             Label("Appearance heading", body, "Appearance", -100, -184, 226, 26, 18, true,
                 TextAlignmentOptions.Left);
@@ -458,18 +458,18 @@ namespace JallaFen
             if (fittingPage != null && !CanFitTrophy()) { CloseFitPage(); return; }
             CollectedAppearance nativeLook = AppearanceCollection.NativeLook(original);
             CollectedAppearance selectedAppearance = appearance.Current;
-            bool noChoiceAvailable = CanHide(original);
-            if (!noChoiceAvailable) hideLook = false;
+            bool noLookAvailable = CanHide(original);
+            if (!noLookAvailable) hideLook = false;
             if (hideLook) CollectionWindow.CloseParticles();
             if (original != null) LastTarget = original;
             originalCell.Bind(original, AppearanceCollection.Icon(nativeLook));
             GearKind gear = original == null ? GearKind.Unsupported : Classification.Of(original).Kind;
             string saved = null;
-            string taken = "";
+            string renameReason = "";
             bool dueReset = false;
             NameChoice naming = original == null ? NameChoice.Own
                 : ItemNames.Choice(original, out saved, out dueReset);
-            bool renameable = original != null && ItemNames.CanName(original, out taken);
+            bool renameable = original != null && ItemNames.CanName(original, out renameReason);
             if (!nameField.isFocused)
                 nameField.text = boxText = naming == NameChoice.Text ? saved ?? "" : "";
             nameField.placeholder.GetComponent<TMP_Text>().text =
@@ -494,7 +494,7 @@ namespace JallaFen
             var chosenParticles = SelectedParticles;
             var particlePreview = particles.SlotLook(nativeLook);
             particleCell.BindLook(particlePreview, dimmed: particles.Dimmed(nativeLook), render: true, kind: gear);
-            if (ParticleEffects.Describe(Player.m_localPlayer, particlePreview, out var preview, out var defaultPreview)) particleCell.Describe(preview, defaultPreview);
+            if (ParticleEffects.Describe(Player.m_localPlayer, particlePreview, out var style, out var description)) particleCell.Describe(style, description);
             particleName.text = particles.Hidden ? "No particles"
                 : chosenParticles == null ? "Choose an effect"
                 : particles.Automatic ? "Appearance particles"
@@ -526,8 +526,8 @@ namespace JallaFen
             undo.interactable = CosmeticChanges.CanUndo(out string undoState);
             undoLabel.text = CosmeticChanges.UndoLabel();
             settingChoices = false;
-            bool valid = hideLook ? Illusions.CanApplyNoLook(original, out string noBlock)
-                : Illusions.CanApplyAppearance(original, selectedAppearance, particles.Mode, out noBlock, particles.Source);
+            bool valid = hideLook ? Illusions.CanApplyNoLook(original, out string applyReason)
+                : Illusions.CanApplyAppearance(original, selectedAppearance, particles.Mode, out applyReason, particles.Source);
             bool changed = valid && (hideLook ? !Illusions.Hidden(original)
                 : Illusions.AppearanceChanged(original, selectedAppearance, particles.Mode, particles.Source));
             apply.interactable = changed && selectionError.Length == 0;
@@ -542,14 +542,14 @@ namespace JallaFen
                 : selectionError.Length > 0 ? selectionError
                 : message.Length > 0 ? message
                 : dueReset ? "This item’s saved name can’t be read; a new name replaces it."
-                : original != null && !renameable ? taken
-                : !valid ? noBlock
+                : original != null && !renameable ? renameReason
+                : !valid ? applyReason
                 : upgradeReset ? "Upgrading this item will reset its look and name. See BepInEx/LogOutput.log."
                 : !changed ? "No changes to apply." : "";
             feedback.color = !editing && selectionError.Length > 0
                 ? new Color(1, .68f, .58f) : feedbackColor;
             Layout(ParticleChoices(selectedAppearance), Illusions.Owns(original) && Illusions.Raw(original).Length > 0,
-                noChoiceAvailable);
+                noLookAvailable);
             journalRevision = AppearanceCollection.Revision(Player.m_localPlayer);
             visualRevision = Plugin.VisualRevision;
             changeRevision = CosmeticChanges.Revision;
