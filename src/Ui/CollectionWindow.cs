@@ -136,8 +136,8 @@ static class CollectionWindow
             root.SetActive(false);
             RectTransform rect = (RectTransform)root.transform;
             rect.SetParent(InventoryGui.instance.m_inventoryRoot, false);
-            Vector3 w = grid.m_gridRoot.lossyScale, p = rect.parent.lossyScale;
-            rect.localScale = new Vector3(w.x / p.x, w.y / p.y, 1f);
+            Vector3 gridScale = grid.m_gridRoot.lossyScale, parentScale = rect.parent.lossyScale;
+            rect.localScale = new Vector3(gridScale.x / parentScale.x, gridScale.y / parentScale.y, 1f);
             rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(.5f, .5f);
             rect.sizeDelta = new Vector2(panelWidth, panelHeight);
             IllusionWindow.Skin.Panel(root.GetComponent<Image>());
