@@ -285,11 +285,10 @@ namespace JallaFen
             panel.sizeDelta = new Vector2(480f, WindowHeight(showParticles, showRemove, showNoLook));
             skin.Panel(root.GetComponent<Image>());
             windowDrag = Header(panel, "Apply Illusion", 480f, Close);
-            RectTransform body = panel;
 
             // Add everything hidden and reveal once every cell is populated and laid out.
             mainPage = new GameObject("Apply page", typeof(RectTransform));
-            body = (RectTransform)mainPage.transform;
+            RectTransform body = (RectTransform)mainPage.transform;
             body.SetParent(panel, false);
             body.anchorMin = Vector2.zero; body.anchorMax = Vector2.one; body.sizeDelta = Vector2.zero;
             Label("Target heading", body, "Your item", 0, -68, 426, 26, 18, true, TextAlignmentOptions.Left);

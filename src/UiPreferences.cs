@@ -31,8 +31,7 @@ namespace JallaFen
         internal static bool SetShowEnemyGear(bool show)
         {
             if(ShowEnemyGear==show)return true;
-            var previous=ShowEnemyGear;
-            if(!Save(ShowEnemyGearKey,show,previous,"Save enemy-gear preference"))return false;
+            if(!Save(ShowEnemyGearKey,show,ShowEnemyGear,"Save enemy-gear preference"))return false;
             ShowEnemyGear=show;
             return true;
         }
