@@ -332,9 +332,9 @@ namespace JallaFen
                 granted = true;
             }
             if (granted || !revoked) return granted;
-            foreach (CollectedAppearance now in state.Revoked.Entries)
-                if (CompanionOf(now.Prefab) == look.Prefab
-                    && look.Equals(Normalize(new CollectedAppearance(look.Prefab, 0, now.Quality))))
+            foreach (CollectedAppearance revokedLook in state.Revoked.Entries)
+                if (CompanionOf(revokedLook.Prefab) == look.Prefab
+                    && look.Equals(Normalize(new CollectedAppearance(look.Prefab, 0, revokedLook.Quality))))
                     return true;
             return false;
         }
@@ -603,9 +603,9 @@ namespace JallaFen
             var seen = new HashSet<CollectedAppearance>();
             var candidates = new List<CollectedAppearance>(Owned(state));
             candidates.AddRange(UnlockedLooks(player));
-            foreach (CollectedAppearance looked in candidates)
+            foreach (CollectedAppearance candidate in candidates)
             {
-                CollectedAppearance look = Normalize(looked);
+                CollectedAppearance look = Normalize(candidate);
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(look.Prefab);
                 if (!prefab || !seen.Add(look) || !Fits(target, prefab)) continue;
                 result.Add(look);
