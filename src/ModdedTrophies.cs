@@ -16,16 +16,16 @@ namespace JallaFen
                 if (!prefab || AppearanceOrder.IsVanilla(prefab.name)) continue;
                 try
                 {
-                    MobLook reviewed;
-                    if (MobLooks.TryGet(prefab.name, out reviewed))
+                    MobLook existing;
+                    if (MobLooks.TryGet(prefab.name, out existing))
                     {
-                        if (reviewed.Modded) TrophyFits.BindLook(reviewed);
+                        if (existing.Modded) TrophyFits.BindLook(existing);
                         continue;
                     }
                     ItemDrop drop = prefab.GetComponent<ItemDrop>();
-                    ItemDrop.ItemData.SharedData item = drop != null && drop.m_itemData != null
+                    ItemDrop.ItemData.SharedData shared = drop != null && drop.m_itemData != null
                         ? drop.m_itemData.m_shared : null;
-                    if (item == null || item.m_itemType != ItemDrop.ItemData.ItemType.Trophy) continue;
+                    if (shared == null || shared.m_itemType != ItemDrop.ItemData.ItemType.Trophy) continue;
                     // A name that cannot be a config key fails here and is skipped.
                     new ConfigDefinition("Trophy fitting", prefab.name);
                     Transform attach = prefab.transform.Find("attach");
@@ -38,7 +38,7 @@ namespace JallaFen
                         continue;
                     Quaternion pose = attach.localRotation;
                     string name = Localization.instance == null
-                        ? item.m_name : Localization.instance.Localize(item.m_name);
+                        ? shared.m_name : Localization.instance.Localize(shared.m_name);
                     if (string.IsNullOrEmpty(name)) name = prefab.name;
                     MobLook look = new MobLook(prefab.name, name, 0, position,
                         new[] { pose.x, pose.y, pose.z, pose.w }, scale, true, attach.name)
