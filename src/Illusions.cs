@@ -25,14 +25,13 @@ namespace JallaFen
             donor = ObjectDB.instance.GetItemPrefab(appearance.Donor);
             if (!original || !donor || original.name != appearance.Original) return false;
             if (appearance.Hidden && !CanHide(Classification.Of(original).Kind)) { donor = null; return false; }
-            string reason;
-            if (donor.GetComponent<ItemDrop>()?.m_itemData == null || !Classification.PairPrefabs(original, donor, out reason, true)) { donor = null; return false; }
+            if (donor.GetComponent<ItemDrop>()?.m_itemData == null || !Classification.PairPrefabs(original, donor, out _, true)) { donor = null; return false; }
             return true;
         }
 
         internal static bool Owns(ItemDrop.ItemData item)
         {
-            return Player.m_localPlayer && item != null && ((Humanoid)Player.m_localPlayer).GetInventory().ContainsItem(item);
+            return Player.m_localPlayer && item != null && Player.m_localPlayer.GetInventory().ContainsItem(item);
         }
 
         // Apply changes one item's rendering only — never its stats, name or durability.
@@ -56,7 +55,7 @@ namespace JallaFen
         private static bool CanRender(ItemDrop.ItemData source, out string reason)
         {
             GameObject prefab = source.m_dropPrefab;
-            if (TryResolve(Raw(source), prefab.name.GetStableHashCode(), out Appearance current, out GameObject donor)) prefab = donor;
+            if (TryResolve(Raw(source), prefab.name.GetStableHashCode(), out _, out GameObject donor)) prefab = donor;
             if (!VisualCapabilities.Equipment(prefab, Classification.Of(prefab).Kind)) { reason = "This appearance is unavailable."; return false; }
             reason = "";
             return true;
@@ -89,10 +88,10 @@ namespace JallaFen
             if (look == null) { reason = "Choose an appearance."; return false; }
             if (!look.Valid) { reason = "This appearance is unavailable."; return false; }
             if (particles < ItemParticleMode.Donor || particles > ItemParticleMode.Selected) { reason = "Choose a particle option."; return false; }
-            CollectedAppearance original0 = AppearanceCollection.NativeLook(original);
+            CollectedAppearance nativeLook = AppearanceCollection.NativeLook(original);
             bool changed = TryResolve(Raw(original), original.m_dropPrefab.name.GetStableHashCode(), out Appearance resolved, out _)
                 && look.Equals(AppearanceCollection.Normalize(new CollectedAppearance(resolved.Donor, resolved.Variant, resolved.Quality)));
-            if (!look.Equals(original0) && !AppearanceCollection.Contains(Player.m_localPlayer, look))
+            if (!look.Equals(nativeLook) && !AppearanceCollection.Contains(Player.m_localPlayer, look))
             {
                 reason = !AppearanceCollection.AllReadable(Player.m_localPlayer) ? "Saved appearances could not be read. See BepInEx/LogOutput.log."
                     : changed ? "This look is no longer in your collection. The item keeps it until you change it."
@@ -202,7 +201,7 @@ namespace JallaFen
 
         internal static void NotifyChanged(bool equipment = true)
         {
-            try { Native.InventoryChanged.Invoke(((Humanoid)Player.m_localPlayer).GetInventory(), new object[] { false, false }); }
+            try { Native.InventoryChanged.Invoke(Player.m_localPlayer.GetInventory(), new object[] { false, false }); }
             catch (Exception exception) { Plugin.WarnOnce("Inventory refresh", exception); }
             if (!equipment) return;
             try { var player = Player.m_localPlayer; var vis = player.GetComponent<VisEquipment>();
