@@ -19,7 +19,7 @@ namespace JallaFen
             Rotation = rotation;
             Offset = offset;
             Original = original;
-            HeldLike = Array.Exists(families, FamilyRules.Staff) ? "StaffFireball" : null;
+            HeldLike = Array.Exists(families, FamilyRules.Staff) ? MobLooks.EmbersStaff : null;
         }
 
         internal MobLook(string prefab, string name, string source, int stage, string[] unlocks,

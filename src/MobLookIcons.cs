@@ -183,7 +183,7 @@ namespace JallaFen
 
         internal static string CacheRoot => Path.Combine(BepInEx.Paths.CachePath, "JallaFen", "icons");
 
-        private static string CacheLabel => IconDiskCache.Label(Version.CurrentVersion.ToRawString(), "1.0.1", "release", RenderVersion);
+        private static string CacheLabel => IconDiskCache.Label(Version.CurrentVersion.ToRawString(), Plugin.Version, Plugin.BuildTag, RenderVersion);
         internal static string CacheFolder => Path.Combine(CacheRoot, CacheLabel);
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace JallaFen
             // (names, local transforms, what the renderers draw, and the body every skinned renderer is
             // driven by) - and nobody has to hand-edit a table when somebody adds a mob.
             return IconDiskCache.Key(look.Prefab, layout, RenderVersion, Version.CurrentVersion.ToRawString(),
-                "1.0.1", "release", Setup, linear, graphics,
+                Plugin.Version, Plugin.BuildTag, Setup, linear, graphics,
                 Mix(ModelSignature(source), look.Rotation));
         }
 
@@ -260,7 +260,7 @@ namespace JallaFen
 
         private static ulong ModelSignature(Transform source)
         {
-            ulong h = 0xcbf29ce484222325UL;
+            ulong h = IconDiskCache.HashStart;
             foreach (var t in source.GetComponentsInChildren<Transform>(true))
             {
                 h = IconDiskCache.Mix(IconDiskCache.Mix(h, t.name), t.gameObject.activeSelf ? 1 : 0);

@@ -339,7 +339,7 @@ namespace JallaFen
             Weapon("Axe2h_JotunWarrior", "Jotun battleaxe", "Jotun warrior", 8, By("TrophyJotunWarrior"), Fits(GearKind.Axe2H));
             Weapon("Axe1h_JotunWarrior", "Jotun axe", "Jotun warrior", 8, By("TrophyJotunWarrior"), Fits(GearKind.Axe1H), "attach", new Vector3(0f, 0f, 180f));
 
-            Recolors("FW_", "Fallen Warrior",
+            Recolors("FW_", FallenWarrior,
                 "ArmorBronzeChest", "ArmorBronzeLegs", "HelmetBronze",
                 "AxeBronze", "ArmorFenringChest", "ArmorFenringLegs",
                 "CapeWolf", "KnifeSkollAndHati", "ArmorMageChest_Ashlands",
