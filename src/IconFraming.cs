@@ -73,8 +73,8 @@ namespace JallaFen
             int flat = front == 0 ? 1 : 0;
             int tall = front == 2 ? 1 : 2;
             int up0 = high[tall] - low[tall] > high[flat] - low[flat] ? tall : flat;
-            Vector3 faceAxis = Axis(front, (float)(front == 2 || high[front] >= -low[front] ? 1 : -1));
-            Vector3 up1 = Axis(up0, (float)(high[up0] + low[up0] >= 0 ? 1 : -1));
+            Vector3 faceAxis = Axis(front, front == 2 || high[front] >= -low[front] ? 1 : -1);
+            Vector3 up1 = Axis(up0, high[up0] + low[up0] >= 0 ? 1 : -1);
             if (layout == IconLayout.Bow)
             {
                 right = (faceAxis - up1) * Diagonal; up = (faceAxis + up1) * Diagonal;
@@ -144,10 +144,10 @@ namespace JallaFen
                     float red = 0, green = 0, blue = 0, alpha = 0;
                     for (int sy = Math.Max(0, (int)Math.Floor(sy0)); sy < Math.Min(height, (int)Math.Ceiling(sy1)); ++sy)
                     {
-                        float wy = Math.Min(sy1, sy + 1f) - Math.Max(sy0, (float)sy);
+                        float wy = Math.Min(sy1, sy + 1f) - Math.Max(sy0, sy);
                         for (int sx = Math.Max(0, (int)Math.Floor(sx0)); sx < Math.Min(width, (int)Math.Ceiling(sx1)); ++sx)
                         {
-                            float weight = wy * (Math.Min(sx1, sx + 1f) - Math.Max(sx0, (float)sx));
+                            float weight = wy * (Math.Min(sx1, sx + 1f) - Math.Max(sx0, sx));
                             int index = (sy * width + sx) * 4;
                             red += source[index] * weight; green += source[index + 1] * weight; blue += source[index + 2] * weight; alpha += source[index + 3] * weight;
                         }

@@ -274,7 +274,7 @@ namespace JallaFen
                 var filter = renderer is SkinnedMeshRenderer ? null : renderer.GetComponent<MeshFilter>();
                 var mesh = renderer is SkinnedMeshRenderer skin ? skin.sharedMesh
                     : filter ? filter.sharedMesh : null;
-                h = IconDiskCache.Mix(h, mesh ? mesh.name : (string)null);
+                h = IconDiskCache.Mix(h, mesh ? mesh.name : null);
                 if (mesh)
                 {
                     h = Mix(Mix(IconDiskCache.Mix(IconDiskCache.Mix(h,
@@ -405,7 +405,7 @@ namespace JallaFen
                 holder.SetActive(false);
                 holder.transform.SetParent(stage.transform, false);
 
-                var model = Object.Instantiate(((Component)source).gameObject, holder.transform, false);
+                var model = Object.Instantiate(source.gameObject, holder.transform, false);
                 model.SetActive(true);
 
                 // The look's own rotation, and then the model's "equiped" child shown.

@@ -423,8 +423,7 @@ namespace JallaFen
 
             // The pop's labels and blocks move to the instruction that replaces it.
             var original = output[pop];
-            var caller = new CodeInstruction(OpCodes.Ldarg_0) { labels = original.labels, blocks = original.blocks };
-            output[pop] = caller;
+            output[pop] = new CodeInstruction(OpCodes.Ldarg_0) { labels = original.labels, blocks = original.blocks };
             output.Insert(pop + 1, new CodeInstruction(OpCodes.Call,
                 AccessTools.Method(typeof(ProjectileLooks), nameof(Exploded))));
             return output;
