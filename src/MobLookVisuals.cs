@@ -9,7 +9,7 @@ namespace JallaFen
     internal static class MobLookVisuals
     {
         private static int revision = -1;
-        private static readonly Dictionary<string, float> longest =
+        private static readonly Dictionary<string, float> measures =
             new Dictionary<string, float>(StringComparer.Ordinal);
         private static readonly Dictionary<string, float> fits =
             new Dictionary<string, float>(StringComparer.Ordinal);
@@ -43,7 +43,7 @@ namespace JallaFen
             if (revision != Plugin.VisualRevision)
             {
                 revision = Plugin.VisualRevision;
-                longest.Clear(); fits.Clear(); slides.Clear();
+                measures.Clear(); fits.Clear(); slides.Clear();
             }
             string key = donor.name + ":" + original.name;
             float cached;
@@ -54,26 +54,26 @@ namespace JallaFen
                 if (!(MobLooks.Tolerant(kind) || kind == GearKind.Crossbow) &&
                     MobLooks.LengthReference(look, kind) == null)
                 {
-                    float fit = Reach(original.name);
-                    GearKind self;
+                    float target = Reach(original.name);
+                    GearKind reference;
                     float guard = kind == GearKind.Sword1H || kind == GearKind.Sword2H
                         ? look.Guard : 0f;
-                    if (MobLooks.LongestReference(look, kind, out self) && LongestReach(self) > 0f)
+                    if (MobLooks.LongestReference(look, kind, out reference) && LongestReach(reference) > 0f)
                     {
-                        scale = MobLooks.MatchScale(LookReach(donor, look), LongestReach(self));
+                        scale = MobLooks.MatchScale(LookReach(donor, look), LongestReach(reference));
                     }
-                    else if (fit <= 0f)
+                    else if (target <= 0f)
                     {
                         scale = FamilyFit(donor, look, kind);
                     }
                     else if (MobLooks.ToLongest(kind))
                     {
-                        scale = MobLooks.LongestScale(LookReach(donor, look), fit,
+                        scale = MobLooks.LongestScale(LookReach(donor, look), target,
                                                       LongestReach(kind));
                     }
                     else
                     {
-                        scale = MobLooks.MeleeScale(LookReach(donor, look), fit, guard, out slide);
+                        scale = MobLooks.MeleeScale(LookReach(donor, look), target, guard, out slide);
                     }
                 }
                 else
@@ -108,13 +108,13 @@ namespace JallaFen
         {
             string key = "reach:" + prefabName;
             float cached;
-            if (longest.TryGetValue(key, out cached)) return cached;
+            if (measures.TryGetValue(key, out cached)) return cached;
             GameObject prefab = ObjectDB.instance
                 ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
             Transform root = prefab ? (prefab.transform.Find("attach") ??
                                        prefab.transform.Find("attach_skin")) : null;
             cached = root ? Tip(root, Quaternion.identity, Vector3.zero) : 0f;
-            longest[key] = cached;
+            measures[key] = cached;
             return cached;
         }
 
@@ -122,18 +122,18 @@ namespace JallaFen
         {
             string key = "longest reach:" + family;
             float cached;
-            if (longest.TryGetValue(key, out cached)) return cached;
+            if (measures.TryGetValue(key, out cached)) return cached;
             cached = 0f;
             if (!ObjectDB.instance) return cached;
             foreach (string name in AppearanceOrder.VanillaItems())
             {
-                MobLook desire;
-                if (MobLooks.TryGet(name, out desire) || !AppearanceOrder.Craftable(name)) continue;
+                MobLook look;
+                if (MobLooks.TryGet(name, out look) || !AppearanceOrder.Craftable(name)) continue;
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
                 if (prefab && FamilyRules.SameFamily(Classification.Of(prefab).Kind, family))
                     cached = Mathf.Max(cached, Reach(name));
             }
-            longest[key] = cached;
+            measures[key] = cached;
             return cached;
         }
 
@@ -162,13 +162,13 @@ namespace JallaFen
         {
             string key = "reference:" + prefabName;
             float cached;
-            if (longest.TryGetValue(key, out cached)) return cached;
+            if (measures.TryGetValue(key, out cached)) return cached;
             GameObject prefab = ObjectDB.instance
                 ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
             Transform root = prefab
                 ? (prefab.transform.Find("attach") ?? prefab.transform.Find("attach_skin")) : null;
             cached = root ? Length(root, Quaternion.identity) : 0f;
-            longest[key] = cached;
+            measures[key] = cached;
             return cached;
         }
 
@@ -178,8 +178,8 @@ namespace JallaFen
         {
             string key = family + ":" + heldLike;
             float cached;
-            if (longest.TryGetValue(key, out cached) &&
-                longest.TryGetValue("min:" + key, out shortest)) return cached;
+            if (measures.TryGetValue(key, out cached) &&
+                measures.TryGetValue("min:" + key, out shortest)) return cached;
             cached = 0f;
             shortest = 0f;
             GearSignature held = null;
@@ -190,8 +190,8 @@ namespace JallaFen
             }
             foreach (string name in AppearanceOrder.VanillaItems())
             {
-                MobLook desire;
-                if (MobLooks.TryGet(name, out desire) || !AppearanceOrder.Craftable(name)) continue;
+                MobLook look;
+                if (MobLooks.TryGet(name, out look) || !AppearanceOrder.Craftable(name)) continue;
                 GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
                 if (!prefab) continue;
                 GearSignature signature = Classification.Of(prefab);
@@ -203,8 +203,8 @@ namespace JallaFen
                 cached = Mathf.Max(cached, length);
                 shortest = shortest > 0f ? Mathf.Min(shortest, length) : length;
             }
-            longest[key] = cached;
-            longest["min:" + key] = shortest;
+            measures[key] = cached;
+            measures["min:" + key] = shortest;
             return cached;
         }
 
@@ -277,19 +277,19 @@ namespace JallaFen
             List<string> said = new List<string>();
             foreach (GearKind family in look.Families)
             {
-                string how2 = MobLooks.Tolerant(family) || MobLooks.LengthReference(look, family) != null ? " x" +
+                string sizing = MobLooks.Tolerant(family) || MobLooks.LengthReference(look, family) != null ? " x" +
                               FamilyFit(prefab, look, family).ToString("0.###")
                     : family == GearKind.Crossbow ? " at each item's length"
-                    : MobLooks.LongestReference(look, family, out GearKind self)
-                        ? " at the longest craftable " + self +
-                          "'s reach (" + LongestReach(self).ToString("0.###") + " m), whatever the item"
+                    : MobLooks.LongestReference(look, family, out GearKind reference)
+                        ? " at the longest craftable " + reference +
+                          "'s reach (" + LongestReach(reference).ToString("0.###") + " m), whatever the item"
                     : MobLooks.ToLongest(family)
                         ? " no longer than the longest craftable one (" +
                           LongestReach(family).ToString("0.###") + " m reach), no shorter than each item"
                     : " to each item's reach (+10%" +
                       (look.Guard > 0f && (family == GearKind.Sword1H || family == GearKind.Sword2H)
                             ? ", hand up to the guard at " + look.Guard.ToString("0.###") + " m" : "") + ")";
-                said.Add(family + how2);
+                said.Add(family + sizing);
             }
             string shot = look.Projectile == null ? ""
                 : "; shoots " + look.Projectile +
