@@ -292,12 +292,12 @@ namespace JallaFen
                     {
                         continue;
                     }
-                    var source2 = material.HasProperty(MainTex) ? material.GetTexture(MainTex) : null;
+                    var texture = material.HasProperty(MainTex) ? material.GetTexture(MainTex) : null;
                     h = IconDiskCache.Mix(IconDiskCache.Mix(h, material.shader ? material.shader.name : null),
-                        source2 ? source2.name : null);
-                    if (source2)
+                        texture ? texture.name : null);
+                    if (texture)
                     {
-                        h = IconDiskCache.Mix(IconDiskCache.Mix(h, source2.width), source2.height);
+                        h = IconDiskCache.Mix(IconDiskCache.Mix(h, texture.width), texture.height);
                     }
                     foreach (var keyword in material.shaderKeywords)
                     {
@@ -496,21 +496,21 @@ namespace JallaFen
                 camera.targetTexture = null;
 
                 var displayDecode = Decode(linear);
-                var heapDecode = decoded ?? (decoded = new float[Resolution * Resolution * 4]);
+                var image = decoded ?? (decoded = new float[Resolution * Resolution * 4]);
                 for (int i = 0; i < black.Length; i++)
                 {
-                    var wash = litPixels[i];
-                    var near = displayDecode[black[i].r];
-                    var mid = displayDecode[black[i].g];
-                    var far = displayDecode[black[i].b];
-                    float difference = (displayDecode[wash.r] - near) + (displayDecode[wash.g] - mid) + (displayDecode[wash.b] - far);
-                    heapDecode[i * 4 + 0] = near;
-                    heapDecode[i * 4 + 1] = mid;
-                    heapDecode[i * 4 + 2] = far;
-                    heapDecode[i * 4 + 3] = Mathf.Clamp01(1f - difference / 3f);
+                    var lit = litPixels[i];
+                    var red = displayDecode[black[i].r];
+                    var green = displayDecode[black[i].g];
+                    var blue = displayDecode[black[i].b];
+                    float difference = (displayDecode[lit.r] - red) + (displayDecode[lit.g] - green) + (displayDecode[lit.b] - blue);
+                    image[i * 4 + 0] = red;
+                    image[i * 4 + 1] = green;
+                    image[i * 4 + 2] = blue;
+                    image[i * 4 + 3] = Mathf.Clamp01(1f - difference / 3f);
                 }
 
-                Encode(IconFraming.Fit(heapDecode, Resolution, Resolution,
+                Encode(IconFraming.Fit(image, Resolution, Resolution,
                     fitted ?? (fitted = new float[Cell * Cell * 4]), 0.02f, IconFraming.Shown(layout)), linear, iconPixels);
                 return ToSprite(iconPixels, look.Prefab);
             }
@@ -582,13 +582,13 @@ namespace JallaFen
         /// </summary>
         private static void Isolate(GameObject model)
         {
-            foreach (var mod in model.GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var behaviour in model.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                Object.DestroyImmediate(mod);
+                Object.DestroyImmediate(behaviour);
             }
-            foreach (var mod in model.GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var behaviour in model.GetComponentsInChildren<MonoBehaviour>(true))
             {
-                mod.enabled = false;
+                behaviour.enabled = false;
             }
             foreach (var collider in model.GetComponentsInChildren<Collider>(true))
             {
