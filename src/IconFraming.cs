@@ -72,25 +72,25 @@ namespace JallaFen
             for (int axis = 1; axis >= 0; axis--) if (high[axis] - low[axis] > high[front] - low[front]) front = axis;
             int flat = front == 0 ? 1 : 0;
             int tall = front == 2 ? 1 : 2;
-            int up0 = high[tall] - low[tall] > high[flat] - low[flat] ? tall : flat;
+            int upIndex = high[tall] - low[tall] > high[flat] - low[flat] ? tall : flat;
             Vector3 faceAxis = Axis(front, front == 2 || high[front] >= -low[front] ? 1 : -1);
-            Vector3 up1 = Axis(up0, high[up0] + low[up0] >= 0 ? 1 : -1);
+            Vector3 upAxis = Axis(upIndex, high[upIndex] + low[upIndex] >= 0 ? 1 : -1);
             if (layout == IconLayout.Bow)
             {
-                right = (faceAxis - up1) * Diagonal; up = (faceAxis + up1) * Diagonal;
+                right = (faceAxis - upAxis) * Diagonal; up = (faceAxis + upAxis) * Diagonal;
                 return;
             }
             double radians = Angle(layout) * Math.PI / 180.0;
             float cos = (float)Math.Cos(radians), sin = (float)Math.Sin(radians);
             if (Math.Abs(cos) < 1e-06f) cos = 0f; // 90 deg comes out of cos(pi/2) as 6e-17 and slants everything it should not
-            right = faceAxis * cos + up1 * sin;
-            up = faceAxis * sin - up1 * cos;
+            right = faceAxis * cos + upAxis * sin;
+            up = faceAxis * sin - upAxis * cos;
         }
 
         internal static void HelmetAxes(out Vector3 right, out Vector3 up)
         {
-            double y = HelmetAzimuth * Math.PI / 180.0, z = HelmetElevation * Math.PI / 180.0;
-            float rx = (float)(Math.Sin(y) * Math.Cos(z)), ry = (float)-Math.Sin(z), rz = (float)(-Math.Cos(y) * Math.Cos(z));
+            double azimuth = HelmetAzimuth * Math.PI / 180.0, elevation = HelmetElevation * Math.PI / 180.0;
+            float rx = (float)(Math.Sin(azimuth) * Math.Cos(elevation)), ry = (float)-Math.Sin(elevation), rz = (float)(-Math.Cos(azimuth) * Math.Cos(elevation));
             float ux = -ry * rx, uy = 1f - ry * ry, uz = -ry * rz;
             float nrm = (float)Math.Sqrt(ux * ux + uy * uy + uz * uz);
             ux /= nrm; uy /= nrm; uz /= nrm;

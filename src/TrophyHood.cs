@@ -55,11 +55,11 @@ namespace JallaFen
         private static Material MakeMaterial()
         {
             GameObject helmet = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("HelmetLeather") : null;
-            Transform iconAttachment = helmet ? helmet.transform.Find("attach") : null;
+            Transform attachment = helmet ? helmet.transform.Find("attach") : null;
             Material source = null;
-            if (iconAttachment)
+            if (attachment)
             {
-                foreach (var renderer in iconAttachment.GetComponentsInChildren<MeshRenderer>(true))
+                foreach (var renderer in attachment.GetComponentsInChildren<MeshRenderer>(true))
                 foreach (var candidate in renderer.sharedMaterials)
                 {
                     if (!source && candidate && candidate.shader && candidate.shader.name == "Custom/Creature")

@@ -28,26 +28,26 @@ namespace JallaFen
                 for (int j = 0; j < Sides; j++)
                 {
                     int vertex = i * Sides + j;
-                    double jumpAngle = j * Math.PI * 2.0 / Sides;
-                    positions[vertex * 3] = Rings[i, 1] * (float)Math.Cos(jumpAngle);
+                    double angle = j * Math.PI * 2.0 / Sides;
+                    positions[vertex * 3] = Rings[i, 1] * (float)Math.Cos(angle);
                     positions[vertex * 3 + 1] = Rings[i, 0];
-                    positions[vertex * 3 + 2] = Rings[i, 3] + Rings[i, 2] * (float)Math.Sin(jumpAngle);
+                    positions[vertex * 3 + 2] = Rings[i, 3] + Rings[i, 2] * (float)Math.Sin(angle);
                     texcoords[vertex * 2] = j / (float)Sides;
                     texcoords[vertex * 2 + 1] = (Rings[i, 0] + 0.145f) / 0.305f;
                 }
-            int villi = vertexCount - 2;
+            int bottom = vertexCount - 2;
             int tip = vertexCount - 1;
-            positions[villi * 3 + 1] = Rings[0, 0];
-            positions[villi * 3 + 2] = 0.005f;
+            positions[bottom * 3 + 1] = Rings[0, 0];
+            positions[bottom * 3 + 2] = 0.005f;
             positions[tip * 3 + 1] = Rings[6, 0] + 0.015f;
             positions[tip * 3 + 2] = -0.010f;
-            texcoords[villi * 2] = texcoords[tip * 2] = 0.5f;
+            texcoords[bottom * 2] = texcoords[tip * 2] = 0.5f;
             texcoords[tip * 2 + 1] = 1f;
             var indices = new List<int>();
             for (int j = 0; j < Sides; j++)
             {
                 int next = (j + 1) % Sides;
-                indices.Add(villi); indices.Add(j); indices.Add(next);
+                indices.Add(bottom); indices.Add(j); indices.Add(next);
                 for (int i = 0; i < rings - 1; i++)
                 {
                     int a = i * Sides + j, b = i * Sides + next;
