@@ -28,7 +28,7 @@ namespace JallaFen
             names.Sort(StringComparer.Ordinal);
             ulong hash = Mix(Mix(HashStart, gameBuild), names.Count);
             foreach (string name in names) hash = Mix(hash, name);
-            return ((uint)(hash ^ (hash >> LookLength))).ToString("x8");
+            return ((uint)(hash ^ (hash >> 32))).ToString("x8");
         }
 
         internal static string Label(string game, string mod, string build, int render)
