@@ -73,10 +73,10 @@ namespace JallaFen
                 }
                 if (!MobLooks.ProjectileLook(original.name, appearance.Original, out var look))
                 {
-                    if (DebugLog.On && MobLooks.TryGet(original.name, out var unwound)
-                        && unwound.Projectile != null)
+                    if (DebugLog.On && MobLooks.TryGet(original.name, out var donorLook)
+                        && donorLook.Projectile != null)
                         DebugLog.Write("projectiles", appearance.Original + " wearing " + original.name
-                            + ": its projectile is only for " + unwound.ProjectileFor + ", so"
+                            + ": its projectile is only for " + donorLook.ProjectileFor + ", so"
                             + " the shot stays Valheim's");
                     return;
                 }
@@ -85,15 +85,15 @@ namespace JallaFen
                 // one flung alongside it.
                 var shared = item.m_shared;
                 string fired = Utils.GetPrefabName(projectile.gameObject);
-                string with = Name(ammo?.m_shared?.m_attack?.m_attackProjectile);
-                if (!MobLooks.Fires(fired, with,
+                string ammoProjectile = Name(ammo?.m_shared?.m_attack?.m_attackProjectile);
+                if (!MobLooks.Fires(fired, ammoProjectile,
                         Name(shared?.m_attack?.m_attackProjectile),
                         Name(shared?.m_secondaryAttack?.m_attackProjectile)))
                 {
                     if (DebugLog.On)
                         DebugLog.Write("projectiles", appearance.Original + " (" + original.name
                             + ") made " + fired + ", not the shot's own projectile ("
-                            + (with ?? Name(shared?.m_attack?.m_attackProjectile) ?? "none") + "): left as Valheim's");
+                            + (ammoProjectile ?? Name(shared?.m_attack?.m_attackProjectile) ?? "none") + "): left as Valheim's");
                     return;
                 }
 
@@ -143,14 +143,14 @@ namespace JallaFen
             bool change = WorldVisualRules.Rereads(
                 ReferenceEquals(state.Zdo, zdo), state.SetUp, state.DataRevision != zdo.DataRevision);
             string read = change ? zdo.GetString(ProjectileKey, "") : state.Stored;
-            long reader = change ? zdo.GetLong(ThrowerKey, 0) : state.Thrower;
+            long thrower = change ? zdo.GetLong(ThrowerKey, 0) : state.Thrower;
             state.Zdo = zdo;
             state.DataRevision = zdo.DataRevision;
             if (read.Length == 0 && state.Raw == null)
             {
                 // Nothing to restore, and nothing on screen to strip.
                 state.Stored = read;
-                state.Thrower = reader;
+                state.Thrower = thrower;
                 return;
             }
 
@@ -158,11 +158,11 @@ namespace JallaFen
             // more than a few reads against the remembered state.
             bool current = state.Revision == Plugin.VisualRevision
                 && ReferenceEquals(state.LocalPlayer, Player.m_localPlayer);
-            if (read == state.Stored && reader == state.Thrower && current) return;
+            if (read == state.Stored && thrower == state.Thrower && current) return;
             state.Stored = read;
-            state.Thrower = reader;
+            state.Thrower = thrower;
             state.LocalPlayer = Player.m_localPlayer;
-            string raw = Shows(reader) ? read : "";
+            string raw = Shows(thrower) ? read : "";
             if (raw == state.Raw && state.Revision == Plugin.VisualRevision) return;
 
             if (DebugLog.On && read.Length > 0 && raw.Length == 0)
@@ -401,18 +401,18 @@ namespace JallaFen
         {
             var output = new List<CodeInstruction>(instructions);
             var field = AccessTools.Field(typeof(Projectile), "m_hitEffects");
-            var register = AccessTools.Method(typeof(EffectList), nameof(EffectList.Create));
+            var create = AccessTools.Method(typeof(EffectList), nameof(EffectList.Create));
 
             int pop = -1, hooked = 0;
             for (int i = 0; i < output.Count; i++)
             {
                 if (!output[i].LoadsField(field)) continue;
-                for (int pair = i + 1; pair < output.Count; pair++)
+                for (int next = i + 1; next < output.Count; next++)
                 {
-                    if (output[pair].LoadsField(field)) break;
-                    if (!output[pair].Calls(register)) continue;
-                    if (pair + 1 >= output.Count || output[pair + 1].opcode != OpCodes.Pop) break;
-                    pop = pair + 1; hooked++;
+                    if (output[next].LoadsField(field)) break;
+                    if (!output[next].Calls(create)) continue;
+                    if (next + 1 >= output.Count || output[next + 1].opcode != OpCodes.Pop) break;
+                    pop = next + 1; hooked++;
                     break;
                 }
             }
@@ -437,10 +437,10 @@ namespace JallaFen
         [HarmonyPostfix]
         static void Postfix(Projectile __instance, Character owner, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
         {
-            var on = DebugLog.Begin();
+            var begin = DebugLog.Begin();
             try { ProjectileLooks.Publish(__instance, owner, item, ammo); }
             catch (Exception failure) { Plugin.WarnOnce("Monster projectile publication", failure); }
-            finally { DebugLog.End(DebugLog.Hook.Projectiles, on); }
+            finally { DebugLog.End(DebugLog.Hook.Projectiles, begin); }
         }
     }
 
@@ -451,10 +451,10 @@ namespace JallaFen
         [HarmonyPostfix]
         static void Postfix(Projectile __instance)
         {
-            var on = DebugLog.Begin();
+            var begin = DebugLog.Begin();
             try { ProjectileLooks.Refresh(__instance); }
             catch (Exception failure) { Plugin.WarnOnce("Monster projectile", failure); }
-            finally { DebugLog.End(DebugLog.Hook.Projectiles, on); }
+            finally { DebugLog.End(DebugLog.Hook.Projectiles, begin); }
         }
     }
 }
