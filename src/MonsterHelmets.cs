@@ -24,7 +24,7 @@ internal static class MonsterHelmets
     {
         if (!donor || !MobLooks.TryGet(donor.name, out MobLook look) || !look.Helmet) return null;
         if (models.TryGetValue(look.Prefab, out GameObject cache) && cache) return cache;
-        if (failed.TryGetValue(look.Prefab, out int row) && row == Plugin.VisualRevision) return null;
+        if (failed.TryGetValue(look.Prefab, out int failedRevision) && failedRevision == Plugin.VisualRevision) return null;
         cache = null;
         string fault = (look.Trophy ? "Trophy helmet " : "Monster helmet ") + look.Prefab;
         try { cache = look.Trophy ? Trophy(donor, look) : Build(donor, look); }
@@ -46,7 +46,7 @@ internal static class MonsterHelmets
     internal static bool Wearable(GameObject donor)
     {
         if (!donor || !MobLooks.TryGet(donor.name, out MobLook look) || !look.Trophy) return false;
-        if (failed.TryGetValue(look.Prefab, out int done) && done == Plugin.VisualRevision) return false;
+        if (failed.TryGetValue(look.Prefab, out int failedRevision) && failedRevision == Plugin.VisualRevision) return false;
         if (wearableRevision != Plugin.VisualRevision)
         {
             wearableRevision = Plugin.VisualRevision;

@@ -167,25 +167,25 @@ namespace JallaFen
             if (config == null || prefab == null || fit == null || !entries.TryGetValue(prefab, out entry))
             { reason = "This trophy has no fitting settings."; return false; }
             string previous = entry.Value;
-            ConfigEntry<bool> previousHood = hoods[prefab];
-            ConfigEntry<bool> previousHead = heads[prefab];
-            ConfigEntry<bool> previousBeard = beards[prefab];
-            bool previousHoodValue = previousHood.Value;
-            bool previousHeadValue = previousHead.Value;
-            bool previousBeardValue = previousBeard.Value;
+            ConfigEntry<bool> hoodEntry = hoods[prefab];
+            ConfigEntry<bool> headEntry = heads[prefab];
+            ConfigEntry<bool> beardEntry = beards[prefab];
+            bool previousHoodValue = hoodEntry.Value;
+            bool previousHeadValue = headEntry.Value;
+            bool previousBeardValue = beardEntry.Value;
             bool previousSave = config.SaveOnConfigSet;
             config.SaveOnConfigSet = false;
             try
             {
                 entry.Value = fit.Encode();
-                previousHood.Value = fit.Hood;
-                previousHead.Value = fit.ShowHead;
-                previousBeard.Value = fit.ShowBeard;
+                hoodEntry.Value = fit.Hood;
+                headEntry.Value = fit.ShowHead;
+                beardEntry.Value = fit.ShowBeard;
                 config.Save();
                 observed[prefab] = entry.Value;
-                observedHoods[prefab] = previousHood.Value;
-                observedHeads[prefab] = previousHead.Value;
-                observedBeards[prefab] = previousBeard.Value;
+                observedHoods[prefab] = hoodEntry.Value;
+                observedHeads[prefab] = headEntry.Value;
+                observedBeards[prefab] = beardEntry.Value;
                 pending.Add(prefab);
                 MobLook saved;
                 reason = "Fit saved for " + (MobLooks.TryGet(prefab, out saved) ? saved.Source : prefab) + ".";
@@ -194,9 +194,9 @@ namespace JallaFen
             catch (Exception error)
             {
                 entry.Value = previous;
-                previousHood.Value = previousHoodValue;
-                previousHead.Value = previousHeadValue;
-                previousBeard.Value = previousBeardValue;
+                hoodEntry.Value = previousHoodValue;
+                headEntry.Value = previousHeadValue;
+                beardEntry.Value = previousBeardValue;
                 reason = "Could not save the fit. Your preview is still open; try Save fit again.";
                 Plugin.WarnOnce("Save trophy fit " + prefab, error);
                 return false;
