@@ -55,7 +55,7 @@ namespace JallaFen
                     var holder = new ItemDrop.ItemData();
                     ItemDrop.LoadFromZDO(holder, zdo, index);
                     var raw = Illusions.Raw(holder);
-                    state.Raw[slot] = raw.Length > 2100 ? string.Empty : raw;
+                    state.Raw[slot] = raw.Length > Appearance.MaxLength ? string.Empty : raw;
                 }
                 catch (Exception error) { Plugin.WarnOnce("Armor stand appearance", error); }
             }

@@ -211,7 +211,7 @@ internal static class EffectFitting
     {
         while (node && node != root)
         {
-            if (node.name == "JallaFen glow") return true;
+            if (node.name == ParticleLayers.GlowName) return true;
             node = node.parent;
         }
         return false;

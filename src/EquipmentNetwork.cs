@@ -85,7 +85,7 @@ internal static class EquipmentNetwork
             // A procedural morph is deliberately not a transmissible appearance
             // identity. Observers must resolve their own local ObjectDB clone.
             var raw = Illusions.Raw(Fields[i](humanoid));
-            if (raw.Length > 2100) raw = "";
+            if (raw.Length > Appearance.MaxLength) raw = "";
             if (data.GetString(Keys[i], "") != raw) data.Set(Keys[i], raw);
         }
     }

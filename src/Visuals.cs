@@ -272,7 +272,7 @@ namespace JallaFen
             {
                 BuildingParticles++;
                 GameObject originalTrail = (GameObject)Native.Equipment.AttachItem.Invoke(call.Visual, new object[] {call.Hash, call.Variant, call.Joint, call.EquipEffects, call.Back, call.Quality});
-                if (originalTrail) { ParticleLayers.SwingTrailOnly(originalTrail); originalTrail.name = "JallaFen original swing trail"; originalTrail.transform.SetParent(result.transform, true); }
+                if (originalTrail) { ParticleLayers.SwingTrailOnly(originalTrail); originalTrail.name = ParticleLayers.SwingTrailName; originalTrail.transform.SetParent(result.transform, true); }
             }
             catch (Exception error) { Plugin.WarnOnce("Original swing trail", error); }
             finally { BuildingParticles--; }
