@@ -116,7 +116,7 @@ internal static class EquipmentModels
         {
             var model = Registered(prefab.transform, out var rule);
             if (model &&
-                (value == model || value == (Object)model.transform))
+                (value == model || value == model.transform))
                 return rule.Skinned ? "attach_skin" : "attach";
         }
         return value.name;

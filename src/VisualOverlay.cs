@@ -128,7 +128,7 @@ namespace JallaFen
                         continue;
                     ParticleSystem.MainModule main = particle.main;
                     bool occupied = Drives(particle, hidden, out bool shownHere) ||
-                        (bool)particle.GetComponent<VortexParticles>() || (bool)particle.GetComponent<WrapParticles>();
+                        particle.GetComponent<VortexParticles>() || particle.GetComponent<WrapParticles>();
                     bool rewarms = WorldVisualRules.Rewarms(projectile, main.simulationSpace == ParticleSystemSimulationSpace.Local,
                         DistanceEmission(particle), hitCutsEmission, occupied);
                     bool settled = settling.Contains(particle);
@@ -239,7 +239,7 @@ namespace JallaFen
             Transform parent = component.parent;
             for (; parent && parent != root; parent = parent.parent)
                 path = parent.name + "/" + path;
-            return parent == root && (bool)prefab.Find(path);
+            return parent == root && prefab.Find(path);
         }
 
         /// <summary>Puts back exactly what Hide switched off and destroys the replacement.</summary>
@@ -473,7 +473,7 @@ namespace JallaFen
             if (!(owner is Player thrower) || item?.m_dropPrefab == null || Classification.Of(item).Kind != GearKind.Spear || !SpearModels.IsThrownItem(projectile, item))
                 return;
             ZNetView view = projectile.GetComponent<ZNetView>();
-            if (!(bool)view || !view.IsValid() || !view.IsOwner())
+            if (!view || !view.IsValid() || !view.IsOwner())
                 return;
             string raw = Illusions.Raw(item);
             if (!Illusions.TryResolve(raw, item.m_dropPrefab.name.GetStableHashCode(), out _, out _))
@@ -494,7 +494,7 @@ namespace JallaFen
             WorldState state = Projectiles.GetOrCreateValue(projectile);
             if (!state.View)
                 state.View = projectile.GetComponent<ZNetView>();
-            if (!(bool)state.View || !state.View.IsValid())
+            if (!state.View || !state.View.IsValid())
                 return;
             ZDO zdo = state.View.GetZDO();
             state.SetUp = WorldVisualRules.SetUpHolds(state.SetUp, zdo.IsOwner());
