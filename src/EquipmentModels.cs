@@ -131,12 +131,12 @@ internal static class EquipmentModels
         // Natural clothing and armor must not be upsized on their Equipped
         // rails. Only the context-owned placement object receives the donor
         // adaptation; trophies keep their distinct headgear fit.
-        float worldScale = 0f;
-        float added =
+        float slide = 0f;
+        float fit =
             Visuals.BuildingParticles > 0 ? 1f :
             MobLookVisuals.Fit(
                 prefab, MobLookVisuals.Original(Visuals.Current.OriginalHash),
-                out worldScale);
+                out slide);
 
         // The core assigns one crafting-station scale to the whole returned
         // attachment, so authored child ratios must be recorded around it and
@@ -144,22 +144,22 @@ internal static class EquipmentModels
         // attach bone's parent-local space, not the mutable model display
         // root's local space.
         var before = instance.transform.localScale;
-        var added_offset = rule.Offset - Vector3.forward * worldScale;
+        var offset = rule.Offset - Vector3.forward * slide;
         instance.transform.localPosition +=
-            added_offset * added;
+            offset * fit;
         instance.transform.localRotation *=
             Quaternion.Euler(rule.Rotation);
         instance.transform.localScale = Vector3.Scale(
-            before, rule.Scale) * added;
+            before, rule.Scale) * fit;
         Poses.Remove(instance);
         Poses.Add(instance, new Pose
         {
             Offset = new Vector3(
-                added_offset.x * added / before.x,
-                added_offset.y * added / before.y,
-                added_offset.z * added / before.z),
+                offset.x * fit / before.x,
+                offset.y * fit / before.y,
+                offset.z * fit / before.z),
             Rotation = Quaternion.Euler(rule.Rotation),
-            Scale = rule.Scale.x * added
+            Scale = rule.Scale.x * fit
         });
     }
 
