@@ -36,10 +36,10 @@ internal static class EffectFitting
         Matrix4x4 toFrame = frame.worldToLocalMatrix;
         int side = Side(systems, layer.transform, toFrame);
         float length;
-        float half = Extent(model, toFrame, side, false, out length)
+        float scale = Extent(model, toFrame, side, false, out length)
             && Extent(layer.transform, toFrame, side, true, out float covered)
             ? ParticleEffects.Scale(length, covered, monster) : 1f;
-        bool gather = Mathf.Abs(half - 1f) >= 0.005f;
+        bool gather = Mathf.Abs(scale - 1f) >= 0.005f;
         bool shrink = Mathf.Abs(copyScale - 1f) >= 0.005f;
         if (!gather && !shrink) return;
         bool[] carried = new bool[systems.Count];
@@ -52,23 +52,23 @@ internal static class EffectFitting
                 continue;
             carried[i] = ToMesh(systems[i], shape);
         }
-        Vector3[] air = new Vector3[systems.Count];
+        Vector3[] systemPositions = new Vector3[systems.Count];
         for (int i = 0; i < systems.Count; i++)
-            air[i] = frame.TransformPoint(
-                toFrame.MultiplyPoint3x4(systems[i].transform.position) * half);
-        Vector3[] bulb = new Vector3[loose.Count];
+            systemPositions[i] = frame.TransformPoint(
+                toFrame.MultiplyPoint3x4(systems[i].transform.position) * scale);
+        Vector3[] lightPositions = new Vector3[loose.Count];
         for (int i = 0; i < loose.Count; i++)
-            bulb[i] = frame.TransformPoint(
-                toFrame.MultiplyPoint3x4(loose[i].transform.position) * half);
+            lightPositions[i] = frame.TransformPoint(
+                toFrame.MultiplyPoint3x4(loose[i].transform.position) * scale);
         for (int i = 0; i < systems.Count; i++)
         {
-            if (gather) Place(systems[i].transform, air[i]);
+            if (gather) Place(systems[i].transform, systemPositions[i]);
             ParticleSystem.ShapeModule shape = systems[i].shape;
             bool sizedStart = systems[i].main.scalingMode ==
                 ParticleSystemScalingMode.Local;
             if (sizedStart && shrink) Shrink(systems[i], copyScale);
             float grow = sizedStart && !carried[i] && !OnRenderer(shape)
-                ? half * copyScale : half;
+                ? scale * copyScale : scale;
             if (Mathf.Abs(grow - 1f) < 0.0001f) continue;
             // The shape's placement and extent are not scaled with the
             // moved emitter, so they are scaled by hand.
@@ -76,7 +76,7 @@ internal static class EffectFitting
             shape.scale *= grow;
         }
         for (int i = 0; gather && i < loose.Count; i++)
-            Place(loose[i].transform, bulb[i]);
+            Place(loose[i].transform, lightPositions[i]);
     }
 
     /// <summary>
@@ -235,10 +235,10 @@ internal static class EffectFitting
     /// </summary>
     private static Matrix4x4 Emitter(ParticleSystem system)
     {
-        Transform module = system.transform;
+        Transform node = system.transform;
         return system.main.scalingMode == ParticleSystemScalingMode.Local
-            ? Matrix4x4.TRS(module.position, module.rotation, module.localScale)
-            : module.localToWorldMatrix;
+            ? Matrix4x4.TRS(node.position, node.rotation, node.localScale)
+            : node.localToWorldMatrix;
     }
 
     /// <summary>
@@ -367,11 +367,11 @@ internal static class EffectFitting
     private static Bounds EmissionBox(ParticleSystem system, Matrix4x4 toFrame)
     {
         ParticleSystem.ShapeModule shape = system.shape;
-        Matrix4x4 module = toFrame * Emitter(system);
+        Matrix4x4 emitter = toFrame * Emitter(system);
         if (!shape.enabled)
-            return new Bounds(module.MultiplyPoint3x4(Vector3.zero), Vector3.zero);
+            return new Bounds(emitter.MultiplyPoint3x4(Vector3.zero), Vector3.zero);
         if (LocalBox(shape, out Vector3 min, out Vector3 max))
-            return Corners(module * Matrix4x4.TRS(shape.position,
+            return Corners(emitter * Matrix4x4.TRS(shape.position,
                 Quaternion.Euler(shape.rotation), shape.scale), min, max);
         // Renderer-bound shapes use the renderer's own transform and mesh.
         if (shape.shapeType == ParticleSystemShapeType.MeshRenderer ||
@@ -383,7 +383,7 @@ internal static class EffectFitting
             if (mesh) return Corners(toFrame * renderer.transform.localToWorldMatrix,
                     mesh.bounds.min, mesh.bounds.max);
         }
-        return new Bounds(module.MultiplyPoint3x4(shape.position), Vector3.zero);
+        return new Bounds(emitter.MultiplyPoint3x4(shape.position), Vector3.zero);
     }
 
     /// <summary>
