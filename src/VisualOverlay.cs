@@ -498,9 +498,9 @@ namespace JallaFen
                 return;
             ZDO zdo = state.View.GetZDO();
             state.SetUp = WorldVisualRules.SetUpHolds(state.SetUp, zdo.IsOwner());
-            bool cancelled = WorldVisualRules.Rereads(ReferenceEquals(state.Zdo, zdo), state.SetUp, state.DataRevision != zdo.DataRevision);
-            string raw = cancelled ? zdo.GetString(ProjectileKey) : state.Stored;
-            long thrower = cancelled ? zdo.GetLong(ThrowerKey) : state.Thrower;
+            bool reread = WorldVisualRules.Rereads(ReferenceEquals(state.Zdo, zdo), state.SetUp, state.DataRevision != zdo.DataRevision);
+            string raw = reread ? zdo.GetString(ProjectileKey) : state.Stored;
+            long thrower = reread ? zdo.GetLong(ThrowerKey) : state.Thrower;
             state.Zdo = zdo;
             state.DataRevision = zdo.DataRevision;
             if (raw == state.Stored && thrower == state.Thrower && state.Revision == Plugin.VisualRevision &&
