@@ -64,7 +64,7 @@ namespace JallaFen
             int trophyRevision = TrophyFits.Revision(cached.TrophyPrefab);
             if (cached.Raw != raw || cached.Hash != hash || cached.Revision != Plugin.VisualRevision || cached.TrophyRevision != trophyRevision || (cached.Appearance != null && !cached.Donor))
             {
-                bool changedVisible = cached.Donor;
+                bool wasVisible = cached.Donor;
                 cached.Raw = raw;
                 cached.Hash = hash;
                 cached.Revision = Plugin.VisualRevision;
@@ -82,7 +82,7 @@ namespace JallaFen
                 }
                 cached.TrophyRevision = TrophyFits.Revision(cached.TrophyPrefab);
                 cached.Context = cached.Donor ? new RenderContext {Visual = visual, OriginalHash = hash, Appearance = cached.Appearance, Donor = cached.Donor} : null;
-                if (invalidate && (changedVisible || cached.Donor)) CachedHashes[(int)slot].SetValue(visual, int.MinValue);
+                if (invalidate && (wasVisible || cached.Donor)) CachedHashes[(int)slot].SetValue(visual, int.MinValue);
             }
             bool headReady = cached.Context == null || slot != GearSlot.Helmet || !MobLooks.IsTrophy(cached.Donor.name) || ((!TrophyFits.ReplacesHead(cached.Donor.name) || TrophyHeads.Ready(visual)) && MonsterHelmets.Model(cached.Donor));
             if (cached.HeadReady != headReady)
