@@ -53,8 +53,8 @@ internal static class ParticleVisuals {
 			if ((worn || hand) && slide > 0f)
 				clone.transform.position -= reference.TransformVector(Vector3.forward * (slide * fit));
 			bool weaponDonor = MobLooks.IsWeaponLook(appearance.Donor);
-			bool skinMotion = Mathf.Abs(fit - 1f) >= 0.005f;
-			EffectFitting.Fit(clone, parent, reference, weaponDonor || skinMotion, fit);
+			bool resized = Mathf.Abs(fit - 1f) >= 0.005f;
+			EffectFitting.Fit(clone, parent, reference, weaponDonor || resized, fit);
 			return clone;
 		} catch (Exception e) {
 			if (clone) { clone.SetActive(false); UnityEngine.Object.Destroy(clone); }
