@@ -55,9 +55,9 @@ namespace JallaFen
             var flicker = go.GetComponent<LightFlicker>();
             if (flicker != null)
                 flicker.enabled = false;
-            var lightC = go.GetComponent<Light>();
-            if (lightC != null)
-                lightC.enabled = false;
+            var light = go.GetComponent<Light>();
+            if (light != null)
+                light.enabled = false;
             foreach (Transform child in node)
                 Hide(child);
         }
@@ -122,9 +122,9 @@ namespace JallaFen
                 var flicker = go.GetComponent<LightFlicker>();
                 if (flicker != null)
                     flicker.enabled = false;
-                var lightC = go.GetComponent<Light>();
-                if (lightC != null)
-                    lightC.enabled = false;
+                var light = go.GetComponent<Light>();
+                if (light != null)
+                    light.enabled = false;
             }
             foreach (Transform child in node)
                 DropGlow(child, glow);
