@@ -14,16 +14,16 @@ internal static class ParticleSources {
 
 	static Cached Inspect(GameObject prefab) {
 		if (!prefab) return null;
-		Cached c = Sources.GetOrCreateValue(prefab);
-		if (c.Revision == Plugin.VisualRevision) return c;
-		c.Revision = Plugin.VisualRevision;
-		c.Plan = c.WornPlan = null;
-		c.HasParticles = c.WornParticles = c.Worn = false;
+		Cached cached = Sources.GetOrCreateValue(prefab);
+		if (cached.Revision == Plugin.VisualRevision) return cached;
+		cached.Revision = Plugin.VisualRevision;
+		cached.Plan = cached.WornPlan = null;
+		cached.HasParticles = cached.WornParticles = cached.Worn = false;
 		Transform[] leftOut = LeftOut(prefab);
 		foreach (Transform child in prefab.transform)
 			if ((child.name is "attach" || child.name.StartsWith("attach_", StringComparison.Ordinal))
 					&& Shows(child, child, leftOut)) {
-				c.Worn = true;
+				cached.Worn = true;
 				break;
 			}
 		GameObject model = VisualCapabilities.Registered(prefab, prefab, ModelPurpose.Equipped, out Compatibility.ModelRule rule);
@@ -31,17 +31,17 @@ internal static class ParticleSources {
 			Transform attach = prefab.transform.Find("attach") ?? prefab.transform.Find("attach_skin");
 			if (attach) model = ItemStand.GetAttachGameObject(attach.gameObject);
 		}
-		if (!model || model == prefab || !model.transform.IsChildOf(prefab.transform)) return c;
-		c.Plan = c.WornPlan = new ModelPlan { Source = model, Rule = rule, Description = "weapon particles" };
-		c.HasParticles = c.WornParticles = Shows(model.transform, model.transform, leftOut);
+		if (!model || model == prefab || !model.transform.IsChildOf(prefab.transform)) return cached;
+		cached.Plan = cached.WornPlan = new ModelPlan { Source = model, Rule = rule, Description = "weapon particles" };
+		cached.HasParticles = cached.WornParticles = Shows(model.transform, model.transform, leftOut);
 		// attach_skin is the skinned carry position: keep it apart and use it only on a body model.
 		Transform skin = rule != null ? null : FirstWorn(prefab.transform);
 		if (skin && skin.gameObject != model && skin.name == "attach_skin") {
-			c.WornPlan = new ModelPlan { Source = skin.gameObject, Description = "worn weapon particles" };
-			c.WornParticles = Shows(skin, skin, leftOut);
+			cached.WornPlan = new ModelPlan { Source = skin.gameObject, Description = "worn weapon particles" };
+			cached.WornParticles = Shows(skin, skin, leftOut);
 		}
-		c.Worn |= c.HasParticles || c.WornParticles;
-		return c;
+		cached.Worn |= cached.HasParticles || cached.WornParticles;
+		return cached;
 	}
 	static Transform FirstWorn(Transform prefab) {
 		foreach (Transform child in prefab)
@@ -83,9 +83,9 @@ internal static class ParticleSources {
 	static bool Weapon(GameObject prefab) {
 			if (InvalidLooks.Excluded(prefab) && !ParticleEffects.LendsDespiteLook(prefab ? prefab.name : null)) return false;
 		if (prefab && MobLooks.IsWeaponLook(prefab.name)) return true;
-		ItemDrop.ItemData.SharedData item = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
-		if (item is not { m_maxStackSize: 1 }) return false;
-		switch (item.m_itemType) {
+		ItemDrop.ItemData.SharedData shared = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData?.m_shared : null;
+		if (shared is not { m_maxStackSize: 1 }) return false;
+		switch (shared.m_itemType) {
 			case ItemDrop.ItemData.ItemType.OneHandedWeapon:
 			case ItemDrop.ItemData.ItemType.Bow:
 			case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
