@@ -18,9 +18,9 @@ namespace JallaFen
         // Reads the stand's stored items again only when its data revision changes.
         internal static string Read(VisEquipment visual, GearSlot slot)
         {
-            var state = States.GetValue(visual, _ => new StandState
+            var state = States.GetValue(visual, equipment => new StandState
             {
-                Stand = _.GetComponentInParent<ArmorStand>()
+                Stand = equipment.GetComponentInParent<ArmorStand>()
             });
             var stand = state.Stand;
             if (!stand) return string.Empty;
