@@ -18,9 +18,9 @@ namespace JallaFen
         // Reads the stand's stored items again only when its data revision changes.
         internal static string Read(VisEquipment visual, GearSlot slot)
         {
-            var state = States.GetValue(visual, _ => new StandState
+            var state = States.GetValue(visual, equipment => new StandState
             {
-                Stand = _.GetComponentInParent<ArmorStand>()
+                Stand = equipment.GetComponentInParent<ArmorStand>()
             });
             var stand = state.Stand;
             if (!stand) return string.Empty;
@@ -55,7 +55,7 @@ namespace JallaFen
                     var holder = new ItemDrop.ItemData();
                     ItemDrop.LoadFromZDO(holder, zdo, index);
                     var raw = Illusions.Raw(holder);
-                    state.Raw[slot] = raw.Length > 2100 ? string.Empty : raw;
+                    state.Raw[slot] = raw.Length > Appearance.MaxLength ? string.Empty : raw;
                 }
                 catch (Exception error) { Plugin.WarnOnce("Armor stand appearance", error); }
             }
