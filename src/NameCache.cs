@@ -19,8 +19,8 @@ internal sealed class NameCache
     {
         var data = item?.m_customData;
         return data == null ||
-            (!data.ContainsKey(Presentation.Illusion) &&
-             !data.ContainsKey(Presentation.ScrollNameKey) &&
+            (!data.ContainsKey(Presentation.IllusionKey) &&
+             !data.ContainsKey(Presentation.NameKey) &&
              !data.ContainsKey(Presentation.LegacyNameKey));
     }
 
@@ -29,8 +29,8 @@ internal sealed class NameCache
 
     internal bool Hit(string input, ItemDrop.ItemData item, out string output)
     {
-        string illusion = Value(item, Presentation.Illusion);
-        string name = Value(item, Presentation.ScrollNameKey);
+        string illusion = Value(item, Presentation.IllusionKey);
+        string name = Value(item, Presentation.NameKey);
         string legacy = Value(item, Presentation.LegacyNameKey);
         object owner = item?.m_shared;
         for (int slot = 0; slot < Slots; slot++)
@@ -53,8 +53,8 @@ internal sealed class NameCache
         int slot = next;
         next = (next + 1) % Slots;
         inputs[slot] = input;
-        illusions[slot] = Value(item, Presentation.Illusion);
-        names[slot] = Value(item, Presentation.ScrollNameKey);
+        illusions[slot] = Value(item, Presentation.IllusionKey);
+        names[slot] = Value(item, Presentation.NameKey);
         legacies[slot] = Value(item, Presentation.LegacyNameKey);
         shared[slot] = item?.m_shared;
         outputs[slot] = output;

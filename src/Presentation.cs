@@ -9,8 +9,8 @@ namespace JallaFen
     internal static class Presentation
     {
         internal const string RealHex = "A6A6A6";
-        internal const string Illusion = "lansaza.JallaFen.illusion.v1";
-        internal const string ScrollNameKey = ItemNames.Key;
+        internal const string IllusionKey = "lansaza.JallaFen.illusion.v1";
+        internal const string NameKey = ItemNames.Key;
         internal const string LegacyNameKey = ItemNames.LegacyKey;
 
         // The rename color the owner chose.
