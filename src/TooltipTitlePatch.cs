@@ -43,7 +43,7 @@ namespace JallaFen
         // Title is the name the tooltip opens with.
         static string Title(string name, ItemDrop.ItemData item)
         {
-            var on = DebugLog.Begin();
+            var hookStart = DebugLog.Begin();
             try
             {
                 if (NameCache.Plain(item))
@@ -53,7 +53,7 @@ namespace JallaFen
                     return shown;
                 return Cache.Store(name, item, Presentation.Title(item, name));
             }
-            finally { DebugLog.End(DebugLog.Hook.Tooltips, on); }
+            finally { DebugLog.End(DebugLog.Hook.Tooltips, hookStart); }
         }
     }
 
@@ -75,9 +75,9 @@ namespace JallaFen
         [HarmonyAfter("randyknapp.mods.epicloot", "lansaza.GooCombatOverhaul")]
         static void Postfix(ItemDrop.ItemData item, bool appending, ref string __result)
         {
-            var on = DebugLog.Begin();
+            var hookStart = DebugLog.Begin();
             try { Details(item, appending, ref __result); }
-            finally { DebugLog.End(DebugLog.Hook.Tooltips, on); }
+            finally { DebugLog.End(DebugLog.Hook.Tooltips, hookStart); }
         }
 
         static void Details(ItemDrop.ItemData item, bool appending, ref string __result)
@@ -99,11 +99,11 @@ namespace JallaFen
 
             var prefab = item.m_dropPrefab;
             Appearance appearance;
-            UnityEngine.GameObject original;
+            UnityEngine.GameObject donor;
             if (prefab
                 && Illusions.TryResolve(
                     Illusions.Raw(item), StringExtensionMethods.GetStableHashCode(prefab.name),
-                    out appearance, out original))
+                    out appearance, out donor))
             {
                 if (appearance.Hidden)
                 {
@@ -169,9 +169,9 @@ namespace JallaFen
         [HarmonyAfter("randyknapp.mods.epicloot")]
         static void Postfix(ItemDrop __instance, ref string __result)
         {
-            var on = DebugLog.Begin();
+            var hookStart = DebugLog.Begin();
             try { Line(__instance, ref __result); }
-            finally { DebugLog.End(DebugLog.Hook.GroundNames, on); }
+            finally { DebugLog.End(DebugLog.Hook.GroundNames, hookStart); }
         }
 
         static void Line(ItemDrop __instance, ref string __result)
