@@ -63,9 +63,9 @@ namespace JallaFen
             root.gameObject.AddComponent<CanvasGroup>().ignoreParentGroups = true;
 
             // Starts at the lowest priority; Update raises it while the window has focus.
-            GameObject recorder = new GameObject("Controller focus", typeof(RectTransform));
-            recorder.transform.SetParent(root, false);
-            group = recorder.AddComponent<UIGroupHandler>();
+            GameObject groupObject = new GameObject("Controller focus", typeof(RectTransform));
+            groupObject.transform.SetParent(root, false);
+            group = groupObject.AddComponent<UIGroupHandler>();
             group.m_groupPriority = int.MinValue;
 
             // Sized from the elements we will draw, since our pages use vanilla's slot and item sizes.
