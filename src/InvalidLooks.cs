@@ -78,9 +78,9 @@ namespace JallaFen
                         if (set != null)
                             AddAll(set.m_items);
                 if (monster.m_randomItems != null)
-                    foreach (Humanoid.RandomItem gibs in monster.m_randomItems)
-                        if (gibs != null && gibs.m_prefab)
-                            creatureGear.Add(gibs.m_prefab.name);
+                    foreach (Humanoid.RandomItem randomItem in monster.m_randomItems)
+                        if (randomItem != null && randomItem.m_prefab)
+                            creatureGear.Add(randomItem.m_prefab.name);
             }
         }
 
