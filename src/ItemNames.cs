@@ -386,10 +386,10 @@ namespace JallaFen
         internal static bool Carry(IEnumerable<KeyValuePair<string, string>> from, Dictionary<string, string> to)
         {
             bool changed = false;
-            foreach (KeyValuePair<string, string> on in from)
-                if (Ours(on.Key) && on.Value != null && !to.ContainsKey(on.Key))
+            foreach (KeyValuePair<string, string> pair in from)
+                if (Ours(pair.Key) && pair.Value != null && !to.ContainsKey(pair.Key))
                 {
-                    to[on.Key] = on.Value;
+                    to[pair.Key] = pair.Value;
                     changed = true;
                 }
             return changed;
