@@ -235,8 +235,8 @@ internal static class CosmeticChanges
         => Illusions.TryResolve(change.After[0], change.Prefab.GetStableHashCode(), out var current, out _) && current.ParticleMode == ItemParticleMode.Selected && ParticleEffects.Same(AppearanceCollection.Normalize(current.ParticleLook), AppearanceCollection.Normalize(particles));
     private static bool Owned(ItemDrop.ItemData item, CollectedAppearance look)
     {
-        var particles = AppearanceCollection.Normalize(look);
-        return particles != null && (particles.Equals(AppearanceCollection.NativeLook(item)) || AppearanceCollection.Contains(Player.m_localPlayer, particles));
+        var normalized = AppearanceCollection.Normalize(look);
+        return normalized != null && (normalized.Equals(AppearanceCollection.NativeLook(item)) || AppearanceCollection.Contains(Player.m_localPlayer, normalized));
     }
     internal static bool Undo(out string message, bool window = true)
     {
