@@ -154,13 +154,13 @@ namespace JallaFen
                     Config.SaveOnConfigSet = saveWrites;
                 }
                 SeeOthers.SettingChanged += SettingsChanged;
-                NameColor.SettingChanged += IconSettingsChanged;
-                Indicator.SettingChanged += IconSettingsChanged;
-                ShowRealNames.SettingChanged += IconSettingsChanged;
-                AllowUnknownTypes.SettingChanged += IconSettingsChanged;
-                ShowLocked.SettingChanged += IconSettingsChanged;
-                VanillaTrophyFitting.SettingChanged += IconSettingsChanged;
-                ModdedTrophyFitting.SettingChanged += IconSettingsChanged;
+                NameColor.SettingChanged += DisplaySettingsChanged;
+                Indicator.SettingChanged += DisplaySettingsChanged;
+                ShowRealNames.SettingChanged += DisplaySettingsChanged;
+                AllowUnknownTypes.SettingChanged += DisplaySettingsChanged;
+                ShowLocked.SettingChanged += DisplaySettingsChanged;
+                VanillaTrophyFitting.SettingChanged += DisplaySettingsChanged;
+                ModdedTrophyFitting.SettingChanged += DisplaySettingsChanged;
                 MonsterProjectiles.SettingChanged += SettingsChanged;
                 ParticleAdjustments.SettingChanged += ParticleMotionSettingChanged;
                 ParticleFade.SettingChanged += ParticleMotionSettingChanged;
@@ -291,7 +291,7 @@ namespace JallaFen
             }
         }
 
-        void IconSettingsChanged(object sender, EventArgs args)
+        void DisplaySettingsChanged(object sender, EventArgs args)
         {
             refreshWindow = true;
         }
@@ -393,13 +393,13 @@ namespace JallaFen
             }
             IllusionWindow.Close();
             if (SeeOthers != null) SeeOthers.SettingChanged -= SettingsChanged;
-            if (NameColor != null) NameColor.SettingChanged -= IconSettingsChanged;
-            if (Indicator != null) Indicator.SettingChanged -= IconSettingsChanged;
-            if (ShowRealNames != null) ShowRealNames.SettingChanged -= IconSettingsChanged;
-            if (AllowUnknownTypes != null) AllowUnknownTypes.SettingChanged -= IconSettingsChanged;
-            if (ShowLocked != null) ShowLocked.SettingChanged -= IconSettingsChanged;
-            if (VanillaTrophyFitting != null) VanillaTrophyFitting.SettingChanged -= IconSettingsChanged;
-            if (ModdedTrophyFitting != null) ModdedTrophyFitting.SettingChanged -= IconSettingsChanged;
+            if (NameColor != null) NameColor.SettingChanged -= DisplaySettingsChanged;
+            if (Indicator != null) Indicator.SettingChanged -= DisplaySettingsChanged;
+            if (ShowRealNames != null) ShowRealNames.SettingChanged -= DisplaySettingsChanged;
+            if (AllowUnknownTypes != null) AllowUnknownTypes.SettingChanged -= DisplaySettingsChanged;
+            if (ShowLocked != null) ShowLocked.SettingChanged -= DisplaySettingsChanged;
+            if (VanillaTrophyFitting != null) VanillaTrophyFitting.SettingChanged -= DisplaySettingsChanged;
+            if (ModdedTrophyFitting != null) ModdedTrophyFitting.SettingChanged -= DisplaySettingsChanged;
             if (MonsterProjectiles != null) MonsterProjectiles.SettingChanged -= SettingsChanged;
             if (ParticleAdjustments != null) ParticleAdjustments.SettingChanged -= ParticleMotionSettingChanged;
             if (ParticleFade != null) ParticleFade.SettingChanged -= ParticleMotionSettingChanged;
