@@ -140,7 +140,7 @@ internal static class CosmeticChanges
 {
     internal static readonly string[] Keys = { "lansaza.JallaFen.illusion.v1", "lansaza.JallaFen.name.v2", "lansaza.JallaFen.name.v1" };
     internal static int Revision { get; private set; }
-    internal static void Forget(Player player) { if ((bool)player) History.Remove(player); Revision++; }
+    internal static void Forget(Player player) { if (player) History.Remove(player); Revision++; }
     private sealed class Change { internal ItemDrop.ItemData Item; internal readonly string Prefab; internal readonly ChangeKind Kind; internal readonly string[] Before, After; internal Change(ItemDrop.ItemData item, ChangeKind kind, string[] before, string[] after) { Item = item; Prefab = item?.m_dropPrefab?.name; Kind = kind; Before = before; After = after; } }
     private static readonly ConditionalWeakTable<Player, Change> History = new();
     internal static string[] Snapshot(ItemDrop.ItemData item)

@@ -17,7 +17,7 @@ namespace JallaFen
             {
                 __state = Player.m_localPlayer
                     && ReferenceEquals(fromInventory, __instance)
-                    && ReferenceEquals(__instance, ((Humanoid)Player.m_localPlayer).GetInventory())
+                    && ReferenceEquals(__instance, Player.m_localPlayer.GetInventory())
                     && __instance.GetItemAt(x, y) == null;
             }
             catch (Exception error) { Plugin.WarnOnce("Follow moved item", error); }
