@@ -147,7 +147,7 @@ namespace UnityEngine
         {
             get
             {
-                string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "IronGate", "Valheim");
+                string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "unity3d", "IronGate", "Valheim");
                 Directory.CreateDirectory(persistent);
                 return persistent;
             }
